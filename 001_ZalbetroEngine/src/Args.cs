@@ -64,7 +64,7 @@ public class Args
         return double.TryParse(Str(k), System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : d;
     }
-    public bool Bool(string k, bool d)
+    public bool Bool(string k, bool d = false)
     {
         var n = Raw(k);
         if (n == null) return d;

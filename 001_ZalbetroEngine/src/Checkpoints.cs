@@ -34,9 +34,9 @@ public static class Checkpoints
         }
     }
 
-    /// Capture BEFORE a mutation. `withGh`: pass false for pure-Rhino tools to
+    /// Capture BEFORE a mutation. `presave`: pass false for pure-Rhino tools to
     /// skip the archive cost.
-    public static Dictionary<string, object> Begin(string label, bool withGh)
+    public static Dictionary<string, object> Begin(string label, bool presave = true)
     {
         var list = List;
         var next = (int[])Entry.State["ckpt.next"];
@@ -46,7 +46,7 @@ public static class Checkpoints
             ["label"] = label,
             ["time"] = DateTime.Now,
         };
-        if (withGh)
+        if (presave)
         {
             var doc = GhCore.Doc(false);
             if (doc != null)

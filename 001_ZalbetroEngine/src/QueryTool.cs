@@ -19,7 +19,7 @@ public static class QueryTool
             case "docs": DocsStore.Query(a, r); break;
             case "library": Library.Query(a, r); break;
             case "rhinocommon": case "api": case "sdk": ApiDocs.Query(a, r); break;
-            case "status": r.Line("engine ok; " + (RhinoDoc.ActiveDoc?.Name ?? "untitled") + "; gh " + (Gh.GhCore.Doc(loadIfNeeded: false) != null ? "open" : "not open")); break;
+            case "status": r.Line("engine ok; " + (RhinoDoc.ActiveDoc?.Name ?? "untitled") + "; gh " + (Gh.GhCore.Doc(false) != null ? "open" : "not open")); break;
             default: throw new NxError("scope '" + scope + "' unknown", "scope: rhino | gh | components | api | docs | library | status");
         }
     }

@@ -151,11 +151,14 @@ public static class ViewTool
 		bool grid = a.Bool("grid", true);
 		int tagLimit = a.Int("tag_limit", 30);
 
+		// PickView may restore a named view into this view, so its camera is taken first.
+		var rv0 = doc.Views.ActiveView ?? doc.Views.GetViewList(ViewTypeFilter.Model).FirstOrDefault();
+		var before = rv0 == null ? null : new ViewportInfo(rv0.ActiveViewport);
 		var rv = PickView(doc, a.Str("view", null), out var proj, out var iso);
 		var vp = rv.ActiveViewport;
 
 		// Save everything we're about to change so the user's view is restored at the end.
-		var saveInfo = new ViewportInfo(vp);
+		var saveInfo = rv == rv0 ? before : new ViewportInfo(vp);
 		var saveDisplay = vp.DisplayMode;
 		var prev = Record;
 		var conduit = new CaptureConduit();

@@ -802,6 +802,7 @@ namespace zalbetro
                     var doc = GetActiveDocument();
                     if (doc != null)
                     {
+                        (status, output) = RunHandler(handle_add_component, doc, type, request);
                         doc.ScheduleSolution(5, _ => { });
                     }
                     else
@@ -815,6 +816,7 @@ namespace zalbetro
                     var doc = GetActiveDocument();
                     if (doc != null)
                     {
+                        (status, output) = RunHandler(handle_modify_script_component, doc, type, request);
                         doc.ScheduleSolution(5, _ => { });
                     }
                     else
@@ -828,6 +830,7 @@ namespace zalbetro
                     var doc = GetActiveDocument();
                     if (doc != null)
                     {
+                        (status, output) = RunHandler(handle_modify_component_variable, doc, type, request);
                         doc.ScheduleSolution(5, _ => { });
                     }
                     else
@@ -841,6 +844,7 @@ namespace zalbetro
                     var doc = GetActiveDocument();
                     if (doc != null)
                     {
+                        (status, output) = RunHandler(handle_modify_parameter_modifiers, doc, type, request);
                         doc.ScheduleSolution(5, _ => { });
                     }
                     else
@@ -890,13 +894,16 @@ namespace zalbetro
                                 int loopGuard = 0;
                                 while (paramList.Count < count && loopGuard++ < 100)
                                 {
-                                    varComp.CreateParameter(ghSide, paramList.Count);
+                                    var newParam = varComp.CreateParameter(ghSide, paramList.Count);
+                                    if (isInput) comp.Params.RegisterInputParam(newParam); else comp.Params.RegisterOutputParam(newParam);
                                 }
 
                                 loopGuard = 0;
                                 while (paramList.Count > count && loopGuard++ < 100)
                                 {
+                                    var lastParam = paramList[paramList.Count - 1];
                                     varComp.DestroyParameter(ghSide, paramList.Count - 1);
+                                    if (isInput) comp.Params.UnregisterInputParameter(lastParam, true); else comp.Params.UnregisterOutputParameter(lastParam, true);
                                 }
 
                                 varComp.VariableParameterMaintenance();
@@ -1027,6 +1034,7 @@ namespace zalbetro
                     var doc = GetActiveDocument();
                     if (doc != null)
                     {
+                        (status, output) = RunHandler(handle_modify_grips, doc, type, request);
                         doc.ScheduleSolution(5, _ => { });
                     }
                     else
@@ -1364,6 +1372,12 @@ namespace zalbetro
             // --- Send Response back ---
             _ = Task.Run(async () =>
             {
+                try {
+                    var reply = new { msg_id = msgId, status = status, message = output };
+                    var resBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reply));
+                    if (_webSocket != null && _webSocket.State == WebSocketState.Open)
+                        await _webSocket.SendAsync(new ArraySegment<byte>(resBytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                } catch (Exception sendEx) { Log($"[zalbetro.gh] Send Error: {sendEx.Message}", true); }
             });
         }
 

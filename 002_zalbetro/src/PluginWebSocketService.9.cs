@@ -15,6 +15,7 @@ using Grasshopper.GUI;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.Geometry.Collections;
+using Rhino.Geometry.Intersect;
 using Rhino.UI;
 
 using Eto.Drawing;
@@ -27,6 +28,25 @@ namespace zalbetro
 {
     public static partial class PluginWebSocketService
     {
+        // A request as the handlers below read it; they leave their reply in status and output.
+        private class WsMessage
+        {
+            public JObject request;
+            public string type;
+            public string status = "success";
+            public string output = "";
+        }
+
+        // ProcessAndSendResponse already runs on the UI thread (RhinoApp.InvokeOnUiThread), so the work runs in place.
+        private static void ExecuteOnMainThread(Action<object> work) => work(null);
+
+        private static (string status, string output) RunHandler(Action<GH_Document, WsMessage> handler, GH_Document doc, string type, JObject request)
+        {
+            var mo = new WsMessage { request = request, type = type };
+            handler(doc, mo);
+            return (mo.status, mo.output);
+        }
+
         private static void handle_add_component(GH_Document doc, WsMessage mo)
         {
             ExecuteOnMainThread(d => {

@@ -26,8 +26,8 @@ namespace zalbetro
     {
         private static ClientWebSocket _webSocket;
         private static CancellationTokenSource _cts;
-        private static DateTime _lastActivity;
-        private static bool _isRunning = false;
+        // Raised with true once the socket is connected and with false when that connection ends.
+        public static event Action<bool> ConnectionChanged;
 
         private static string ServerUrl { get { return ZalbetroConfig.Instance.ServerUrl; } }
 
@@ -168,6 +168,7 @@ namespace zalbetro
                         await Task.Delay(3000, token);
                         continue;
                     }
+                    ConnectionChanged?.Invoke(true);
 
                     // Sync knowledge base on connect
                     await SyncKnowledgeFolderAsync();
@@ -261,6 +262,7 @@ namespace zalbetro
                     }
                     
                     try { pingTokenSource.Cancel(); } catch { }
+                    ConnectionChanged?.Invoke(false);
                 }
                 catch (Exception ex)
                 {

@@ -136,7 +136,7 @@ internal static class Dispatcher
         while (!p.Event.Wait(1000))
         {
             if (DateTime.Now >= deadline) break;
-            var auto = DialogProbe.AutoDismiss();
+            string? auto = null; try { auto = DialogProbe.AutoDismiss(); } catch { }
             if (auto != null) autoLog.Add(auto);
         }
 

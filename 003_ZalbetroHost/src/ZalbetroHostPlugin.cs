@@ -134,7 +134,7 @@ public class ZalbetroFolderCommand : Command
 		// instead.
 		var folder = ZalbetroHostPlugIn.InitUserFolder() ?? Path.Combine(Server.AppDir, "user");
 		Directory.CreateDirectory(folder);
-		Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
+		try { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true }); } catch { }
 		RhinoApp.WriteLine("Zalbetro: your folder " + folder + " (preferences.md, workflows, plugins, scripts — see README.md there)");
 		return Result.Success;
 	}

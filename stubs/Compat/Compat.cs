@@ -13,6 +13,7 @@ public static class CompatExtensions
 		public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 		public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
 		public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+		public static decimal Clamp(decimal value, decimal min, decimal max) => value < min ? min : value > max ? max : value;
 	}
 
 	extension(Convert)
@@ -23,6 +24,11 @@ public static class CompatExtensions
 			foreach (var b in bytes) sb.Append(b.ToString("X2"));
 			return sb.ToString();
 		}
+	}
+
+	extension(nint)
+	{
+		public static nint Zero => IntPtr.Zero;
 	}
 
 	extension(Environment)

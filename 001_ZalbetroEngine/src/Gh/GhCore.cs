@@ -283,7 +283,7 @@ public static class GhCore
     // --- messages -----------------------------------------------------------
 
     /// <summary>Runtime messages of document objects (components etc.).</summary>
-    public static List<(IGH_DocumentObject obj, string type, string text)> Messages(GH_Document d,
+    public static List<(IGH_DocumentObject obj, string lvl, string msg)> Messages(GH_Document d,
         IEnumerable<IGH_DocumentObject>? objs = null)
     {
         var list = new List<(IGH_DocumentObject, string, string)>();

@@ -232,11 +232,11 @@ public static class GhQuery
         var ungrouped = all.Where(o => o is not GH_Group && !groups.Any(g => g.ObjectIDs.Contains(o.InstanceGuid))).ToList();
         if (ungrouped.Count > 0) r.Line($"ungrouped: {ungrouped.Count} {ViewTool.Ranges(ungrouped.Select(o => GhCore.Handle(d, o)).Take(60))}");
         var msgs = GhCore.Messages(d);
-        var errors = msgs.Where(m => m.level == "error").ToList();
-        var warns = msgs.Where(m => m.level == "warn").ToList();
+        var errors = msgs.Where(m => m.lvl == "error").ToList();
+        var warns = msgs.Where(m => m.lvl == "warn").ToList();
         r.Line($"errors {errors.Select(m => m.obj).Distinct().Count()}, warnings {warns.Select(m => m.obj).Distinct().Count()}");
-        foreach (var m in errors.Take(8)) r.Line($" {GhCore.Handle(d, m.obj)} {m.obj.Name} ! {Fmt.Trunc(m.text.Replace("\n", " "), 140)}");
-        foreach (var m in warns.Take(4)) r.Line($" {GhCore.Handle(d, m.obj)} {m.obj.Name} ? {Fmt.Trunc(m.text.Replace("\n", " "), 120)}");
+        foreach (var m in errors.Take(8)) r.Line($" {GhCore.Handle(d, m.obj)} {m.obj.Name} ! {Fmt.Trunc(m.msg.Replace("\n", " "), 140)}");
+        foreach (var m in warns.Take(4)) r.Line($" {GhCore.Handle(d, m.obj)} {m.obj.Name} ? {Fmt.Trunc(m.msg.Replace("\n", " "), 120)}");
         // Any category outside this fixed list is reported as a plug-in; objects with no category
         // are skipped.
         var pluginUsed = all.Where(o => !new[] { "Params", "Maths", "Sets", "Vector", "Curve", "Surface", "Mesh", "Intersect", "Transform", "Display", "Rhino", "Script" }.Contains(o.Category) && !string.IsNullOrEmpty(o.Category)).Select(o => o.Category).Distinct();

@@ -33,7 +33,7 @@ public static class GhView
 
     public static void Run(Args a, Reply r)
     {
-        var doc = GhCore.Doc(createIfMissing: false);
+        var doc = GhCore.Doc(false);
         if (doc == null || doc.ObjectCount == 0) { r.Line("GH canvas is empty or not open."); return; }
         GhCore.EnsureEditor();
         var canvas = ActiveCanvas;

@@ -76,8 +76,8 @@ public class Filter
             if (tok == "sel" || tok == "selected") f.Selected = true;
             else if (tok == "hidden") f.IncludeHidden = true;
             else if (tok == "all" || tok == "*") { /* everything */ }
-            else if (Zalbetro.Engine.Rh.Handles.TryRh(tok, out var g)) f.Ids.Add(g);
-            else if (Zalbetro.Engine.Rh.Handles.IsRhHandle(tok)) f.BadHandles.Add(tok);
+            else if (Zalbetro.Engine.Handles.TryRh(tok, out var g)) f.Ids.Add(g);
+            else if (Zalbetro.Engine.Handles.IsRhHandle(tok)) f.BadHandles.Add(tok);
             else if (c < 0 && f.Name == null) f.Name = tok;
             else throw new NxError($"cannot parse filter token '{tok}'", null);
         }

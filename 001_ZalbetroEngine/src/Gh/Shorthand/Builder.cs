@@ -184,7 +184,7 @@ public static class Builder
                 var to = Resolve(w.To, w);
                 var fp = ComponentSearch.FindPort(from, w.FromPort, output: true, out var err)
                          ?? throw new NxError(err!);
-                var tp = ComponentSearch.FindPort(to, w.ToPort, output: false, out var err2, prefer: true)
+                var tp = ComponentSearch.FindPort(to, w.ToPort, output: false, out var err2, grow: true)
                          ?? throw new NxError(err2!);
                 if (w.Remove)
                 {
@@ -568,7 +568,7 @@ public static class Builder
     static void ApplyInput(GH_Document d, IGH_DocumentObject obj, PortOp p, bool output,
                            Func<string, Op, IGH_DocumentObject> resolve, NodeOp n, BuildResult res)
     {
-        var port = ComponentSearch.FindPort(obj, p.Port, output, out var err, prefer: !output)
+        var port = ComponentSearch.FindPort(obj, p.Port, output, out var err, grow: !output)
                    ?? throw new NxError(err!);
         if (output) { ApplyFlags(port, p.Flags); return; }
 

@@ -43,6 +43,9 @@ public class DeleteOp : Op { public List<string> Ids = new(); }
 // `## g1 Name #color` … `## end`
 public class GroupOp : Op { public string Handle, Name, Color; public bool End; public List<string> Remove = new(); }
 
+/// <summary>
+/// Value categories of the shorthand notation; order defines underlying int values.
+/// </summary>
 public enum VK { Num, Str, Bool, Point, List, Interval, Ref, Clear, Color, Ident, Comp, Path, Enum, Slider }
 
 public class Val {
@@ -153,7 +156,7 @@ public static class Parser {
             else if (k == '"') inStr = true;
             else if (k == '(' || k == '{' || k == '[') depth++;
             else if (k == ')' || k == '}' || k == ']') depth--;
-            else if (k == '#' && depth == 0 && i > 0 && l[i - 1] == ' ' && !Regex.IsMatch(l.Substring(i),@"^#[0-9A-Fa-f]{6}\b")) return l.Substring(0, i).TrimEnd();
+            else if (k == '#' && depth == 0 && i > 0 && l[i - 1] == ' ' && !Regex.IsMatch(l.Substring(i),@"^#[0-9A-Fa-f]{6}([0-9A-Fa-f]{2})?\b")) return l.Substring(0, i).TrimEnd();
         }
         return l;
     }
@@ -162,7 +165,7 @@ public static class Parser {
         var g = new GroupOp();
         // An empty rest or "end" closes the current group; no other fields are read.
         if (s.Length == 0 || s == "end") { g.End = true; return g; }
-        var m = Regex.Match(s, @"#([0-9A-Fa-f]{6})\b");
+        var m = Regex.Match(s, @"#([0-9A-Fa-f]{6}(?:[0-9A-Fa-f]{2})?)\b");
         // The colour is removed first, so its hex text cannot be taken as a handle or left in the
         // name.
         if (m.Success) { g.Color = "#" + m.Groups[1].Value; s = s.Remove(m.Index, m.Length).Trim(); }

@@ -96,7 +96,7 @@ namespace Zalbetro.code
                 var availableLangs = new List<object>
                 {
                     new { id = "csharp", name = "C#" },
-                    new { id = "python3", name = "Python 3" }
+                    new { id = "python", name = "Python 3" }
                 };
 
                 // Use reflection to load the installed script engines without a compile-time dependency
@@ -128,7 +128,7 @@ namespace Zalbetro.code
                                         string id = cfg.GetType().GetProperty("Id")?.GetValue(cfg)?.ToString();
                                         string name = cfg.GetType().GetProperty("Name")?.GetValue(cfg)?.ToString();
                                         // C# is already in the starting list; only other runtime
-                                        // languages are added. A python3 id reported by the
+                                        // languages are added. A python id reported by the
                                         // runtime would still appear twice.
                                         if (id != null && id != "csharp") // Prevent duplicate
                                         {

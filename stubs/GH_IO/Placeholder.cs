@@ -1,1 +1,0 @@
-namespace GH_IO;
