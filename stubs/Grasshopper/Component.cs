@@ -518,7 +518,7 @@ namespace Grasshopper.Kernel.Expressions
                 expr = System.Text.RegularExpressions.Regex.Replace(expr, @"\b" + System.Text.RegularExpressions.Regex.Escape(kv.Key) + @"\b", "(" + text + ")");
             }
             var result = new System.Data.DataTable().Compute(expr, null);
-            return result is DBNull ? null : result;
+            return result is DBNull ? null : result is int or long or decimal or float ? Convert.ToDouble(result) : result;
         }
     }
 }

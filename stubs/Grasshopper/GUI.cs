@@ -27,7 +27,13 @@ namespace Grasshopper
         internal static void LoadEditor()
         {
             if (DocumentEditor != null) return;
-            DocumentEditor = new GH_DocumentEditor();
+            try { DocumentEditor = new GH_DocumentEditor(); }
+            catch (TypeInitializationException e)
+            {
+                // WinForms needs a display (Xvfb here); without one there is no canvas.
+                Rhino.RhinoApp.WriteLine("Grasshopper: the canvas could not be created: " + (e.InnerException ?? e).Message);
+                return;
+            }
             ActiveCanvas = DocumentEditor.Canvas;
             DocumentEditorCreated?.Invoke(DocumentEditor, EventArgs.Empty);
             CanvasCreated?.Invoke(ActiveCanvas);

@@ -209,7 +209,7 @@ namespace Grasshopper.Kernel.Special
         Font m_font;
         public GH_Scribble() : base("Scribble", "Scribble", "A quick note", "Params", "Util") { }
         public override Guid ComponentGuid => new("b1c2d3e4-0006-4a6b-9c1d-5e0f6a7b8c06");
-        public string Text { get; set; } = "Double click to edit";
+        public string Text { get; set; } = "";
         public Font Font { get => m_font ??= new Font(FontFamily.GenericSansSerif, 25f); set => m_font = value; }
         public override void CreateAttributes() => m_attributes = new GH_FloatingObjectAttributes(this, 150, 40);
         public override bool Write(GH_IWriter writer)

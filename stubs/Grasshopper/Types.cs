@@ -154,6 +154,7 @@ namespace Grasshopper.Kernel.Types
         public override string TypeName => "Text";
         public override bool CastFrom(object source)
         {
+            if (source is IGH_Goo g && source is not GH_String) { m_value = g.ToString(); return true; }
             var v = Plain(source);
             if (v == null) return false;
             m_value = v is IFormattable f ? f.ToString(null, C) : v.ToString();

@@ -35,7 +35,7 @@ namespace RhinoCodePluginGH.Components
             p.AddGenericParameter("out", "out", "Printed output", GH_ParamAccess.list);
             p.AddParameter(Output("a"));
         }
-        static Param_ScriptVariable Variable(string n) => new() { Name = n, NickName = n, Description = "Script variable " + n, Optional = true, Access = GH_ParamAccess.item };
+        static ScriptVariableParam Variable(string n) => new() { Name = n, NickName = n, Description = "Script variable " + n, Optional = true, Access = GH_ParamAccess.item };
         static Param_GenericObject Output(string n) => new() { Name = n, NickName = n, Description = "Script output " + n };
 
         public bool TryGetSource(out string text) { text = m_source ?? ""; return true; }
@@ -77,7 +77,7 @@ namespace RhinoCodePluginGH.Components
                 return t;
             }
             object v = null;
-            return DA.GetData(i, ref v) ? Plain(v) : null;
+            return DA.GetData(i, ref v) ? (p as ScriptVariableParam)?.TypeHints.GetSelected().Cast(Plain(v)) ?? Plain(v) : null;
         }
 
         protected void SetOutput(IGH_DataAccess DA, int i, object value)
@@ -212,5 +212,56 @@ namespace RhinoCodePluginGH.Components
             var g = GH_Convert.ToGoo(v);
             return g != null && g.CastTo(out object o) && t.IsInstanceOfType(o) ? o : v;
         }
+    }
+}
+
+namespace RhinoCodePluginGH.Components
+{
+    /// <summary>A type a script input converts its values to ("No Type Hint" keeps them as they are).</summary>
+    public sealed class ScriptTypeHint
+    {
+        readonly Type m_type;
+        internal ScriptTypeHint(string name, Type type) { TypeName = name; m_type = type; }
+        public string Id => TypeName;
+        public string TypeName { get; }
+        public object Cast(object v)
+        {
+            if (m_type == null || v == null || m_type.IsInstanceOfType(v)) return v;
+            if (v is IConvertible && typeof(IConvertible).IsAssignableFrom(m_type))
+                try { return Convert.ChangeType(v, m_type, System.Globalization.CultureInfo.InvariantCulture); } catch { }
+            return v;
+        }
+    }
+
+    /// <summary>The type hints a script input offers, one of them selected.</summary>
+    public sealed class ScriptTypeHints
+    {
+        static readonly ScriptTypeHint[] All =
+        {
+            new("No Type Hint", null), new("object", typeof(object)), new("bool", typeof(bool)), new("int", typeof(int)),
+            new("double", typeof(double)), new("string", typeof(string)), new("Color", typeof(System.Drawing.Color)),
+            new("Point3d", typeof(Rhino.Geometry.Point3d)), new("Vector3d", typeof(Rhino.Geometry.Vector3d)),
+            new("Plane", typeof(Rhino.Geometry.Plane)), new("Interval", typeof(Rhino.Geometry.Interval)),
+            new("Line", typeof(Rhino.Geometry.Line)), new("Curve", typeof(Rhino.Geometry.Curve)), new("GeometryBase", typeof(Rhino.Geometry.GeometryBase)),
+        };
+        ScriptTypeHint m_selected = All[0];
+        public IEnumerable<ScriptTypeHint> Hints => All;
+        public ScriptTypeHint GetSelected() => m_selected;
+        /// <summary>Selects the hint of that name; null when there is none.</summary>
+        public ScriptTypeHint Select(string name)
+        {
+            var h = All.FirstOrDefault(x => string.Equals(x.TypeName, name, StringComparison.OrdinalIgnoreCase));
+            if (h != null) m_selected = h;
+            return h;
+        }
+    }
+
+    /// <summary>A script input with its type hint (kept in the archive).</summary>
+    public class ScriptVariableParam : Param_ScriptVariable
+    {
+        public override Guid ComponentGuid => new("d2e3f4a5-0003-4c6b-9d0e-1f2a3b4c5d03");
+        public ScriptTypeHints TypeHints { get; } = new();
+        public override bool Write(GH_IWriter writer) { base.Write(writer); writer.SetString("TypeHint", TypeHints.GetSelected().TypeName); return true; }
+        public override bool Read(GH_IReader reader) { base.Read(reader); string h = null; if (reader.TryGetString("TypeHint", ref h)) TypeHints.Select(h); return true; }
     }
 }

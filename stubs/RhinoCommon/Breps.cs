@@ -115,16 +115,25 @@ namespace Rhino.Geometry
         public bool IsManifold => E.All(e => e.faces.Count <= 2);
         public bool IsSurface => F.Count == 1;
         public override bool IsValid => F.Count > 0;
-        internal int EdgeOf(int a, int b) => E.FindIndex(e => (e.a == a && e.b == b) || (e.a == b && e.b == a));
+        Dictionary<(int, int), int> _edgeIndex;
+        internal int EdgeOf(int a, int b)
+        {
+            if (_edgeIndex == null || _edgeIndex.Count != E.Count) { _edgeIndex = new Dictionary<(int, int), int>(); for (int i = 0; i < E.Count; i++) _edgeIndex[(Math.Min(E[i].a, E[i].b), Math.Max(E[i].a, E[i].b))] = i; }
+            return _edgeIndex.TryGetValue((Math.Min(a, b), Math.Max(a, b)), out var k) ? k : -1;
+        }
 
         /// <summary>Builds a polyhedron from polygon loops, welding vertices closer than the tolerance.</summary>
         internal static Brep FromPolygons(IEnumerable<List<Point3d>> polys, double tolerance)
         {
             var b = new Brep();
+            // Vertices weld on a grid of the tolerance's size.
+            var grid = new Dictionary<(long, long, long), int>();
+            double cell = Math.Max(tolerance, 1e-12);
             int Vid(Point3d p)
             {
-                for (int i = 0; i < b.V.Count; i++) if (b.V[i].DistanceTo(p) <= tolerance) return i;
-                b.V.Add(p); return b.V.Count - 1;
+                var key = ((long)Math.Round(p.X / cell), (long)Math.Round(p.Y / cell), (long)Math.Round(p.Z / cell));
+                if (grid.TryGetValue(key, out var i)) return i;
+                b.V.Add(p); return grid[key] = b.V.Count - 1;
             }
             foreach (var poly in polys)
             {
@@ -136,7 +145,7 @@ namespace Rhino.Geometry
                 for (int k = 0; k < ids.Count; k++)
                 {
                     int e = b.EdgeOf(ids[k], ids[(k + 1) % ids.Count]);
-                    if (e < 0) { b.E.Add((ids[k], ids[(k + 1) % ids.Count], new List<int>())); e = b.E.Count - 1; }
+                    if (e < 0) { int a0 = ids[k], b0 = ids[(k + 1) % ids.Count]; b.E.Add((a0, b0, new List<int>())); e = b.E.Count - 1; b._edgeIndex[(Math.Min(a0, b0), Math.Max(a0, b0))] = e; }
                     b.E[e].faces.Add(fi);
                 }
             }
@@ -192,8 +201,7 @@ namespace Rhino.Geometry
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance)
         {
             if (inputLoop == null || !inputLoop.IsClosed || !inputLoop.IsPlanar(Math.Max(tolerance, 1e-9))) return null;
-            var pts = inputLoop.TryGetPolyline(out var pl) ? pl.ToList() : inputLoop.ToNurbsCurve().TryGetPolyline(out var p2) ? p2.ToList() : null;
-            var b = pts == null ? null : FromPolygons(new[] { pts }, tolerance);
+            var b = FromPolygons(new[] { inputLoop.Vertices().ToList() }, tolerance);
             return b == null ? null : new[] { b };
         }
         public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles)
@@ -223,8 +231,8 @@ namespace Rhino.Geometry
         public static Extrusion Create(Curve planarCurve, double height, bool cap)
         {
             if (planarCurve == null || !planarCurve.TryGetPlane(out var pl)) return null;
-            var pts = planarCurve.TryGetPolyline(out var poly) ? poly.ToList() : planarCurve.ToNurbsCurve().TryGetPolyline(out var p2) ? p2.ToList() : null;
-            if (pts == null || pts.Count < 2) return null;
+            var pts = planarCurve.Vertices().ToList();
+            if (pts.Count < 2) return null;
             bool closed = planarCurve.IsClosed;
             if (closed && pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-12) pts.RemoveAt(pts.Count - 1);
             return new Extrusion { _profile = pts, _path = pl.ZAxis * height, _cap = cap && closed, _closed = closed };
@@ -498,9 +506,8 @@ namespace Rhino.Geometry
         public static AreaMassProperties Compute(Curve closedPlanarCurve)
         {
             if (closedPlanarCurve == null || !closedPlanarCurve.IsClosed || !closedPlanarCurve.IsPlanar()) return null;
-            var pts = closedPlanarCurve.TryGetPolyline(out var pl) ? pl.ToList() : closedPlanarCurve is ArcCurve ac ? null : closedPlanarCurve.ToNurbsCurve().TryGetPolyline(out var p2) ? p2.ToList() : null;
             if (closedPlanarCurve is ArcCurve arc && arc.IsCompleteCircle) return new AreaMassProperties { Area = Math.PI * arc.Radius * arc.Radius, Centroid = arc.Arc.Center };
-            return pts == null ? null : Of(new[] { pts });
+            return Of(new[] { closedPlanarCurve.Vertices().ToList() });
         }
         public static AreaMassProperties Compute(Hatch hatch) => Compute(hatch?.Boundary);
     }

@@ -125,43 +125,58 @@ namespace Rhino.Geometry
             return pts;
         }
         internal override IEnumerable<Point3d> BoxPoints() => Samples();
-        public virtual double GetLength() { var s = Samples(); double l = 0; for (int i = 1; i < s.Count; i++) l += s[i - 1].DistanceTo(s[i]); return l; }
+        /// <summary>Exact for polylines; otherwise chord sums at n and 2n samples, extrapolated (chord error falls as 1/n²).</summary>
+        public virtual double GetLength()
+        {
+            if (TryGetPolyline(out var pl)) return pl.Length;
+            double Chords(int n) { var d = Domain; double l = 0; var prev = PointAt(d.T0); for (int i = 1; i <= n; i++) { var p = PointAt(d.ParameterAt(i / (double)n)); l += prev.DistanceTo(p); prev = p; } return l; }
+            double a = Chords(SampleCount), b = Chords(2 * SampleCount);
+            return (4 * b - a) / 3;
+        }
         public double GetLength(Interval sub) { int n = 400; double l = 0; var prev = PointAt(sub.T0); for (int i = 1; i <= n; i++) { var p = PointAt(sub.ParameterAt(i / (double)n)); l += prev.DistanceTo(p); prev = p; } return l; }
 
-        /// <summary>Parameter at an arc length from the start, found on a fine chord table.</summary>
-        public bool LengthParameter(double length, out double t)
+        /// <summary>Parameters and cumulative chord lengths at 1000 even steps of the domain.</summary>
+        (double[] t, double[] len) ChordTable()
         {
-            var d = Domain; int n = 1000; var prev = PointAt(d.T0); double acc = 0;
-            t = d.T0;
-            if (length <= 0) return length >= -1e-12;
-            for (int i = 1; i <= n; i++)
-            {
-                double ti = d.ParameterAt(i / (double)n); var p = PointAt(ti); double seg = prev.DistanceTo(p);
-                if (acc + seg >= length) { double f = seg == 0 ? 0 : (length - acc) / seg; t = d.ParameterAt((i - 1 + f) / n); return true; }
-                acc += seg; prev = p;
-            }
-            t = d.T1; return length <= acc + 1e-9;
+            const int n = 1000; var d = Domain; var t = new double[n + 1]; var len = new double[n + 1];
+            var prev = PointAt(d.T0); t[0] = d.T0;
+            for (int i = 1; i <= n; i++) { t[i] = d.ParameterAt(i / (double)n); var p = PointAt(t[i]); len[i] = len[i - 1] + prev.DistanceTo(p); prev = p; }
+            return (t, len);
         }
-        public bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
+        static bool ParamAt((double[] t, double[] len) tab, double length, out double t)
+        {
+            var (ts, ls) = tab; int n = ts.Length - 1;
+            t = ts[0];
+            if (length <= 0) return length >= -1e-12;
+            if (length >= ls[n]) { t = ts[n]; return length <= ls[n] + 1e-9; }
+            int i = Array.BinarySearch(ls, length); if (i < 0) i = ~i;
+            double seg = ls[i] - ls[i - 1], f = seg == 0 ? 0 : (length - ls[i - 1]) / seg;
+            t = ts[i - 1] + f * (ts[i] - ts[i - 1]);
+            return true;
+        }
+        /// <summary>Parameter at an arc length from the start, found on a fine chord table.</summary>
+        public bool LengthParameter(double length, out double t) => ParamAt(ChordTable(), length, out t);
+        public bool NormalizedLengthParameter(double s, out double t) { var tab = ChordTable(); return ParamAt(tab, s * tab.len[tab.len.Length - 1], out t); }
         public double[] DivideByCount(int segmentCount, bool includeEnds)
         {
             if (segmentCount < 1) return null;
-            double len = GetLength(); if (len <= 0) return null;
+            var tab = ChordTable(); double len = tab.len[tab.len.Length - 1]; if (len <= 0) return null;
             var res = new List<double>();
             for (int i = includeEnds ? 0 : 1; i <= (includeEnds ? segmentCount : segmentCount - 1); i++)
             {
                 if (i == 0) { res.Add(Domain.T0); continue; }
                 if (i == segmentCount) { res.Add(Domain.T1); continue; }
-                LengthParameter(len * i / segmentCount, out var t); res.Add(t);
+                ParamAt(tab, len * i / segmentCount, out var t); res.Add(t);
             }
             return res.ToArray();
         }
         public double[] DivideByLength(double segmentLength, bool includeEnds)
         {
             if (segmentLength <= 0) return null;
-            int n = (int)Math.Floor(GetLength() / segmentLength + 1e-9);
+            var tab = ChordTable();
+            int n = (int)Math.Floor(tab.len[tab.len.Length - 1] / segmentLength + 1e-9);
             var res = new List<double>(); if (includeEnds) res.Add(Domain.T0);
-            for (int i = 1; i <= n; i++) { if (LengthParameter(i * segmentLength, out var t)) res.Add(t); }
+            for (int i = 1; i <= n; i++) { if (ParamAt(tab, i * segmentLength, out var t)) res.Add(t); }
             return res.ToArray();
         }
         public bool ClosestPoint(Point3d p, out double t)
@@ -248,6 +263,8 @@ namespace Rhino.Geometry
             // Any other curve: a degree-1 approximation through dense samples.
             return NurbsCurve.FromPolyline(new Polyline(Samples()));
         }
+        /// <summary>The polyline itself, or one through dense samples of a curved curve.</summary>
+        internal Polyline Vertices() => TryGetPolyline(out var pl) ? pl : new Polyline(Samples());
         public Curve DuplicateCurve() => (Curve)Duplicate();
         public Curve[] Split(double t)
         {

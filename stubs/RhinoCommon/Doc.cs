@@ -359,7 +359,8 @@ namespace Rhino.DocObjects.Tables
         public RhinoDoc Document => _doc;
         public int Count => _live.Count;
 
-        public RhinoObject FindId(Guid id) => _live.FirstOrDefault(o => o.Id == id);
+        readonly Dictionary<Guid, RhinoObject> _byId = new Dictionary<Guid, RhinoObject>();
+        public RhinoObject FindId(Guid id) => _byId.TryGetValue(id, out var o) ? o : null;
         public RhinoObject Find(Guid id) => FindId(id);
         public RhinoObject[] FindByLayer(string layerName) { var l = _doc.Layers.FindName(layerName); return l == null ? new RhinoObject[0] : FindByLayer(l); }
         public RhinoObject[] FindByLayer(Layer layer) => _live.Where(o => o.Attributes.LayerIndex == layer.Index).ToArray();
@@ -401,7 +402,7 @@ namespace Rhino.DocObjects.Tables
             a.ObjectId = id;
             var g = geometry.Duplicate(); g.IsDocumentControlled = true;
             var o = new RhinoObject(_doc, g, a);
-            _live.Add(o);
+            _live.Add(o); _byId[id] = o;
             RhinoDoc.RaiseAdd(o);
             _doc.RecordUndo(() => Delete(o, true));
             return id;
@@ -451,6 +452,7 @@ namespace Rhino.DocObjects.Tables
         public bool Delete(RhinoObject obj, bool quiet)
         {
             if (obj == null || !_live.Remove(obj)) return false;
+            _byId.Remove(obj.Id);
             obj.IsDeleted = true; obj.SelectState = 0;
             _deleted[obj.Id] = obj;
             RhinoDoc.RaiseDelete(obj);
@@ -464,7 +466,7 @@ namespace Rhino.DocObjects.Tables
             if (obj == null || !_deleted.TryGetValue(obj.Id, out var d) || d != obj || FindId(obj.Id) != null) return false;
             _deleted.Remove(obj.Id);
             obj.IsDeleted = false;
-            _live.Add(obj);
+            _live.Add(obj); _byId[obj.Id] = obj;
             RhinoDoc.RaiseUndelete(obj);
             _doc.RecordUndo(() => Delete(obj, true));
             return true;
@@ -483,7 +485,7 @@ namespace Rhino.DocObjects.Tables
         {
             int i = _live.IndexOf(old);
             if (i < 0) return false;
-            _live[i] = fresh;
+            _live[i] = fresh; _byId[fresh.Id] = fresh;
             RhinoDoc.RaiseReplace(_doc, old, fresh);
             _doc.RecordUndo(() => Swap(fresh, old));
             return true;

@@ -17,7 +17,7 @@ public class Component_CSNET_Script : GH_Component
     protected override void RegisterInputParams(GH_InputParamManager pManager)
     {
         foreach (var name in new[] { "x", "y" })
-            pManager.AddParameter(new Param_ScriptVariable { Name = name, NickName = name, Description = "Script variable " + name, Access = GH_ParamAccess.item, Optional = true });
+            pManager.AddParameter(new Param_ScriptVariable { Name = name, NickName = name, Description = "Script variable " + name, Access = GH_ParamAccess.item, Optional = true, TypeHint = new TypeHint("double") });
     }
 
     protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -38,5 +38,18 @@ public class Component_CSNET_Script : GH_Component
     {
         if (reader.ItemExists("CodeInput")) CodeInput = reader.GetString("CodeInput");
         return base.Read(reader);
+    }
+}
+
+/// <summary>The type hint of a legacy script variable: the C# type its values are cast to.</summary>
+public class TypeHint(string typeName) : IGH_TypeHint
+{
+    public Guid HintID => new("9f3c2a71-0b6d-4e58-a2c4-71d0e8b5f3a6");
+    public string TypeName => typeName;
+    public bool Cast(object data, out object target)
+    {
+        target = data is Grasshopper.Kernel.Types.IGH_Goo g ? g.ScriptVariable() : data;
+        if (typeName == "double" && target is IConvertible) target = Convert.ToDouble(target);
+        return true;
     }
 }

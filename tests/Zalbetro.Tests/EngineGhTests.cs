@@ -66,7 +66,7 @@ public class EngineGhTests : IDisposable
 		Assert.Contains("opened def.gh: 4 objects", opened.text);
 		Call("gh_edit", new JsonObject { ["save"] = again });
 		Assert.Equal(Body(ghs), Body(again));
-		Assert.Contains("\"3,4,0\"", Call("query", new JsonObject { ["scope"] = "gh", ["level"] = "list", ["data"] = true }).text);
+		Assert.Contains("\"{3, 4, 0}\"", Call("query", new JsonObject { ["scope"] = "gh", ["level"] = "list", ["data"] = true }).text);
 	}
 
 	[Fact]
@@ -79,10 +79,13 @@ public class EngineGhTests : IDisposable
 		Assert.Contains("1 components, 3 params", summary);
 		var comps = Call("query", new JsonObject { ["scope"] = "components", ["filter"] = "Construct Point" }).text;
 		Assert.Contains("Construct Point @Vector/Point: in: X(X coordinate:Number) Y(Y coordinate:Number) Z(Z coordinate:Number) | out: Pt(Point:Point)", comps);
+		Ops("n = Scribble {text=\"note\"}");
+		var note = Call("query", new JsonObject { ["scope"] = "gh", ["filter"] = "g5", ["level"] = "data" });
+		Assert.True(note.ok, note.text);
 	}
 
 	[Fact]
-	public void ViewGh_WritesPictureOfTheNodes()
+	public void ViewGh_WritesPictureOfTheNodesAndPreview()
 	{
 		Ops(Def);
 		var r = Call("view", new JsonObject { ["target"] = "gh" });
@@ -93,6 +96,9 @@ public class EngineGhTests : IDisposable
 		var colours = new HashSet<int>();
 		for (int y = 0; y < bmp.Height; y += 4) for (int x = 0; x < bmp.Width; x += 4) colours.Add(bmp.GetPixel(x, y).ToArgb());
 		Assert.True(colours.Count > 3, "the schematic drew nodes and wires");
+		var preview = Call("view", new JsonObject { ["target"] = "gh_preview" });
+		Assert.True(preview.ok, preview.text);
+		Assert.Contains("GH preview of 1 component(s): g3", preview.text);
 	}
 
 	[Fact]
@@ -103,6 +109,22 @@ public class EngineGhTests : IDisposable
 		Assert.Contains("5 object(s)", List());
 		Assert.True(Call("undo", new JsonObject()).ok);
 		Assert.Contains("4 object(s)", List());
+	}
+
+	[Fact]
+	public void Script_SetsCodeAndPortsOfAScriptComponent()
+	{
+		System.Reflection.Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "RhinoCodePluginGH.dll"));
+		var (ok, text) = Ops("s = Number Slider {v=5, r=0..10}\npy = Python 3 Script (x=s) -> (a) {code=\"a = x * 2\"}");
+		Assert.True(ok, text);
+		Assert.Contains("results: g2.a: 1 Number {0} e.g. 10", text);
+		var r = Call("gh_edit", new JsonObject { ["script"] = new JsonObject { ["handle"] = "g2", ["patch"] = new JsonArray(new JsonObject { ["find"] = "x * 2", ["replace"] = "x * 3" }) } });
+		Assert.True(r.ok, r.text);
+		Assert.Contains("script g2: 1 lines set (py)", r.text);
+		Assert.Contains("g2.a: 1 Number {0} e.g. 15", r.text);
+		r = Call("gh_edit", new JsonObject { ["script"] = new JsonObject { ["handle"] = "g2", ["code"] = "a = 1/0" } });
+		Assert.Contains("g2 Python 3 Script ! ZeroDivisionError", r.text);
+		Assert.Contains(">   1| a = 1/0", r.text);
 	}
 
 	[Fact]

@@ -173,9 +173,9 @@ public static class GhQuery
                 foreach (var o in objs.Take(limit))
                 {
                     // A named port is looked up among outputs first, then inputs; only the error
-                    // from the input lookup is reported. A non-component object is cast to a
-                    // parameter, which assumes every non-component match is a parameter.
-                    var ports = o is IGH_Component c ? (port == null ? c.Params.Output : new List<IGH_Param> { ComponentSearch.FindPort(c, port, true, out _) ?? ComponentSearch.FindPort(c, port, false, out var e) ?? throw new NxError(e) }) : new List<IGH_Param> { (IGH_Param)o };
+                    // from the input lookup is reported. A parameter is its own port; other
+                    // objects (scribbles, groups) carry no data.
+                    var ports = o is IGH_Component c ? (port == null ? c.Params.Output : new List<IGH_Param> { ComponentSearch.FindPort(c, port, true, out _) ?? ComponentSearch.FindPort(c, port, false, out var e) ?? throw new NxError(e) }) : o is IGH_Param op ? new List<IGH_Param> { op } : new List<IGH_Param>();
                     foreach (var p in ports) Data(doc, o, p, a.Int("items", 20), r);
                 }
                 return;
