@@ -212,6 +212,12 @@ namespace GH_IO.Serialization
         public void RemoveItem(string name) => m_items.RemoveAll(i => i.Name == name && i.Index < 0);
         public void RemoveItem(string name, int index) => m_items.RemoveAll(i => i.Name == name && i.Index == index);
         public void RemoveChunk(string name) => m_chunks.RemoveAll(c => c.Name == name);
+        /// <summary>Adds every item and child chunk of the other chunk to this one.</summary>
+        public void CopyFrom(GH_Chunk other)
+        {
+            foreach (var it in other.m_items) Set(it.Name, it.Index, it.Type, it.Value);
+            m_chunks.AddRange(other.m_chunks);
+        }
 
         public void SetBoolean(string name, bool v) => Set(name, -1, GH_Types.gh_bool, v);
         public void SetBoolean(string name, int index, bool v) => Set(name, index, GH_Types.gh_bool, v);

@@ -407,11 +407,10 @@ namespace Grasshopper.Kernel
                 var id = c.GetGuid("GUID");
                 IGH_DocumentObject o = null;
                 try { o = Instances.ComponentServer.EmitObjectProxy(id)?.CreateInstance(); } catch { }
-                o ??= new GH_MissingObject(c.GetString("Name"), id, c);
-                if (o.Attributes == null) o.CreateAttributes();
                 var container = c.FindChunk("Container");
-                if (container != null && !(o is GH_MissingObject)) o.Read(container);
-                else if (container != null) ((GH_DocumentObject)o).Read(container);
+                o ??= new GH_MissingObject(c.GetString("Name"), id, container);
+                if (o.Attributes == null) o.CreateAttributes();
+                if (container != null) o.Read(container);
                 AddObject(o, false);
             }
             foreach (var p in m_objects.SelectMany(ParamsOf).ToList())
@@ -426,10 +425,15 @@ namespace Grasshopper.Kernel
         readonly Guid m_component;
         readonly GH_IReader m_stored;
         public GH_MissingObject(string name, Guid componentGuid, GH_IReader stored)
-            : base(name ?? "Missing", "Missing", "An object of a plug-in that is not loaded", "", "")
+            : base(name ?? "Missing", name ?? "Missing", "An object of a plug-in that is not loaded", "", "")
         { m_component = componentGuid; m_stored = stored; }
         public override Guid ComponentGuid => m_component;
         public override void CreateAttributes() => m_attributes = new Attributes.GH_FloatingObjectAttributes(this, 120, 30);
+        public override bool Write(GH_IWriter writer)
+        {
+            if (writer is GH_Chunk w && m_stored is GH_Chunk s) { w.CopyFrom(s); return true; }
+            return base.Write(writer);
+        }
     }
 
     /// <summary>Open documents.</summary>

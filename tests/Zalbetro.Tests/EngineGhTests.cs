@@ -70,6 +70,22 @@ public class EngineGhTests : IDisposable
 	}
 
 	[Fact]
+	public void Open_NamesComponentsOfMissingPlugIns_AndKeepsThem()
+	{
+		Ops(Def);
+		var gh = Path.Combine(_dir, "def.gh");
+		Call("gh_edit", new JsonObject { ["save"] = gh });
+		var id = Regex.Match(File.ReadAllText(gh), @"type=""gh_guid"">([0-9a-f-]{36})</item>\s*<item name=""Name"" type=""gh_string"">Construct Point<").Groups[1].Value;
+		var other = Path.Combine(_dir, "other.gh");
+		File.WriteAllText(other, File.ReadAllText(gh).Replace(id, Guid.NewGuid().ToString()));
+		var r = Call("gh_edit", new JsonObject { ["open"] = other });
+		Assert.Contains("opened other.gh: 4 objects; MISSING plug-in components: Construct Point", r.text);
+		var again = Path.Combine(_dir, "again.gh");
+		Call("gh_edit", new JsonObject { ["save"] = again });
+		Assert.Contains("<item name=\"NickName\" type=\"gh_string\">Pt</item>", File.ReadAllText(again));
+	}
+
+	[Fact]
 	public void Query_ReportsDataAndFindsComponents()
 	{
 		Ops(Def);
