@@ -51,7 +51,13 @@ public sealed class HostFixture : IDisposable
 
 	public string ConfigFile => Path.Combine(AppDir, "config.json");
 	public string PidFile => Path.Combine(AppDir, $"server-{System.Diagnostics.Process.GetCurrentProcess().Id}.json");
-	public JsonObject Info() => (JsonObject)JsonNode.Parse(File.ReadAllText(PidFile))!;
+	// The host rewrites the file whenever a document opens (RhinoDoc events), so a read can meet it half written.
+	public JsonObject Info()
+	{
+		for (var i = 0; ; i++)
+			try { return (JsonObject)JsonNode.Parse(File.ReadAllText(PidFile))!; }
+			catch (Exception) when (i < 20 && File.Exists(PidFile)) { Thread.Sleep(50); }
+	}
 	public JsonObject Config() => (JsonObject)JsonNode.Parse(File.ReadAllText(ConfigFile))!;
 
 	/// <summary>Server on (ZalbetroOn) unless it already is.</summary>
