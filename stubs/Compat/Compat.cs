@@ -50,7 +50,6 @@ public static class CompatExtensions
 	{
 		public string[] Split(string separator, StringSplitOptions options = StringSplitOptions.None) => s.Split(new[] { separator }, options);
 		public string[] Split(char separator, StringSplitOptions options) => s.Split(new[] { separator }, options);
-		public string[] Split(string separator, int count, StringSplitOptions options = StringSplitOptions.None) => s.Split(new[] { separator }, count, options);
 		public string[] Split(char separator, int count, StringSplitOptions options = StringSplitOptions.None) => s.Split(new[] { separator }, count, options);
 	}
 
@@ -78,6 +77,5 @@ public static class CompatExtensions
 	extension(MatchCollection matches)
 	{
 		public Collections.Generic.IEnumerable<TResult> Select<TResult>(Func<Match, TResult> selector) => Linq.Enumerable.Select(Linq.Enumerable.Cast<Match>(matches), selector);
-		public Collections.Generic.IEnumerable<Match> Where(Func<Match, bool> predicate) => Linq.Enumerable.Where(Linq.Enumerable.Cast<Match>(matches), predicate);
 	}
 }
