@@ -57,7 +57,7 @@ namespace Zalbetro.Engine
             if (lang != "py" && lang != "cs")
                 throw new NxError("lang '" + lang + "' unsupported", "lang: py | cs");
             string code, origin;
-            code = Source(a, lang, out origin);
+            code = Source(a, ref lang, out origin);
             var label = a.Str("label", null) ?? FirstLine(code);
             var argsJson = a.Raw("args")?.ToJsonString() ?? "{}";
             // Stored before execution, so a later patch applies to this code even if this run
@@ -79,7 +79,7 @@ namespace Zalbetro.Engine
             // marks stripped, cut to 40 characters; "run" is used when there is no such line.
             return Fmt.Trunc((code.Split('\n').Select(x => x.Trim()).FirstOrDefault(x => x.Length > 0 && !x.StartsWith("import") && !x.StartsWith("using")) ?? "run").TrimStart('#', '/', ' '), 40);
         }
-        static string Source(Args a, string lang, out string origin)
+        static string Source(Args a, ref string lang, out string origin)
         {
             origin = null;
             // Sources are tried in the order code, patch, file, lib; the first key present wins
@@ -107,6 +107,7 @@ namespace Zalbetro.Engine
             {
                 string law;
                 var lf = Library.Find(a.Str("lib", null), out law);
+                if (!a.Has("lang")) lang = law;
                 origin = "library " + lf;
                 return System.IO.File.ReadAllText(lf).Replace("\r\n", "\n");
             }

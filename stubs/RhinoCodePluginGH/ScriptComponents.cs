@@ -39,6 +39,8 @@ namespace RhinoCodePluginGH.Components
         static Param_GenericObject Output(string n) => new() { Name = n, NickName = n, Description = "Script output " + n };
 
         public bool TryGetSource(out string text) { text = m_source ?? ""; return true; }
+        /// <summary>The source itself, as a reader of the component's members finds it.</summary>
+        public string Source => m_source;
         public void SetSource(string text) { m_source = text ?? ""; }
         /// <summary>Keeps the ports as they are; the ports carry the script's variable names.</summary>
         public void SetParametersToScript() { }

@@ -144,6 +144,28 @@ public class EngineGhTests : IDisposable
 	}
 
 	[Fact]
+	public void Script_SetsCodeOfTheAddonsComponents_AndSaveKeepsIt()
+	{
+		_ = typeof(Zalbetro.code.CustomPythonComponent);   // the 005 add-on loaded, as the runner loads it
+		Assert.True(Ops("a = Number Slider {v=3, r=0..10}\nb = Number Slider {v=4, r=0..10}\ncs = .C# (x=a, y=b)\npy = .Python (x=a, y=b)").ok);
+		var py = Call("gh_edit", new JsonObject { ["script"] = new JsonObject { ["handle"] = "g4",
+			["code"] = "class MyComponent:\n    def RunScript(self, x, y, z):\n        a = x * y\n        b = x + y\n        return a, b\n" } });
+		Assert.True(py.ok, py.text);
+		var cs = Call("gh_edit", new JsonObject { ["script"] = new JsonObject { ["handle"] = "g3",
+			["patch"] = new JsonArray(new JsonObject { ["find"] = "a = null;", ["replace"] = "a = System.Convert.ToDouble(x) - System.Convert.ToDouble(y);" }) } });
+		Assert.True(cs.ok, cs.text);
+		Assert.True(Call("query", new JsonObject { ["scope"] = "gh", ["level"] = "detail" }).ok);
+
+		var ghs = Path.Combine(_dir, "code.ghs");
+		Call("gh_edit", new JsonObject { ["save"] = ghs });
+		Assert.True(Call("gh_edit", new JsonObject { ["open"] = ghs }).ok);
+		var list = Call("query", new JsonObject { ["scope"] = "gh", ["level"] = "list", ["data"] = true }).text;
+		Assert.Contains("g4 = .Python (x=g1, y=g2, z=) -> (a, b)", list);
+		Assert.Contains("=> a: 1 Number {0} e.g. 12\n  => b: 1 Number {0} e.g. 7", list);
+		Assert.Contains("=> a: 1 Number {0} e.g. -1", list);
+	}
+
+	[Fact]
 	public void Ops_UnknownTypeGivesTheSearchError()
 	{
 		var (ok, text) = Ops("x = Frobnicator (A=1)");

@@ -69,6 +69,7 @@ public class EngineRhinoTests : IDisposable
 
 		var bad = Call("query", new JsonObject { ["filter"] = "r99" }).text;
 		Assert.StartsWith("unknown handles: r99", bad);
+		Assert.Contains("0 objects match 'r99'", bad);   // a bad handle alone selects nothing, not the document
 	}
 
 	[Fact]
@@ -82,6 +83,8 @@ public class EngineRhinoTests : IDisposable
 		Assert.True(Call("run", new JsonObject { ["code"] = "print(6*7)", ["save_as"] = "answer", ["doc"] = "prints the answer" }).ok);
 		Assert.Contains("answer.py: prints the answer", Call("query", new JsonObject { ["scope"] = "library" }).text);
 		Assert.Contains("42", Call("run", new JsonObject { ["lib"] = "answer" }).text);
+		Assert.True(Call("run", new JsonObject { ["lang"] = "cs", ["code"] = "var n = 6 * 9; Console.WriteLine(n);", ["save_as"] = "answer_cs" }).ok);
+		Assert.Contains("ok cs", Call("run", new JsonObject { ["lib"] = "answer_cs" }).text);   // run in the script's own language
 
 		var api = Call("query", new JsonObject { ["scope"] = "api", ["filter"] = "Brep.CreateFromBox" }).text;
 		Assert.Contains("Brep.CreateFromBox(BoundingBox box)", api);

@@ -118,9 +118,9 @@ public class Filter
     public List<RhinoObject> Apply(RhinoDoc doc)
     {
         IEnumerable<RhinoObject> pool;
-        // Explicit handles replace the document scan, so hidden objects named by handle are still
-        // found; ids no longer in the document are dropped silently.
-        if (Ids.Count > 0) pool = Ids.Select(id => doc.Objects.FindId(id)).Where(o => o != null);
+        // Explicit handles, good or bad, replace the document scan, so hidden objects named by handle
+        // are still found; ids no longer in the document are dropped silently.
+        if (Ids.Count > 0 || BadHandles.Count > 0) pool = Ids.Select(id => doc.Objects.FindId(id)).Where(o => o != null);
         else
         {
             var en = new ObjectEnumeratorSettings

@@ -25,6 +25,9 @@ namespace Zalbetro.code
         public GH_Component AsGHComponent() => this;
 
         public ComponentConfig Config { get; set; } = new ComponentConfig();
+
+        /// <summary>The code as the engine reads and sets it; set, the ports follow it as the editor's SAVE does.</summary>
+        public string Code { get => Config.Code; set { Config.Code = value; SyncParamsFromCode(); ApplyVisibility(); } }
         public string _lastConsoleOutput { get; set; } = "";
 
         private static bool _rhinoCodeInitialized = false;
