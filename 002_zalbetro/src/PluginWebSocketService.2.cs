@@ -1062,7 +1062,7 @@ namespace zalbetro
                                     {
                                         refGeoms.Add(new
                                         {
-                                            guid = goo.ReferenceGuid,
+                                            guid = goo.ReferenceID,
                                             type = v.TypeName
                                         });
                                     }

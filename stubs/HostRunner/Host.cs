@@ -27,6 +27,7 @@ public sealed class Host : IDisposable
 		_ui = new Thread(() => RhinoApp.RunUiLoop(_stop.Token)) { IsBackground = true, Name = "UI" };
 		_ui.SetApartmentState(ApartmentState.STA);
 		_ui.Start();
+		Load(typeof(Rhino.Runtime.Code.RhinoCode).Assembly.Location);   // Rhino's own script editor plug-in
 	}
 
 	/// <summary>Loads an assembly as Rhino loads a plug-in (.rhp) or Grasshopper an add-on (.gha/.gh): each

@@ -35,11 +35,12 @@ namespace Rhino.Input.Custom
 
 		public void AcceptNothing(bool enable) => _acceptNothing = enable;
 
-		/// <summary>Takes the next answer: an option's name (or a prefix that fits one option only).</summary>
+		/// <summary>Takes the next answer: an option's name (or a prefix that fits one option only), "_" before it
+		/// marking the English name.</summary>
 		public GetResult Get()
 		{
 			RhinoApp.WriteLine($"{_prompt} ( {string.Join("  ", _options.Select(o => o.EnglishName))} )");
-			var answer = Answers is { Count: > 0 } ? Answers.Dequeue() : null;
+			var answer = Answers is { Count: > 0 } ? Answers.Dequeue().TrimStart('_') : null;
 			if (answer == null) return _acceptNothing ? GetResult.Nothing : GetResult.Cancel;
 			var hits = _options.Where(o => o.EnglishName.Equals(answer, StringComparison.OrdinalIgnoreCase)).ToList();
 			if (hits.Count == 0) hits = _options.Where(o => o.EnglishName.StartsWith(answer, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -7,6 +7,7 @@ using Rhino.Commands;
 using Rhino.PlugIns;
 
 [assembly: InternalsVisibleTo("HostRunner")]
+[assembly: InternalsVisibleTo("Rhino.Runtime.Code")]
 
 namespace Rhino;
 

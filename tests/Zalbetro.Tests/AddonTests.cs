@@ -143,6 +143,31 @@ public class AddonTests(AddonFixture fx) : IClassFixture<AddonFixture>
 	}
 
 	[Fact]
+	public void RefGeom_AnswersTheReferencedRhinoObject()
+	{
+		var doc = fx.NewDocument();
+		var id = Host.Current.OnUi(() => Rhino.RhinoDoc.ActiveDoc.Objects.AddPoint(new Rhino.Geometry.Point3d(1, 2, 3)));
+		var param = new Grasshopper.Kernel.Parameters.Param_Point();
+		Host.Current.OnUi(() =>
+		{
+			param.SetPersistentData(GH_Convert.ObjRefToGeometry(new Rhino.DocObjects.ObjRef(Rhino.RhinoDoc.ActiveDoc, id)));
+			doc.AddObject(param, false);
+			doc.NewSolution(false);
+			return true;
+		});
+		var refs = JArray.Parse((string)fx.Ask("get_ref_geom", new { guid = param.InstanceGuid })["message"]!);
+		Assert.Equal(id, (Guid)refs.Single()["guid"]!);
+	}
+
+	[Fact]
+	public void ExecuteCSharp_RunsTheCodeInTheRhinoDocument()
+	{
+		var reply = fx.Ask("execute_csharp", new { code = "using Rhino;\nRhinoDoc.ActiveDoc.Objects.AddPoint(new Rhino.Geometry.Point3d(7, 8, 9));" });
+		Assert.Equal("C# OK", (string?)reply["message"]);
+		Assert.Contains(Host.Current.OnUi(() => Rhino.RhinoDoc.ActiveDoc.Objects.ToList()), o => o.Geometry.GetBoundingBox(true).Min.Z == 9);
+	}
+
+	[Fact]
 	public void Dispatch_AnswersFailuresWithTheirErrors()
 	{
 		fx.NewDocument();
