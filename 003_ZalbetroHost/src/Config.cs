@@ -10,16 +10,17 @@ namespace Zalbetro.Host;
 /// </summary>
 internal static class Config
 {
-	private static JsonObject Load()
+	private static JsonObject Load(bool strict = false)
 	{
 		try
 		{
 			var path = Path.Combine(Server.AppDir, "config.json");
-			// A file that holds JSON but not an object makes the cast null; the indexers below
-			// then throw and the getters return their default.
-			if (File.Exists(path)) return JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
+			// A file that holds JSON but not an object reads as an empty object: the getters
+			// return their default and Set writes an object in its place.
+			if (File.Exists(path)) return JsonNode.Parse(File.ReadAllText(path)) as JsonObject ?? new JsonObject();
 		}
-		catch { }
+		// Strict (Set): a file that does not parse is not read as empty, so it is not overwritten.
+		catch when (!strict) { }
 		return new JsonObject();
 	}
 
@@ -35,11 +36,12 @@ internal static class Config
 	}
 
 	// Read-modify-write on the key's JSON value only; the other keys ("port"...) keep their values.
+	// A config.json that does not parse is left as it is and the setting is not saved.
 	public static void Set(string key, JsonNode value)
 	{
 		try
 		{
-			var obj = Load();
+			var obj = Load(strict: true);
 			obj[key] = value;
 			// Write errors are swallowed, so the setting then holds only until the next read of
 			// the file.

@@ -66,7 +66,7 @@ internal static class GhDot
 
         // The canvas transform is restored afterwards, so painting after this handler keeps the
         // canvas zoom and pan.
-        var matrix = g.Transform;
+        using var matrix = g.Transform;
         g.ResetTransform();
 
         StatusDot.CurrentState(out var color, out _);

@@ -370,6 +370,7 @@ internal static class Server
 internal class StatusDot : Form
 {
 	private static StatusDot? _instance;
+	private static NativeWindow? _ownerWindow;
 
 	public static void Show(nint owner)
 	{
@@ -377,15 +378,17 @@ internal class StatusDot : Form
 		if (_instance != null) return;
 		_instance = new StatusDot { _owner = owner };
 		// Owned by Rhino's main window through a NativeWindow wrapper; ordering is managed in Follow.
-		var w = new NativeWindow();
+		var w = _ownerWindow = new NativeWindow();
 		try { w.AssignHandle(owner); } catch { }
 		_instance.Show(w);
 	}
 
+	// Closing stops the timer (it would show the disposed form again) and releases the owner wrapper.
 	public static void CloseDot()
 	{
-		try { _instance?.Close(); } catch { }
+		try { _instance?._timer.Dispose(); _instance?.Close(); _ownerWindow?.ReleaseHandle(); } catch { }
 		_instance = null;
+		_ownerWindow = null;
 	}
 
 	[DllImport("user32.dll")] private static extern bool GetWindowRect(nint h, out RECT r);

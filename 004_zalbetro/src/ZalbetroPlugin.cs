@@ -29,6 +29,7 @@ namespace zalbetro
 
         /// <summary>Get WorkerClient instance.</summary>
         public static WorkerClient Worker { get; private set; }
+        private static readonly object WorkerLock = new object();
 
         public override PlugInLoadTime LoadTime => PlugInLoadTime.AtStartup;
 
@@ -109,15 +110,17 @@ namespace zalbetro
                     
                     // An empty saved email still starts a worker, under the name "default".
                     var email = string.IsNullOrEmpty(ZalbetroConfig.Instance.Email) ? "default" : ZalbetroConfig.Instance.Email;
-                    Worker = new WorkerClient(ZalbetroConfig.Instance.ServerUrl, email, dllDir, ZalbetroConfig.Instance.Password);
+                    var worker = new WorkerClient(ZalbetroConfig.Instance.ServerUrl, email, dllDir, ZalbetroConfig.Instance.Password);
+                    // A login meanwhile has already started its own worker: that one stays.
+                    lock (WorkerLock) { if (Worker != null) return; Worker = worker; }
                     
                     // Subscribe to connection status changes
-                    Worker.OnConnectionChanged += (isConnected) => {
+                    worker.OnConnectionChanged += (isConnected) => {
                         ZalbetroPanel.BroadcastWorkerStatus(isConnected);
                     };
                     
                     RhinoApp.WriteLine($"zalbetro.rhino: Starting worker for {email}...");
-                    await Worker.Start();
+                    await worker.Start();
                 }
                 catch (Exception ex)
                 {
@@ -133,12 +136,15 @@ namespace zalbetro
             {
                 // The old worker is stopped before the property is replaced; its status handler
                 // stays subscribed, so a late event from it can still reach the panel.
-                if (Worker != null)
+                lock (WorkerLock)
                 {
-                    Worker.Stop();
+                    if (Worker != null)
+                    {
+                        Worker.Stop();
+                    }
+                    var dllDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                    Worker = new WorkerClient(ZalbetroConfig.Instance.ServerUrl, email, dllDir, password);
                 }
-                var dllDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                Worker = new WorkerClient(ZalbetroConfig.Instance.ServerUrl, email, dllDir, password);
                 
                 // Subscribe to connection status changes
                 Worker.OnConnectionChanged += (isConnected) => {
@@ -158,7 +164,7 @@ namespace zalbetro
         {
             try
             {
-                var portStr = backendUrl.Split(':').Last().TrimEnd('/');
+                var portStr = backendUrl.Split(':').Last().Split('/')[0];
                 if (!int.TryParse(portStr, out int port))
                 {
                     port = 8082;

@@ -139,6 +139,19 @@ public class HostTests(HostFixture fx)
 		Assert.False(File.Exists(fx.PidFile));
 		Assert.False((bool)fx.Config()["enabled"]!);
 		Assert.False(fx.Listening(port));
+
+		// A config.json that does not parse is kept as it is; one that holds no object gets the setting.
+		var kept = File.ReadAllText(fx.ConfigFile);
+		try
+		{
+			File.WriteAllText(fx.ConfigFile, "{\"port\": 8800,}");
+			Assert.True(fx.Host.Run("ZalbetroOff"));
+			Assert.Equal("{\"port\": 8800,}", File.ReadAllText(fx.ConfigFile));
+			File.WriteAllText(fx.ConfigFile, "[]");
+			Assert.True(fx.Host.Run("ZalbetroOff"));
+			Assert.False((bool)fx.Config()["enabled"]!);
+		}
+		finally { File.WriteAllText(fx.ConfigFile, kept); }
 	}
 
 	[Fact]
