@@ -117,9 +117,9 @@ public static class ApiDocs
                     break;
                 case "paramref" or "typeparamref": sb.Append((string)el.Attribute("name")); break;
                 case "para" or "br":
-                    sb.Append('\n');
+                    sb.Append("\n\n");
                     foreach (var c in el.Nodes()) Walk(c);
-                    sb.Append('\n');
+                    sb.Append("\n\n");
                     break;
                 case "code": sb.Append(' ').Append(el.Value.Trim()).Append(' '); break;
                 default: foreach (var c in el.Nodes()) Walk(c); break;
@@ -127,13 +127,13 @@ public static class ApiDocs
         }
         foreach (var n in e.Nodes()) Walk(n);
         var s = sb.ToString();
-        // The order of these replacements matters. Paragraph breaks are collapsed to a single
-        // newline first, so the next pattern joins only the newlines that remain inside a
+        // The order of these replacements matters. Paragraph breaks are collapsed to one blank
+        // line first, so the next pattern joins only the newlines that remain inside a
         // paragraph. If the two were swapped, every paragraph would run together.
-        s = Regex.Replace(s, @"[ \t\r]*\n[ \t\r\n]*\n[ \t\r]*", "\n");      // paragraph breaks
-        // Any newline followed by text is turned into a space. A single newline from para/br
-        // therefore survives only when it sits at the very end, before the final Trim.
-        s = Regex.Replace(s, @"[ \t\r]*\n[ \t\r]*(?=\S)", m => " ");        // hard wraps in the source are just wrapping
+        s = Regex.Replace(s, @"[ \t\r]*\n[ \t\r\n]*\n[ \t\r]*", "\n\n");    // paragraph breaks
+        // Any other newline followed by text is turned into a space. para/br add blank lines, so
+        // they stay paragraph breaks.
+        s = Regex.Replace(s, @"(?<!\n)[ \t\r]*\n[ \t\r]*(?=\S)", m => " ");  // hard wraps in the source are just wrapping
         s = Regex.Replace(s, @"[ \t]{2,}", " ").Trim();
         // The ^ anchor has no Multiline option, so only a leading run of "///" is stripped. Doc
         // prefixes in later lines stay.
@@ -621,7 +621,8 @@ public static class ApiDocs
     {
         var ns = it.Ns ?? "";
         if (it.Src == "rs") return 1.5;
-        if (CoreTypes.Contains(it.Type ?? "")) return 3;
+        var type = (it.Type ?? "").Split('<')[0];
+        if (CoreTypes.Contains(type) || CoreTypes.Contains(ns.Split('.').Last() + "." + type)) return 3;
         if (ns == "Rhino.Geometry" || ns == "Rhino.DocObjects" || ns == "Rhino" || ns == "Grasshopper.Kernel") return 2;
         if (ns.StartsWith("Rhino.Geometry.") || ns.StartsWith("Rhino.DocObjects.") || ns.StartsWith("Grasshopper.Kernel.")
             || ns == "Rhino.Display" || ns == "Rhino.Input" || ns == "Rhino.Input.Custom" || ns == "GH_IO.Serialization")
@@ -650,6 +651,7 @@ public static class ApiDocs
             else return 0;
             return s + NsWeight(it) - (it.Obsolete != null ? 30 : 0);
         }
+        if (toks.Count == 0) return 0;                                       // nothing left to match: no item matches
         var name1 = new HashSet<string>(Words(it.Name));
         var type1 = new HashSet<string>(Words(it.Type));
         var sum = (it.Sum ?? "").ToLowerInvariant();

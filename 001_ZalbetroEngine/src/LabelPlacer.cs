@@ -160,7 +160,7 @@ public class LabelPlacer
             // it is only near the text.
             var attach = new PointF(Math.Clamp(tgt.X, c.Pos.X - w / 2, c.Pos.X + w / 2), Math.Clamp(tgt.Y, c.Pos.Y - h / 2, c.Pos.Y + h / 2));
             g.DrawLine(pen, tgt, attach); // (approximate attach point inside the label)
-            g.FillEllipse(new SolidBrush(color), tgt.X - 1.5f, tgt.Y - 1.5f, 3f, 3f);
+            using (var dot = new SolidBrush(color)) g.FillEllipse(dot, tgt.X - 1.5f, tgt.Y - 1.5f, 3f, 3f);
         }
         g.TranslateTransform(c.Pos.X, c.Pos.Y);
         g.RotateTransform(c.Angle);
@@ -168,7 +168,7 @@ public class LabelPlacer
         // GraphicsPath.AddString takes an em size in device units, so points are converted with
         // the vertical DPI.
         var sizePx = g.DpiY * _font.SizeInPoints / 72f;
-        var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         path.AddString(text, _font.FontFamily, (int)_font.Style, sizePx, new PointF(0, 0), fmt);
         // A white halo stroked under the fill keeps text readable over any background.
         using (var halo = new Pen(Color.FromArgb(235, 255, 255, 255), 3.2f) { LineJoin = LineJoin.Round })

@@ -168,6 +168,7 @@ public static class ViewTool
 
 		// Extra data a caller may hand over for this capture; empty unless the hook fills it.
 		var ctx = new CaptureContext();
+		Bitmap full = null;
 
 		try
 		{
@@ -262,7 +263,6 @@ public static class ViewTool
 				vp.GetTransform(CoordinateSystem.World, CoordinateSystem.Screen);
 
 			conduit.Enabled = true;
-			Bitmap full;
 			try
 			{
 				// show the construction grid only when asked; construction and world axes are always hidden.
@@ -424,6 +424,8 @@ public static class ViewTool
 		}
 		finally
 		{
+			// Released here too when drawing or saving throws.
+			full?.Dispose();
 			// Restore viewport state so the user's view is unchanged after capture.
 			try
 			{

@@ -431,7 +431,7 @@ namespace Zalbetro.Engine
                 if (at < 0)
                 {
                     // whitespace-tolerant fallback: unique match ignoring indentation of the find text
-                    var pat = Regex.Escape(find.Trim()).Replace("\\ ", "\\s+").Replace("\\n", "\\s*\\n\\s*");
+                    var pat = string.Join("\\s*\\n\\s*", find.Trim().Split('\n').Select(l => Regex.Escape(l).Replace("\\ ", "\\s+")));
                     var m = new Regex(pat).Matches(src);
                     // The fallback only edits when exactly one place matches; zero or several
                     // matches both raise the not-found error.

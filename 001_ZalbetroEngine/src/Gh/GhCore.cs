@@ -116,8 +116,6 @@ public static class GhCore
             doc = open;
             return $"{Path.GetFileName(path)} is already open: switched to it ({open.ObjectCount} objects). reload:true re-reads it from disk";
         }
-        // On reload, the open copy is removed first so the re-read file does not sit beside it.
-        if (open != null) Instances.DocumentServer.RemoveDocument(open);
 
         // Solutions stay off while the file loads and the global flag is put back in the finally,
         // even when reading fails.
@@ -129,6 +127,9 @@ public static class GhCore
             var io = new GH_DocumentIO();
             if (!io.Open(path) || io.Document is null)
                 throw new NxError("Grasshopper could not read " + path, "file may be corrupt or from a newer version");
+            // On reload, the open copy is removed once the file is read, so the re-read file does
+            // not sit beside it and a failed read keeps it.
+            if (open != null) Instances.DocumentServer.RemoveDocument(open);
             doc = io.Document;
             Instances.DocumentServer.AddDocument(doc);
             Instances.ActiveCanvas.Document = doc;

@@ -48,7 +48,7 @@ public static class GhsFile
         // UTF-8 without a byte order mark, so the first line begins with the '#' header.
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
         // Size is rounded up to whole KB: 1025 chars gives 2 KB.
-        var msg = $"saved {path} (.ghs text: {objCount} objects, {sb.ToString().Split('\n').Length} lines, {(sb.Length + 1023) / 1024} KB)";
+        var msg = $"saved {path} (.ghs text: {objCount} objects, {sb.ToString().Count(c => c == '\n')} lines, {(sb.Length + 1023) / 1024} KB)";
         if (opt.Lost.Count > 0) msg += $"\nnot stored ({opt.Lost.Count}; internalised geometry and Rhino references need a .gh): " + string.Join(" · ", opt.Lost.Take(6));
         return msg;
     }

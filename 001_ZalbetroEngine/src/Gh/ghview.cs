@@ -247,7 +247,7 @@ public static class GhView
             var rr = Layout.GroupRect(d, grp);
             using var gb = new SolidBrush(Color.FromArgb(90, grp.Colour));
             g.FillRectangle(gb, rr);
-            g.DrawString(grp.NickName, new Font("Segoe UI", 10, FontStyle.Bold), Brushes.Black, rr.X + 4, rr.Y + 2);
+            using (var gf = new Font("Segoe UI", 10, FontStyle.Bold)) g.DrawString(grp.NickName, gf, Brushes.Black, rr.X + 4, rr.Y + 2);
         }
         using (var pen = new Pen(Color.FromArgb(120, 0, 0, 0), 1.5f))
             foreach (var o in d.Objects)

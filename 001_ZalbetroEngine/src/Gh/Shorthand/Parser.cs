@@ -254,10 +254,10 @@ public static class Parser {
                 n.Type = type.Trim('"');
                 if (n.Type.Length == 0) throw new FormatException("missing component type after '='");
                 if (!IdRx.IsMatch(n.Id)) throw new FormatException($"bad id '{n.Id}' (letters, digits, _)");
-                // Local ids must not look like Rhino handles, because such ids are read as
-                // references to existing objects.
-                if (Handles.IsRhHandle(n.Id)) throw new FormatException($"id '{n.Id}' looks like a Rhino handle; pick another local id (e.g. 'pt1')");
             }
+            // Local ids must not look like Rhino handles, because such ids are read as
+            // references to existing objects.
+            if (Handles.IsRhHandle(n.Id)) throw new FormatException($"id '{n.Id}' looks like a Rhino handle; pick another local id (e.g. 'pt1')");
         } else {
             // Without '=', the id ends at the first top-level bracket or "->", whichever comes
             // first; a space in it means the line was not valid notation.

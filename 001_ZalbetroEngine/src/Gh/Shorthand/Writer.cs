@@ -25,8 +25,10 @@ public static class Writer
     /// Registry instances are cached per ComponentGuid, including null when creation fails, so each
     /// type is constructed at most once across writes.
     /// </summary>
-    static IGH_DocumentObject FreshOf(IGH_DocumentObject o) =>
-        Fresh.TryGetValue(o.ComponentGuid, out var p) ? p : Fresh[o.ComponentGuid] = SafeInst(o.ComponentGuid);
+    static IGH_DocumentObject FreshOf(IGH_DocumentObject o)
+    {
+        lock (Fresh) return Fresh.TryGetValue(o.ComponentGuid, out var p) ? p : Fresh[o.ComponentGuid] = SafeInst(o.ComponentGuid);
+    }
     /// <summary>
     /// Creating a registry instance can throw inside third-party components; any failure becomes
     /// null and callers treat that as having no default to compare against.
@@ -249,17 +251,18 @@ public static class Writer
     public static string Lit(IGH_Goo g, bool full)
     {
         if (g == null) return "null";
+        string Num(double x) => full ? x.ToString("R", CultureInfo.InvariantCulture) : Fmt.N(x);
         switch (g)
         {
             // "R" formatting with the invariant culture round-trips the exact double, so a file
             // value compares equal on reload; the display form is rounded by Fmt.N.
-            case GH_Number n: return full ? n.Value.ToString("R", CultureInfo.InvariantCulture) : Fmt.N(n.Value);
+            case GH_Number n: return Num(n.Value);
             case GH_Integer n: return n.Value.ToString();
             case GH_Boolean b: return b.Value ? "true" : "false";
             case GH_String s: return Quote(full ? s.Value : Fmt.Trunc(s.Value, 60));
-            case GH_Point p: return "{" + Fmt.N(p.Value.X) + "," + Fmt.N(p.Value.Y) + "," + Fmt.N(p.Value.Z) + "}";
-            case GH_Vector v: return "{" + Fmt.N(v.Value.X) + "," + Fmt.N(v.Value.Y) + "," + Fmt.N(v.Value.Z) + "}";
-            case GH_Interval i: return Fmt.N(i.Value.T0) + ".." + Fmt.N(i.Value.T1);
+            case GH_Point p: return "{" + Num(p.Value.X) + "," + Num(p.Value.Y) + "," + Num(p.Value.Z) + "}";
+            case GH_Vector v: return "{" + Num(v.Value.X) + "," + Num(v.Value.Y) + "," + Num(v.Value.Z) + "}";
+            case GH_Interval i: return Num(i.Value.T0) + ".." + Num(i.Value.T1);
             case GH_Colour k: return "#" + k.Value.R.ToString("X2") + k.Value.G.ToString("X2") + k.Value.B.ToString("X2");
             case GH_Plane pl:
                 // NEVER emit uvOrigin — constructed planes differ on it. Canonicalise world planes → round-trips stay true.
@@ -418,7 +421,7 @@ public static class Writer
             if (ex != null && ex.GetValue(comp) is string e && !string.IsNullOrEmpty(e)) cfg.Add("expr=" + Quote(e));
             // script code → reproducible without GH
             if (Scripts.IsScript(o))
-                try { var code = Scripts.GetCode(comp); var nl = code.Split('\n').Length; if (opt.File) cfg.Add("code=\"\"\"\n" + code.Replace("\r\n", "\n").Replace("\"\"\"", "\\\"\"\"").TrimEnd('\n') + "\n\"\"\""); else cfg.Add($"code=<{nl} lines {Scripts.Lang(comp)}>"); } catch { }
+                try { var code = Scripts.GetCode(comp); var nl = code.Split('\n').Length; if (opt.File) cfg.Add("code=\"\"\"\n" + code.Replace("\r\n", "\n").Replace("\"\"\"", "\\\"\"\"").TrimEnd('\n') + "\n\"\"\""); else cfg.Add($"code=<{nl} lines {Scripts.Lang(comp)}>"); } catch { if (opt.File) opt.Lost.Add(GhCore.Handle(d, o) + " " + o.Name + ": script code"); }
         }
 
         // parameters: emit their PersistentData, or value-holding params are silently amnesiac
