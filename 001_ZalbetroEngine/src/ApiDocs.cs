@@ -637,9 +637,10 @@ public static class ApiDocs
         var ty = (it.Type ?? "").ToLowerInvariant();
         if (member != null)
         {
-            // For "Type.Member" queries the item's type must match exactly or as the last dotted
-            // part. Any rhinoscriptsyntax item matches when the type is "rs" or
-            // "rhinoscriptsyntax".
+            // For "Type.Member" queries the item's type, less any generic parameters, must match
+            // exactly or as the last dotted part. Any rhinoscriptsyntax item matches when the type
+            // is "rs" or "rhinoscriptsyntax".
+            ty = ty.Split('<')[0];
             if (ty != type && !ty.EndsWith("." + type) && !(it.Src == "rs" && (type == "rs" || type == "rhinoscriptsyntax")))
                 return 0;
             // 100 for an exact member name means an exact hit always outranks prefix and substring

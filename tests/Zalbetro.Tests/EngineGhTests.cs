@@ -67,6 +67,10 @@ public class EngineGhTests : IDisposable
 		Call("gh_edit", new JsonObject { ["save"] = again });
 		Assert.Equal(Body(ghs), Body(again));
 		Assert.Contains("\"{3, 4, 0}\"", Call("query", new JsonObject { ["scope"] = "gh", ["level"] = "list", ["data"] = true }).text);
+
+		// A string set through a state key keeps its backslashes.
+		Assert.True(Ops("e = Expression {$Expression=\"C:\\\\new\"}").ok);
+		Assert.Contains("expr=\"C:\\\\new\"", Call("query", new JsonObject { ["scope"] = "gh", ["level"] = "detail" }).text);
 	}
 
 	[Fact]

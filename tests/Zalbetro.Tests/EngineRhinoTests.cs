@@ -88,6 +88,8 @@ public class EngineRhinoTests : IDisposable
 
 		var api = Call("query", new JsonObject { ["scope"] = "api", ["filter"] = "Brep.CreateFromBox" }).text;
 		Assert.Contains("Brep.CreateFromBox(BoundingBox box)", api);
+		// A member of a generic type is found by the type's bare name.
+		Assert.StartsWith("Grasshopper.Kernel.Data.GH_Structure<T>.Append", Call("query", new JsonObject { ["scope"] = "api", ["filter"] = "GH_Structure.Append" }).text);
 	}
 
 	[Fact]

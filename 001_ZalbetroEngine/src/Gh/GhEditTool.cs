@@ -345,9 +345,20 @@ public static class GhEditTool
         if (layer != null)
         {
             var li = doc.Layers.FindByFullPath(layer, -1);
-            // A missing layer is created with the given full path; the lookup passes -1 as the
-            // starting index.
-            if (li < 0) li = doc.Layers.Add(layer, System.Drawing.Color.Black);
+            // A missing layer is created along the given full path, one level under the other,
+            // since a layer name cannot hold "::"; the lookup passes -1 as the not-found value.
+            if (li < 0)
+            {
+                var parent = Guid.Empty; var path = "";
+                foreach (var part in layer.Split(new[] { "::" }, StringSplitOptions.None))
+                {
+                    path = path.Length == 0 ? part : path + "::" + part;
+                    li = doc.Layers.FindByFullPath(path, -1);
+                    if (li < 0) li = doc.Layers.Add(new Rhino.DocObjects.Layer { Name = part, ParentLayerId = parent, Color = System.Drawing.Color.Black });
+                    if (li < 0) throw new NxError($"cannot add layer '{layer}'");
+                    parent = doc.Layers[li].Id;
+                }
+            }
             attr.LayerIndex = li;
         }
         // presave is false: baking touches only the model, so the GH definition need not be

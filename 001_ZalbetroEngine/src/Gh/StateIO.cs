@@ -98,7 +98,7 @@ namespace Zalbetro.Engine.Gh {
                 case GH_Types.gh_decimal: return it._decimal.ToString(CultureInfo.InvariantCulture);
                 // Strings are cut to 80 characters for display. Writing such a value back stores
                 // the shortened text.
-                case GH_Types.gh_string: return it._string == null ? null : "\"" + Trunc(it._string.Replace("\n", "\\n"), 80) + "\"";
+                case GH_Types.gh_string: return it._string == null ? null : "\"" + Trunc(it._string.Replace("\\", "\\\\").Replace("\n", "\\n"), 80) + "\"";
                 // Guids are hidden because they differ on every instance.
                 case GH_Types.gh_guid: return null;
                 case GH_Types.gh_drawing_color: {
@@ -241,9 +241,10 @@ namespace Zalbetro.Engine.Gh {
                         case GH_Types.gh_double: { double x = double.Parse(v, CultureInfo.InvariantCulture); if (i >= 0) w.SetDouble(item.Name, i, x); else w.SetDouble(item.Name, x); break; }
                         case GH_Types.gh_single: { float x = float.Parse(v, CultureInfo.InvariantCulture); if (i >= 0) w.SetSingle(item.Name, i, x); else w.SetSingle(item.Name, x); break; }
                         case GH_Types.gh_decimal: { decimal x = decimal.Parse(v, CultureInfo.InvariantCulture); if (i >= 0) w.SetDecimal(item.Name, i, x); else w.SetDecimal(item.Name, x); break; }
-                        // Reverses the newline escaping that Show applies, so a value that was
-                        // read and then written back round-trips.
-                        case GH_Types.gh_string: { string x = v.Replace("\\n", "\n"); if (i >= 0) w.SetString(item.Name, i, x); else w.SetString(item.Name, x); break; }
+                        // Stored as given: the shorthand parser has already reversed the
+                        // escaping that Show applies, so a value that was read and then written
+                        // back round-trips.
+                        case GH_Types.gh_string: { string x = v; if (i >= 0) w.SetString(item.Name, i, x); else w.SetString(item.Name, x); break; }
                         default:
                             throw new NxError($"state key '{kv.Key}' has type {item.Type}, not editable as text");
                     }

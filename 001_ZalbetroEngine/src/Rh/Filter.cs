@@ -91,7 +91,7 @@ public class Filter
         // Exactly six numbers are required; double.Parse throws on a non-numeric part before this
         // check. Corners may be given in either order.
         if (p.Length != 6) throw new NxError("bbox needs 6 numbers: x0,y0,z0,x1,y1,z1", null);
-        return new BoundingBox(new Point3d(p[0], p[1], p[2]), new Point3d(p[3], p[4], p[5]));
+        return new BoundingBox(new[] { new Point3d(p[0], p[1], p[2]), new Point3d(p[3], p[4], p[5]) });
     }
 
     /// <summary>Rhino object type matcher: curve, surface, brep, solid, mesh, block, text, point.</summary>
