@@ -88,7 +88,7 @@ namespace zalbetro
                         view.Redraw();
 
                         // Capture 800x600 bitmap
-                        var bitmap = view.CaptureToBitmap(new System.Drawing.Size(800, 600));
+                        using var bitmap = view.CaptureToBitmap(new System.Drawing.Size(800, 600));
 
                         // Restore grid/axes
                         view.ActiveViewport.ConstructionGridVisible = prevGrid;
@@ -723,11 +723,21 @@ namespace zalbetro
                                 }
                                 status = "success";
                             }
+                            else
+                            {
+                                status = "error";
+                                output = "Ports not found.";
+                            }
                         }
                         else if (obj is IGH_Param p)
                         {
                             p.RemoveAllSources();
                             status = "success";
+                        }
+                        else
+                        {
+                            status = "error";
+                            output = "Ports not found.";
                         }
                     }
                 }
@@ -1376,7 +1386,7 @@ namespace zalbetro
                     var reply = new { msg_id = msgId, status = status, message = output };
                     var resBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reply));
                     if (_webSocket != null && _webSocket.State == WebSocketState.Open)
-                        await _webSocket.SendAsync(new ArraySegment<byte>(resBytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                        await SendTextAsync(resBytes, CancellationToken.None);
                 } catch (Exception sendEx) { Log($"[zalbetro.gh] Send Error: {sendEx.Message}", true); }
             });
         }

@@ -31,6 +31,16 @@ namespace zalbetro
 
         private static string ServerUrl { get { return ZalbetroConfig.Instance.ServerUrl; } }
 
+        // The socket takes one SendAsync at a time, while replies, pings and syncs come from several tasks.
+        private static readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+
+        private static async Task SendTextAsync(byte[] bytes, CancellationToken token)
+        {
+            await _sendLock.WaitAsync(token);
+            try { await _webSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, token); }
+            finally { _sendLock.Release(); }
+        }
+
         private static void Log(string message, bool isSensitive = false)
         {
             if (ZalbetroConfig.Instance.DeveloperMode)
@@ -148,6 +158,7 @@ namespace zalbetro
                     {
                         try
                         {
+                            _webSocket?.Dispose();
                             _webSocket = new ClientWebSocket();
                             _webSocket.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
                             await _webSocket.ConnectAsync(new Uri(url), token);
@@ -175,8 +186,9 @@ namespace zalbetro
 
                     var buffer = new byte[1024 * 1024 * 10]; // 10MB buffer
                     var msgBuffer = new System.Text.StringBuilder();
+                    var decoder = Encoding.UTF8.GetDecoder();
 
-                    var pingTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    using var pingTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
                     _ = Task.Run(async () => {
                         while (_webSocket != null && _webSocket.State == WebSocketState.Open && !pingTokenSource.Token.IsCancellationRequested)
                         {
@@ -190,7 +202,7 @@ namespace zalbetro
                                     try {
                                         string pingMsg = "{\"type\":\"ping\"}";
                                         var pingBytes = Encoding.UTF8.GetBytes(pingMsg);
-                                        await _webSocket.SendAsync(new ArraySegment<byte>(pingBytes), WebSocketMessageType.Text, true, pingTokenSource.Token);
+                                        await SendTextAsync(pingBytes, pingTokenSource.Token);
                                     } catch { return; }
                                 }
                             }
@@ -208,7 +220,8 @@ namespace zalbetro
 
                         if (result.MessageType == WebSocketMessageType.Close) break;
 
-                        msgBuffer.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        var chars = new char[decoder.GetCharCount(buffer, 0, result.Count)];
+                        msgBuffer.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0));
                         _lastActivity = DateTime.Now;
 
                         if (result.EndOfMessage)
@@ -243,7 +256,7 @@ namespace zalbetro
                                         var replyDiag = new { msg_id = msgId, status = "success", message = JsonConvert.SerializeObject(debugInfo) };
                                         var resDiagBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(replyDiag));
                                         if (_webSocket != null && _webSocket.State == WebSocketState.Open)
-                                            await _webSocket.SendAsync(new ArraySegment<byte>(resDiagBytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                                            await SendTextAsync(resDiagBytes, CancellationToken.None);
                                     } catch (Exception debugEx) { Log($"[zalbetro.gh] Debug Send Error: {debugEx.Message}", true); }
                                 }
                                 else
@@ -340,7 +353,7 @@ namespace zalbetro
                 var rootBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(rootMsg));
                 if (_webSocket != null && _webSocket.State == WebSocketState.Open)
                 {
-                    await _webSocket.SendAsync(new ArraySegment<byte>(rootBytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await SendTextAsync(rootBytes, CancellationToken.None);
                     Log($"[zalbetro.gh] Synchronized {filesList.Count} local knowledge files.");
                 }
             }
