@@ -125,6 +125,7 @@ namespace zalbetro
             try
             {
                 var response = ParseZalbetroAssembly(shorthandText);
+                result.BuildErrors.AddRange(response.errors);
                 var spawned = new Dictionary<string, IGH_DocumentObject>(); 
                 var specialNodes = new List<Node>();
 
@@ -307,7 +308,7 @@ namespace zalbetro
 
         private static ZalbetroResponse ParseZalbetroAssembly(string text)
         {
-            var response = new ZalbetroResponse { ctx = new List<ContextNode>(), nodes = new List<Node>(), wires = new List<Wire>() };
+            var response = new ZalbetroResponse { ctx = new List<ContextNode>(), nodes = new List<Node>(), wires = new List<Wire>(), errors = new List<object>() };
             Dictionary<string, Node> nodeDict = new Dictionary<string, Node>();
             // Nodes are created on first mention by any record kind, with type "Unknown", so
             // C/P/Z/S lines may come before their N line; response.nodes keeps first-mention
@@ -328,8 +329,7 @@ namespace zalbetro
                 // parsers.
                 if (string.IsNullOrEmpty(l) || l.StartsWith("#") || l.StartsWith("```") || l.StartsWith("{") || l.StartsWith("[")) continue;
                 // Any exception inside one record (bad index, number format, missing '.' or '>')
-                // is swallowed by the empty catch, so only that line is lost and parsing continues
-                // with the next.
+                // is recorded as a parse error for that line, and parsing continues with the next.
                 try {
                     if (l.StartsWith("N "))
                     {
@@ -453,7 +453,7 @@ namespace zalbetro
                             if (sDict.ContainsKey("l") && sDict["l"].ToLower() == "true") n.s.l = true;
                         }
                     }
-                } catch {}
+                } catch (Exception ex) { response.errors.Add(new { type = "ParseError", line = l, detail = ex.Message }); }
             }
             return response;
         }

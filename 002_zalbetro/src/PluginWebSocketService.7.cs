@@ -332,6 +332,7 @@ namespace zalbetro {
                                 var p = obj.Attributes.Pivot;
                                 obj.Attributes.Pivot = new PointF(p.X + dX, p.Y + dY);
                                 obj.Attributes.ExpireLayout();
+                                obj.Attributes.PerformLayout();
                             }
                         }
 

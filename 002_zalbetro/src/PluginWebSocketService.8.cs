@@ -107,7 +107,7 @@ namespace zalbetro
                 {
                     sb.AppendLine($"N {shortName} | Scribble | Special");
                     // Newlines are escaped so the text stays on one line of the shorthand.
-                    sb.AppendLine($"C {shortName} | text={sc.Text.Replace("\n", "\\n")}, size={(int)sc.Font.Size}");
+                    sb.AppendLine($"C {shortName} | text={sc.Text.Replace("\r", "").Replace("\n", "\\n")}, size={(int)sc.Font.Size}");
                 }
                 else
                 {
@@ -120,9 +120,9 @@ namespace zalbetro
                     }
                     else if (obj is GH_Panel pan)
                     {
-                        // Panel text is escaped for the same reason; other characters, including
-                        // commas and pipes, are written as they are.
-                        sb.AppendLine($"C {shortName} | text={pan.UserText.Replace("\n", "\\n")}");
+                        // Panel text is escaped for the same reason, carriage returns dropped; other
+                        // characters, including commas and pipes, are written as they are.
+                        sb.AppendLine($"C {shortName} | text={pan.UserText.Replace("\r", "").Replace("\n", "\\n")}");
                     }
                     else if (obj is GH_BooleanToggle tog)
                     {
@@ -257,7 +257,7 @@ namespace zalbetro
             return sb.ToString();
         }
 
-        public class ZalbetroResponse { public List<ContextNode> ctx; public List<Node> nodes; public List<Wire> wires; }
+        public class ZalbetroResponse { public List<ContextNode> ctx; public List<Node> nodes; public List<Wire> wires; public List<object> errors; }
         public class ContextNode { public string id, guid, nk, t, c; }
         public class Node { 
             public string id, t, c, sc, guid, st; 
