@@ -21,7 +21,10 @@ namespace zalbetro
                         {
                             if (stream != null)
                             {
-                                return new System.Drawing.Bitmap(stream);
+                                using (var icon = new System.Drawing.Bitmap(stream))
+                                {
+                                    return new System.Drawing.Bitmap(icon);
+                                }
                             }
                         }
                     }

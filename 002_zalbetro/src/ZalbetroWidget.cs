@@ -93,7 +93,7 @@ namespace zalbetro
             widgetBounds = new RectangleF(x, y, size, size);
 
             Graphics g = canvas.Graphics;
-            var oldTransform = (System.Drawing.Drawing2D.Matrix)g.Transform.Clone();
+            using var oldTransform = g.Transform;
             g.ResetTransform();
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
@@ -110,8 +110,8 @@ namespace zalbetro
                 // Drop Shadow
                 using (SolidBrush shadowBrush = new SolidBrush(Color.FromArgb(50, 0, 0, 0)))
                 {
-                    var offsetPath = (System.Drawing.Drawing2D.GraphicsPath)path.Clone();
-                    var transform = new System.Drawing.Drawing2D.Matrix();
+                    using var offsetPath = (System.Drawing.Drawing2D.GraphicsPath)path.Clone();
+                    using var transform = new System.Drawing.Drawing2D.Matrix();
                     transform.Translate(0, 4);
                     offsetPath.Transform(transform);
                     g.FillPath(shadowBrush, offsetPath);
@@ -128,7 +128,7 @@ namespace zalbetro
             using (var font = new System.Drawing.Font("Segoe UI", 20, System.Drawing.FontStyle.Bold))
             using (var textBrush = new System.Drawing.SolidBrush(Color.White))
             {
-                var sf = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center, LineAlignment = System.Drawing.StringAlignment.Center };
+                using var sf = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center, LineAlignment = System.Drawing.StringAlignment.Center };
                 g.DrawString("N", font, textBrush, widgetBounds, sf);
             }
 

@@ -419,7 +419,11 @@ namespace zalbetro.UI
 
                         _instance.BroadcastRules();
                     }
-                    catch {}
+                    catch (Exception ex)
+                    {
+                        RhinoApp.WriteLine("Failed to delete rule: " + ex.Message);
+                        _instance.BroadcastRules();
+                    }
                 }
                 else if (title.StartsWith("zalbetro-request-rules|"))
                 {
