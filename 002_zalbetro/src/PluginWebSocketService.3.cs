@@ -362,8 +362,8 @@ namespace zalbetro
                                     var vals = kv.Value.Split(';');
                                     // "p" needs at least two ';'-separated invariant-culture
                                     // floats, e.g. "p=10.5;20" gives {10.5f, 20f}; with fewer
-                                    // parts p stays unset, and an unparsable float drops the whole
-                                    // line through the outer catch.
+                                    // parts p stays unset, and an unparsable float fails the whole
+                                    // line as a parse error through the outer catch.
                                     if (vals.Length >= 2) n.p = new float[] { float.Parse(vals[0], CultureInfo.InvariantCulture), float.Parse(vals[1], CultureInfo.InvariantCulture) };
                                 } else if (kv.Key == "guid") {
                                     n.guid = kv.Value;
@@ -435,7 +435,7 @@ namespace zalbetro
                             var zDict = ParseKV(p[1]);
                             if (n.z == null) n.z = new ZUIData();
                             // Z counts use int.Parse with the current culture; a non-integer
-                            // throws and the whole Z line is skipped.
+                            // throws and the whole Z line fails as a parse error.
                             if (zDict.ContainsKey("i")) n.z.i = int.Parse(zDict["i"]);
                             if (zDict.ContainsKey("o")) n.z.o = int.Parse(zDict["o"]);
                         }
