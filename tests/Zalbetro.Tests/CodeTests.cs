@@ -97,6 +97,32 @@ public class Script_Instance : GH_ScriptInstance
 	}
 
 	[Fact]
+	public void CSharp_CodeWithoutScriptInstanceRunsAsItIs_NotTheEarlierScript()
+	{
+		var comp = new CustomCSharpComponent();
+		var doc = Doc(comp, 3, 4);
+		SetCode(comp, CsCode);
+		doc.NewSolution(false);
+		SetCode(comp, "System.Console.WriteLine(\"plain \" + (1 + 2));");
+		doc.NewSolution(false);
+		Assert.Contains("plain 3", (string)Out(comp, "out")!);
+		Assert.Null(Out(comp, "a"));
+	}
+
+	[Fact]
+	public void CSharp_RunsWithTheConsoleOutputRemoved()
+	{
+		var comp = new CustomCSharpComponent();
+		var doc = Doc(comp, 3, 4);
+		SetCode(comp, CsCode);
+		comp.Params.UnregisterOutputParameter(comp.Params.Output[0]);
+		comp.VariableParameterMaintenance();
+		doc.NewSolution(true);
+		Assert.Empty(comp.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+		Assert.Equal(12.0, Out(comp, "a"));
+	}
+
+	[Fact]
 	public void Python_ClassMyComponentIsCalledWithWiredInputs()
 	{
 		var comp = new CustomPythonComponent();
@@ -153,6 +179,7 @@ public class Script_Instance : GH_ScriptInstance
 		Assert.Equal(new[] { "out", "A" }, made.Params.Output.Select(p => p.Name));
 		Assert.Equal(legacy.Params.Input.Select(p => p.Sources.Single()), made.Params.Input.Select(p => p.Sources.Single()));
 		Assert.Contains(made.Params.Output[1], panel.Sources);
+		Assert.DoesNotContain(legacy.Params.Output[1], panel.Sources);
 		doc.NewSolution(false);
 		Assert.Equal(5.0, Out(made, "A"));
 	}
@@ -173,6 +200,9 @@ public class Script_Instance : GH_ScriptInstance
 	{
 		var legacy = new LegacyPythonScript { CodeInput = "b_1 = x * 2\n" };
 		var doc = Doc(legacy, 8);
+		var panel = new GH_Panel();
+		doc.AddObject(panel, false);
+		panel.AddSource(legacy.Params.Output[1]);
 		var migrate = new MigrationComponent();
 		doc.AddObject(migrate, false);
 		legacy.Attributes.Selected = true;
@@ -182,6 +212,7 @@ public class Script_Instance : GH_ScriptInstance
 		var made = doc.Objects.OfType<CustomPythonComponent>().Single();
 		Assert.StartsWith("class MyComponent:\n    def RunScript(self, x):\n        b_1 = x * 2", made.Config.Code);
 		Assert.Equal(new[] { "out", "b_1" }, made.Params.Output.Select(p => p.Name));
+		Assert.Same(made.Params.Output[1], panel.Sources.Single());
 		doc.NewSolution(false);
 		Assert.Equal(16.0, Out(made, "b_1"));
 	}

@@ -506,8 +506,8 @@ var __instance = new Script_Instance();
                         
                         // The script's argument list is every input plus every output except the
                         // console parameter "out". For example, inputs x and y with outputs out
-                        // and a give 2 + 2 - 1 = 3 arguments.
-                        int argCount = Params.Input.Count + Params.Output.Count - 1;
+                        // and a give 2 + 1 = 3 arguments.
+                        int argCount = Params.Input.Count + Params.Output.Count(p => p.Name != "out");
                         if (argCount == 0)
                         {
                             boot += "if (__runScriptMethod != null) __runScriptMethod.Invoke(__instance, new object[0]);\n";
@@ -592,13 +592,13 @@ var __instance = new Script_Instance();
                             codeToRun = splitStr[0] + "\n" + boot + "\n" + bootstrap + "\npublic class Script_Instance" + splitStr[1];
                         else
                             codeToRun = codeToRun + "\n" + boot + "\n" + bootstrap;
+                    }
                             
-                        // Recompile only when the generated source changed
-                        if (_lastCompiledSource != codeToRun || _compiledCode == null)
-                        {
-                            _lastCompiledSource = codeToRun;
-                            _compiledCode = csLang.CreateCode(codeToRun);
-                        }
+                    // Recompile only when the generated source changed
+                    if (_lastCompiledSource != codeToRun || _compiledCode == null)
+                    {
+                        _lastCompiledSource = codeToRun;
+                        _compiledCode = csLang.CreateCode(codeToRun);
                     }
                     
                     var runCode = _compiledCode;
@@ -625,8 +625,10 @@ var __instance = new Script_Instance();
                         if (pName == "out") continue; // Set by SolveInstance
                         
                         // These values come from the slots written by the generated bootstrap. A
-                        // null value leaves the output unset.
+                        // null value leaves the output unset. A slot is emptied once read, so a
+                        // script that does not write it does not show an earlier run's value.
                         object outVal = AppDomain.CurrentDomain.GetData($"__nx_out_{compId}_{pName}");
+                        AppDomain.CurrentDomain.SetData($"__nx_out_{compId}_{pName}", null);
                         if (outVal != null)
                         {
                             // Trees are tested before the IEnumerable branch so they keep their

@@ -162,8 +162,9 @@ namespace Zalbetro.code
                     // For each connected component downstream (recipient)...
                     foreach (var recipient in param.Recipients)
                     {
-                        // ...set ITS input wire to be hidden.
-                        recipient.WireDisplay = GH_ParamWireDisplay.hidden;
+                        // ...set ITS input wire to be hidden, unless it has a source that is not
+                        // parked here.
+                        if (recipient.Sources.All(secondaryOutputs.Contains)) recipient.WireDisplay = GH_ParamWireDisplay.hidden;
                     }
                 }
             }
@@ -212,7 +213,7 @@ namespace Zalbetro.code
                 capsule.Dispose();
                 // Hidden (preview off) nodes show their parameter names in grey.
                 var paramBrush = owner.Hidden ? Brushes.Gray : Brushes.Black;
-                var nameStringFormat = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
+                using var nameStringFormat = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
                 
                 // Draw names for visible inputs
                 foreach (var param in owner.Params.Input)
@@ -234,7 +235,7 @@ namespace Zalbetro.code
                 }
                 
                 // --- Part 3: Draw the CENTERED ICON area ---
-                bool isIconDisplay = ((owner.IconDisplayMode == GH_IconDisplayMode.name ||
+                bool isIconDisplay = ((owner.IconDisplayMode == GH_IconDisplayMode.icon ||
                                     (owner.IconDisplayMode == GH_IconDisplayMode.application && CentralSettings.CanvasObjectIcons))
                                     && owner.Icon_24x24 != null);
                                     
@@ -284,7 +285,7 @@ namespace Zalbetro.code
                     nameStringFormat.FormatFlags = StringFormatFlags.NoWrap; // Prevent text from wrapping and hiding it
                     // The name uses a bold 6pt standard font in white so it stands out on the grey
                     // capsule.
-                    var font = new System.Drawing.Font(GH_FontServer.Standard.FontFamily, 6f, FontStyle.Bold);
+                    using var font = new System.Drawing.Font(GH_FontServer.Standard.FontFamily, 6f, FontStyle.Bold);
                     graphics.DrawString(((GH_InstanceDescription)owner).NickName, font, Brushes.White, iconArea, nameStringFormat);
                 }
 

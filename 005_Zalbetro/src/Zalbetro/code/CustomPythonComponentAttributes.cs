@@ -167,7 +167,7 @@ namespace Zalbetro.code
                     p.Attributes.Pivot = new PointF(m_innerBounds.Right, parkRightY);
                     p.Attributes.Bounds = new RectangleF(m_innerBounds.Right, parkRightY, 1, 1);
                     p.WireDisplay = GH_ParamWireDisplay.hidden;
-                    foreach (var r in p.Recipients) r.WireDisplay = GH_ParamWireDisplay.hidden;
+                    foreach (var r in p.Recipients) if (r.Sources.All(hiddenOutputs.Contains)) r.WireDisplay = GH_ParamWireDisplay.hidden;
                 }
             }
 
@@ -212,7 +212,7 @@ namespace Zalbetro.code
 
             // Draw Parameter Labels based on Expansion state
             var brush = (Owner as IGH_PreviewObject)!.Hidden ? Brushes.Gray : Brushes.Black;
-            var format = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
+            using var format = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
             foreach (var p in comp.Params.Input)
             {
                 if (comp.Config.VisibleInputs.Contains(p.Name) || _isExpanded)
@@ -252,7 +252,7 @@ namespace Zalbetro.code
                 format.LineAlignment = StringAlignment.Center;
                 // The nickname is drawn vertically to fit the narrow 22-unit strip.
                 format.FormatFlags = StringFormatFlags.DirectionVertical;
-                Font titleFont = new Font(GH_FontServer.Standard.FontFamily, 6f, FontStyle.Bold);
+                using Font titleFont = new Font(GH_FontServer.Standard.FontFamily, 6f, FontStyle.Bold);
                 graphics.DrawString(comp.NickName, titleFont, Brushes.White, titleRect, format);
             }
 

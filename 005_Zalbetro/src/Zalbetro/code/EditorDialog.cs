@@ -127,10 +127,9 @@ namespace Zalbetro.code
                                     {
                                         string id = cfg.GetType().GetProperty("Id")?.GetValue(cfg)?.ToString();
                                         string name = cfg.GetType().GetProperty("Name")?.GetValue(cfg)?.ToString();
-                                        // C# is already in the starting list; only other runtime
-                                        // languages are added. A python id reported by the
-                                        // runtime would still appear twice.
-                                        if (id != null && id != "csharp") // Prevent duplicate
+                                        // C# and Python are already in the starting list; only
+                                        // other runtime languages are added.
+                                        if (id != null && id != "csharp" && !id.StartsWith("python")) // Prevent duplicate
                                         {
                                             availableLangs.Add(new { id = id, name = name });
                                         }
@@ -244,7 +243,7 @@ namespace Zalbetro.code
                 {
                     // SYNC fires silently during live editing, so its failures are ignored to
                     // avoid a stream of message boxes.
-                    if (action != "SYNC") MessageBox.Show($"Error processing configuration: {ex.Message}", "Error", MessageBoxType.Information);
+                    if (action != "SYNC") MessageBox.Show($"Error processing configuration: {ex.Message}", "Error", MessageBoxType.Error);
                 }
             }
         }

@@ -47,7 +47,7 @@ namespace Zalbetro.code
             {
                 try
                 {
-                    var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Zalbetro.code.Resources.migrate_icon_modern.png");
+                    using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Zalbetro.code.Resources.migrate_icon_modern.png");
                     if (stream != null)
                     {
                         using (var original = Image.FromStream(stream))

@@ -150,8 +150,9 @@ namespace Zalbetro.code
                 }
                 else
                 {
-                    StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                    graphics.DrawString("MIG", new Font(GH_FontServer.Standard.FontFamily, 7f, FontStyle.Bold), Brushes.White, box, format);
+                    using StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using Font font = new Font(GH_FontServer.Standard.FontFamily, 7f, FontStyle.Bold);
+                    graphics.DrawString("MIG", font, Brushes.White, box, format);
                 }
 
                 using (GraphicsPath path = new GraphicsPath())
@@ -202,11 +203,11 @@ namespace Zalbetro.code
 
                     graphics.FillRectangle(Brushes.LightGray, m_dropdownArrowBounds);
                     graphics.DrawRectangle(Pens.Gray, m_dropdownArrowBounds.X, m_dropdownArrowBounds.Y, m_dropdownArrowBounds.Width, m_dropdownArrowBounds.Height);
-                    var arrowFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using var arrowFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     graphics.DrawString(m_isDropdownOpen ? "▲" : "▼", GH_FontServer.Standard, Brushes.Black, m_dropdownArrowBounds, arrowFormat);
 
                     RectangleF textBounds = new RectangleF(m_dropdownBoxBounds.X + 4, m_dropdownBoxBounds.Y, m_dropdownBoxBounds.Width - 22, m_dropdownBoxBounds.Height);
-                    var leftFormat = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
+                    using var leftFormat = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
                     
                     var opts = CurrentOptions;
                     // Keeps the index valid if the engine list changed while an index from a
@@ -224,7 +225,7 @@ namespace Zalbetro.code
                             var rect = m_optionBounds[i];
                             graphics.FillRectangle(i == m_selectedIndex ? Brushes.LightBlue : Brushes.White, rect);
                             graphics.DrawRectangle(Pens.Gray, rect.X, rect.Y, rect.Width, rect.Height);
-                            var centerFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                            using var centerFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                             graphics.DrawString(opts[i], GH_FontServer.Standard, Brushes.Black, rect, centerFormat);
                         }
                     }
@@ -245,8 +246,8 @@ namespace Zalbetro.code
 
                         graphics.DrawPath(Pens.Black, mPath);
 
-                        var textFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                        var btnFont = new Font(GH_FontServer.Standard.FontFamily, 9f, FontStyle.Bold);
+                        using var textFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                        using var btnFont = new Font(GH_FontServer.Standard.FontFamily, 9f, FontStyle.Bold);
                         graphics.DrawString("MIGRATE NOW", btnFont, Brushes.White, m_migrateBtnBounds, textFormat);
                     }
                 }

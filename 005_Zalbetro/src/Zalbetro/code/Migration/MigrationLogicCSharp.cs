@@ -387,8 +387,9 @@ public class Script_Instance : GH_ScriptInstance
                 if (newOutput != null) {
                     newOutput.Description = oldOutput.Description;
                     foreach (var recipient in oldOutput.Recipients.ToList()) {
-                        // Each downstream block gains the new output as an extra source and keeps
-                        // its link to the old one.
+                        // Each downstream block is moved from the old output to the new one, so
+                        // it does not receive data from both.
+                        recipient.RemoveSource(oldOutput);
                         recipient.AddSource(newOutput);
                     }
                 }
@@ -397,8 +398,8 @@ public class Script_Instance : GH_ScriptInstance
             // Register new component and remove old
             targetComp.Attributes.ExpireLayout();
             // The new block is added and the tool block itself (owner) is removed; the selected
-            // legacy block stays in the document. Adding before removing keeps the copied wires
-            // attached while owner is taken out.
+            // legacy block stays in the document, without the downstream links moved above.
+            // Adding before removing keeps the copied wires attached while owner is taken out.
             doc.AddObject(targetComp, false, int.MaxValue);
             doc.RemoveObject(owner, false);
             

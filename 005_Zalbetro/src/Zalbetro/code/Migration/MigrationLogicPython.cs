@@ -369,14 +369,14 @@ namespace Zalbetro.code.Migration
                 if (newParam != null)
                 {
                     newParam.Description = oldParam.Description;
-                    // Each downstream recipient gains the new output as a source; the old link is
-                    // not removed here.
-                    foreach (var recipient in oldParam.Recipients.ToList()) recipient.AddSource(newParam);
+                    // Each downstream recipient is moved from the old output to the new one.
+                    foreach (var recipient in oldParam.Recipients.ToList()) { recipient.RemoveSource(oldParam); recipient.AddSource(newParam); }
                 }
             }
 
             zalbetro.Attributes.ExpireLayout();
-            // The owner is removed, not the legacy component, which stays in the document.
+            // The owner is removed, not the legacy component, which stays in the document without
+            // the downstream links moved above.
             doc.AddObject(zalbetro, false, int.MaxValue);
             doc.RemoveObject(owner, false);
             zalbetro.ExpireSolution(true);
