@@ -122,6 +122,33 @@ public class Script_Instance : GH_ScriptInstance
 		Assert.Equal(12.0, Out(comp, "a"));
 	}
 
+	/// <summary>The component's face as its attributes draw it on the canvas, in that icon display mode.</summary>
+	static byte[] Face(CustomCSharpComponent comp, GH_IconDisplayMode mode)
+	{
+		comp.IconDisplayMode = mode;
+		comp.CreateAttributes();
+		comp.Attributes.Pivot = new System.Drawing.PointF(100, 20);
+		comp.Attributes.PerformLayout();
+		using var bmp = new System.Drawing.Bitmap(200, 120);
+		using (var g = System.Drawing.Graphics.FromImage(bmp))
+			comp.Attributes.GetType().GetMethod("Render", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+				.Invoke(comp.Attributes, new object?[] { null, g, Grasshopper.GUI.Canvas.GH_CanvasChannel.Objects });
+		using var ms = new MemoryStream();
+		bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+		return ms.ToArray();
+	}
+
+	/// <summary>A .C# component without an icon, which always shows its name.</summary>
+	class IconlessCSharp : CustomCSharpComponent { protected override System.Drawing.Bitmap Icon => null!; }
+
+	[Fact]
+	public void CSharp_IconModeDrawsTheIcon_NameModeTheName()
+	{
+		var name = Face(new IconlessCSharp(), GH_IconDisplayMode.icon);
+		Assert.NotEqual(name, Face(new CustomCSharpComponent(), GH_IconDisplayMode.icon));
+		Assert.Equal(name, Face(new CustomCSharpComponent(), GH_IconDisplayMode.name));
+	}
+
 	[Fact]
 	public void Python_ClassMyComponentIsCalledWithWiredInputs()
 	{
