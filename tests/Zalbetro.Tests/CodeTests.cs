@@ -211,6 +211,23 @@ public class Script_Instance : GH_ScriptInstance
 		Assert.Equal(5.0, Out(made, "A"));
 	}
 
+	[Fact]
+	public void Migrate_CSharp_KeepsAnOutputNamedA()
+	{
+		var legacy = new ScriptComponents.Component_CSNET_Script { CodeInput = "a = x - y;" };
+		legacy.Params.Output[1].NickName = "a";
+		var doc = Doc(legacy, 9, 4);
+		var migrate = new MigrationComponent();
+		doc.AddObject(migrate, false);
+		legacy.Attributes.Selected = true;
+
+		MigrationLogicCSharp.PerformMigration(doc, migrate, "C# Current");
+
+		var made = doc.Objects.OfType<CustomCSharpComponent>().Single();
+		doc.NewSolution(false);
+		Assert.Equal(5.0, Out(made, "a"));
+	}
+
 	/// <summary>A legacy Python script component as Migrate finds it: code in CodeInput, x wired.</summary>
 	public class LegacyPythonScript : GH_Component
 	{

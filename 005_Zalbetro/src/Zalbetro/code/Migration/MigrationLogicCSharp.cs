@@ -254,9 +254,8 @@ namespace Zalbetro.code.Migration
             
             var globalOuts = new List<string>();
             foreach (var p in sourceComp.Params.Output) {
-                // "out" and "a" are left out because "out" is always added first as the fixed
-                // output below, and "a" is dropped.
-                if (p.NickName != "out" && p.NickName != "a") {
+                // "out" is left out because it is always added first as the fixed output below.
+                if (p.NickName != "out") {
                     string safeName = Regex.Replace(ReplaceSubscripts(p.NickName ?? "var"), "[^a-zA-Z0-9_]", "");
                     if (string.IsNullOrEmpty(safeName) || char.IsDigit(safeName[0])) safeName = "out_" + safeName;
                     globalOuts.Add(safeName);
@@ -376,7 +375,7 @@ public class Script_Instance : GH_ScriptInstance
             // 2. Copy Outputs
             for (int i = 0; i < sourceComp.Params.Output.Count; i++) {
                 var oldOutput = sourceComp.Params.Output[i];
-                if (oldOutput.NickName == "out" || oldOutput.NickName == "a") continue;
+                if (oldOutput.NickName == "out") continue;
                 
                 // This sanitising must match the output loop above exactly, or the name lookup
                 // finds nothing and the wires are lost.
