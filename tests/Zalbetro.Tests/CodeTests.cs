@@ -97,6 +97,59 @@ public class Script_Instance : GH_ScriptInstance
 	}
 
 	[Fact]
+	public void CSharp_CodeWithoutScriptInstanceRunsAsItIs_NotTheEarlierScript()
+	{
+		var comp = new CustomCSharpComponent();
+		var doc = Doc(comp, 3, 4);
+		SetCode(comp, CsCode);
+		doc.NewSolution(false);
+		SetCode(comp, "System.Console.WriteLine(\"plain \" + (1 + 2));");
+		doc.NewSolution(false);
+		Assert.Contains("plain 3", (string)Out(comp, "out")!);
+		Assert.Null(Out(comp, "a"));
+	}
+
+	[Fact]
+	public void CSharp_RunsWithTheConsoleOutputRemoved()
+	{
+		var comp = new CustomCSharpComponent();
+		var doc = Doc(comp, 3, 4);
+		SetCode(comp, CsCode);
+		comp.Params.UnregisterOutputParameter(comp.Params.Output[0]);
+		comp.VariableParameterMaintenance();
+		doc.NewSolution(true);
+		Assert.Empty(comp.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+		Assert.Equal(12.0, Out(comp, "a"));
+	}
+
+	/// <summary>The component's face as its attributes draw it on the canvas, in that icon display mode.</summary>
+	static byte[] Face(CustomCSharpComponent comp, GH_IconDisplayMode mode)
+	{
+		comp.IconDisplayMode = mode;
+		comp.CreateAttributes();
+		comp.Attributes.Pivot = new System.Drawing.PointF(100, 20);
+		comp.Attributes.PerformLayout();
+		using var bmp = new System.Drawing.Bitmap(200, 120);
+		using (var g = System.Drawing.Graphics.FromImage(bmp))
+			comp.Attributes.GetType().GetMethod("Render", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+				.Invoke(comp.Attributes, new object?[] { null, g, Grasshopper.GUI.Canvas.GH_CanvasChannel.Objects });
+		using var ms = new MemoryStream();
+		bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+		return ms.ToArray();
+	}
+
+	/// <summary>A .C# component without an icon, which always shows its name.</summary>
+	class IconlessCSharp : CustomCSharpComponent { protected override System.Drawing.Bitmap Icon => null!; }
+
+	[Fact]
+	public void CSharp_IconModeDrawsTheIcon_NameModeTheName()
+	{
+		var name = Face(new IconlessCSharp(), GH_IconDisplayMode.icon);
+		Assert.NotEqual(name, Face(new CustomCSharpComponent(), GH_IconDisplayMode.icon));
+		Assert.Equal(name, Face(new CustomCSharpComponent(), GH_IconDisplayMode.name));
+	}
+
+	[Fact]
 	public void Python_ClassMyComponentIsCalledWithWiredInputs()
 	{
 		var comp = new CustomPythonComponent();
@@ -153,8 +206,26 @@ public class Script_Instance : GH_ScriptInstance
 		Assert.Equal(new[] { "out", "A" }, made.Params.Output.Select(p => p.Name));
 		Assert.Equal(legacy.Params.Input.Select(p => p.Sources.Single()), made.Params.Input.Select(p => p.Sources.Single()));
 		Assert.Contains(made.Params.Output[1], panel.Sources);
+		Assert.DoesNotContain(legacy.Params.Output[1], panel.Sources);
 		doc.NewSolution(false);
 		Assert.Equal(5.0, Out(made, "A"));
+	}
+
+	[Fact]
+	public void Migrate_CSharp_KeepsAnOutputNamedA()
+	{
+		var legacy = new ScriptComponents.Component_CSNET_Script { CodeInput = "a = x - y;" };
+		legacy.Params.Output[1].NickName = "a";
+		var doc = Doc(legacy, 9, 4);
+		var migrate = new MigrationComponent();
+		doc.AddObject(migrate, false);
+		legacy.Attributes.Selected = true;
+
+		MigrationLogicCSharp.PerformMigration(doc, migrate, "C# Current");
+
+		var made = doc.Objects.OfType<CustomCSharpComponent>().Single();
+		doc.NewSolution(false);
+		Assert.Equal(5.0, Out(made, "a"));
 	}
 
 	/// <summary>A legacy Python script component as Migrate finds it: code in CodeInput, x wired.</summary>
@@ -173,6 +244,9 @@ public class Script_Instance : GH_ScriptInstance
 	{
 		var legacy = new LegacyPythonScript { CodeInput = "b_1 = x * 2\n" };
 		var doc = Doc(legacy, 8);
+		var panel = new GH_Panel();
+		doc.AddObject(panel, false);
+		panel.AddSource(legacy.Params.Output[1]);
 		var migrate = new MigrationComponent();
 		doc.AddObject(migrate, false);
 		legacy.Attributes.Selected = true;
@@ -182,6 +256,7 @@ public class Script_Instance : GH_ScriptInstance
 		var made = doc.Objects.OfType<CustomPythonComponent>().Single();
 		Assert.StartsWith("class MyComponent:\n    def RunScript(self, x):\n        b_1 = x * 2", made.Config.Code);
 		Assert.Equal(new[] { "out", "b_1" }, made.Params.Output.Select(p => p.Name));
+		Assert.Same(made.Params.Output[1], panel.Sources.Single());
 		doc.NewSolution(false);
 		Assert.Equal(16.0, Out(made, "b_1"));
 	}

@@ -254,9 +254,8 @@ namespace Zalbetro.code.Migration
             
             var globalOuts = new List<string>();
             foreach (var p in sourceComp.Params.Output) {
-                // "out" and "a" are left out because "out" is always added first as the fixed
-                // output below, and "a" is dropped.
-                if (p.NickName != "out" && p.NickName != "a") {
+                // "out" is left out because it is always added first as the fixed output below.
+                if (p.NickName != "out") {
                     string safeName = Regex.Replace(ReplaceSubscripts(p.NickName ?? "var"), "[^a-zA-Z0-9_]", "");
                     if (string.IsNullOrEmpty(safeName) || char.IsDigit(safeName[0])) safeName = "out_" + safeName;
                     globalOuts.Add(safeName);
@@ -376,7 +375,7 @@ public class Script_Instance : GH_ScriptInstance
             // 2. Copy Outputs
             for (int i = 0; i < sourceComp.Params.Output.Count; i++) {
                 var oldOutput = sourceComp.Params.Output[i];
-                if (oldOutput.NickName == "out" || oldOutput.NickName == "a") continue;
+                if (oldOutput.NickName == "out") continue;
                 
                 // This sanitising must match the output loop above exactly, or the name lookup
                 // finds nothing and the wires are lost.
@@ -387,8 +386,9 @@ public class Script_Instance : GH_ScriptInstance
                 if (newOutput != null) {
                     newOutput.Description = oldOutput.Description;
                     foreach (var recipient in oldOutput.Recipients.ToList()) {
-                        // Each downstream block gains the new output as an extra source and keeps
-                        // its link to the old one.
+                        // Each downstream block is moved from the old output to the new one, so
+                        // it does not receive data from both.
+                        recipient.RemoveSource(oldOutput);
                         recipient.AddSource(newOutput);
                     }
                 }
@@ -397,8 +397,8 @@ public class Script_Instance : GH_ScriptInstance
             // Register new component and remove old
             targetComp.Attributes.ExpireLayout();
             // The new block is added and the tool block itself (owner) is removed; the selected
-            // legacy block stays in the document. Adding before removing keeps the copied wires
-            // attached while owner is taken out.
+            // legacy block stays in the document, without the downstream links moved above.
+            // Adding before removing keeps the copied wires attached while owner is taken out.
             doc.AddObject(targetComp, false, int.MaxValue);
             doc.RemoveObject(owner, false);
             
