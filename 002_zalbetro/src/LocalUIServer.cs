@@ -147,8 +147,9 @@ namespace zalbetro
                 // Map to file system path
                 string fileSystemPath = Path.Combine(FrontendDirectory, relativePath.Replace('/', '\\'));
                 
-                // Serve config.js dynamically
-                if (relativePath.ToLower() == "config.js")
+                // Serve config.js dynamically, to the UI's own pages only: a page of any other site could
+                // include it as a script and read the credentials
+                if (relativePath.ToLower() == "config.js" && req.UrlReferrer?.Authority == req.Url.Authority)
                 {
                     string jsContent = $"const ZALBETRO_CONFIG = {{\n" +
                                        $"    email: {JsonConvert.ToString(ZalbetroConfig.Instance.Email)},\n" +

@@ -48,7 +48,8 @@ namespace zalbetro
                     string code = request["code"]?.ToString();
 
                     TextWriter originalOut = Console.Out;
-                    Console.SetOut(new StringWriter());
+                    var captured = new StringWriter();
+                    Console.SetOut(captured);
 
                     try
                     {
@@ -56,11 +57,13 @@ namespace zalbetro
                         File.WriteAllText(tempPath, code ?? "", System.Text.Encoding.UTF8);
 
                         // Run it in the RhinoCommon Script Editor
-                        RhinoApp.RunScript($@"-_ScriptEditor _Run ""{tempPath}""", false);
+                        bool ran = RhinoApp.RunScript($@"-_ScriptEditor _Run ""{tempPath}""", false);
 
                         try { File.Delete(tempPath); } catch { }
 
-                        output = "C# OK";
+                        // A failed run answers with the captured console text, which holds the reason
+                        output = ran ? "C# OK" : captured.ToString();
+                        if (!ran) status = "error";
                     }
                     catch (Exception csEx)
                     {
@@ -560,7 +563,7 @@ namespace zalbetro
                                     var msgs = comp.RuntimeMessages(GH_RuntimeMessageLevel.Warning);
                                     if (msgs != null && msgs.Count > 0)
                                     {
-                                        messages.Add($"\"Warning on '{comp.Name}' ({comp.NickName}): {string.Join(" | ", msgs).Replace("\"", "\\\"").Replace("\r", "").Replace("\n", " ")}\"");
+                                        messages.Add(JsonConvert.ToString($"Warning on '{comp.Name}' ({comp.NickName}): {string.Join(" | ", msgs).Replace("\r", "").Replace("\n", " ")}"));
                                     }
                                 }
                                 else if (comp.RuntimeMessageLevel == GH_RuntimeMessageLevel.Error)
@@ -569,7 +572,7 @@ namespace zalbetro
                                     var msgs = comp.RuntimeMessages(GH_RuntimeMessageLevel.Error);
                                     if (msgs != null && msgs.Count > 0)
                                     {
-                                        messages.Add($"\"Error on '{comp.Name}' ({comp.NickName}): {string.Join(" | ", msgs).Replace("\"", "\\\"").Replace("\r", "").Replace("\n", " ")}\"");
+                                        messages.Add(JsonConvert.ToString($"Error on '{comp.Name}' ({comp.NickName}): {string.Join(" | ", msgs).Replace("\r", "").Replace("\n", " ")}"));
                                     }
                                 }
                             }

@@ -187,7 +187,8 @@ namespace zalbetro
             {
                 if (v["code"] != null) {
                     string newCode = (string)v["code"];
-                    newCode = newCode.Replace("\\n", "\n").Replace("\\\\n", "\n");
+                    // "\n" stands for a line break, "\\n" for a \n escape that stays in the code
+                    newCode = System.Text.RegularExpressions.Regex.Replace(newCode, @"\\(\\?)n", m => m.Groups[1].Length > 0 ? "\\n" : "\n");
                     
                     try {
                         var proInfo = comp0.GetType().GetProperty("Code", System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);

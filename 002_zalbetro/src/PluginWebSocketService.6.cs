@@ -138,12 +138,12 @@ namespace zalbetro
                     }
 
                     float y = isMacro ? item.Pivot.Y : tracker[item.Id].Attributes.Pivot.Y;
-                    var outgoingWires = wires.Where(w => w.from == item.Id).OrderBy(w => w.fromPort).ToList();
+                    var outgoingWires = wires.Where(w => w.from == item.Id && (isMacro ? items.Any(x => x.Id == w.to) : tracker.ContainsKey(w.to))).OrderBy(w => w.fromPort).ToList();
                     
                     if (outgoingWires.Count > 0)
                     {
-                        // Only the wire from the lowest output port steers the node. Any other
-                        // outgoing wires are ignored for alignment.
+                        // Only the wire from the lowest output port to a node of this layout steers
+                        // the node. Any other outgoing wires are ignored for alignment.
                         var wire = outgoingWires[0];
                         float targetGripY = 0f;
 

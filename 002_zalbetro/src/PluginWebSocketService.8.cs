@@ -116,7 +116,7 @@ namespace zalbetro
                     // parameter branches, so they get their own C line instead.
                     if (obj is GH_NumberSlider sl)
                     {
-                        sb.AppendLine($"C {shortName} | val={sl.CurrentValue}, min={sl.Slider.Minimum}, max={sl.Slider.Maximum}, d={sl.Slider.DecimalPlaces}");
+                        sb.AppendLine(FormattableString.Invariant($"C {shortName} | val={sl.CurrentValue}, min={sl.Slider.Minimum}, max={sl.Slider.Maximum}, d={sl.Slider.DecimalPlaces}"));
                     }
                     else if (obj is GH_Panel pan)
                     {
@@ -148,11 +148,11 @@ namespace zalbetro
                                 var data = param.VolatileData.AllData(true).Cast<IGH_Goo>().FirstOrDefault();
                                 if (data != null)
                                 {
-                                    if (data is GH_Number ghn) attributes.Add($"val={ghn.Value}");
+                                    if (data is GH_Number ghn) attributes.Add(FormattableString.Invariant($"val={ghn.Value}"));
                                     else if (data is GH_Integer ghi) attributes.Add($"val={ghi.Value}");
                                     else if (data is GH_String ghs) attributes.Add($"text={ghs.Value}");
-                                    else if (data is GH_Point ghp) attributes.Add($"val={ghp.Value.X},{ghp.Value.Y},{ghp.Value.Z}");
-                                    else if (data is GH_Vector ghv) attributes.Add($"val={ghv.Value.X},{ghv.Value.Y},{ghv.Value.Z}");
+                                    else if (data is GH_Point ghp) attributes.Add(FormattableString.Invariant($"val={ghp.Value.X},{ghp.Value.Y},{ghp.Value.Z}"));
+                                    else if (data is GH_Vector ghv) attributes.Add(FormattableString.Invariant($"val={ghv.Value.X},{ghv.Value.Y},{ghv.Value.Z}"));
                                     else if (data is GH_Boolean ghb) attributes.Add($"val={ghb.Value.ToString().ToLower()}");
                                 }
                             }
@@ -185,11 +185,11 @@ namespace zalbetro
                             var data = gparam.VolatileData.AllData(true).Cast<IGH_Goo>().FirstOrDefault();
                             if (data != null)
                             {
-                                if (data is GH_Number ghn) attributes.Add($"val={ghn.Value}");
+                                if (data is GH_Number ghn) attributes.Add(FormattableString.Invariant($"val={ghn.Value}"));
                                 else if (data is GH_Integer ghi) attributes.Add($"val={ghi.Value}");
                                 else if (data is GH_String ghs) attributes.Add($"text={ghs.Value}");
-                                else if (data is GH_Point ghp) attributes.Add($"val={ghp.Value.X},{ghp.Value.Y},{ghp.Value.Z}");
-                                else if (data is GH_Vector ghv) attributes.Add($"val={ghv.Value.X},{ghv.Value.Y},{ghv.Value.Z}");
+                                else if (data is GH_Point ghp) attributes.Add(FormattableString.Invariant($"val={ghp.Value.X},{ghp.Value.Y},{ghp.Value.Z}"));
+                                else if (data is GH_Vector ghv) attributes.Add(FormattableString.Invariant($"val={ghv.Value.X},{ghv.Value.Y},{ghv.Value.Z}"));
                                 else if (data is GH_Boolean ghb) attributes.Add($"val={ghb.Value.ToString().ToLower()}");
                             }
                         }

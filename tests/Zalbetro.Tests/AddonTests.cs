@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -108,7 +109,8 @@ public class AddonTests(AddonFixture fx) : IClassFixture<AddonFixture>
 		Host.Current.OnUi(() => doc.AddObject(new GH_Group { NickName = "Inputs" }, false));
 		string url = $"http://127.0.0.1:{LocalUIServer.CurrentPort}/";
 		Assert.Contains("<script src=\"app.js\">", Http.GetStringAsync(url).Result);
-		Assert.Contains($"session_id: \"{ZalbetroConfig.Instance.SessionId}\"", Http.GetStringAsync(url + "config.js").Result);
+		using var config = new HttpRequestMessage(HttpMethod.Get, url + "config.js") { Headers = { Referrer = new Uri(url + "index.html") } };
+		Assert.Contains($"session_id: \"{ZalbetroConfig.Instance.SessionId}\"", Http.SendAsync(config).Result.Content.ReadAsStringAsync().Result);
 		Assert.Equal("[\"Inputs\"]", Http.GetStringAsync(url + "api/groups").Result);
 		using var js = Http.GetAsync(url + "app.js?t=1").Result;
 		Assert.Equal("application/javascript", js.Content.Headers.ContentType!.MediaType);
@@ -165,6 +167,9 @@ public class AddonTests(AddonFixture fx) : IClassFixture<AddonFixture>
 		var reply = fx.Ask("execute_csharp", new { code = "using Rhino;\nRhinoDoc.ActiveDoc.Objects.AddPoint(new Rhino.Geometry.Point3d(7, 8, 9));" });
 		Assert.Equal("C# OK", (string?)reply["message"]);
 		Assert.Contains(Host.Current.OnUi(() => Rhino.RhinoDoc.ActiveDoc.Objects.ToList()), o => o.Geometry.GetBoundingBox(true).Min.Z == 9);
+		var failed = fx.Ask("execute_csharp", new { code = "undefinedThing();" });
+		Assert.Equal("error", (string?)failed["status"]);
+		Assert.Contains("undefinedThing", (string?)failed["message"]);
 	}
 
 	[Fact]
@@ -194,6 +199,42 @@ public class AddonTests(AddonFixture fx) : IClassFixture<AddonFixture>
 
 		var fatal = JObject.Parse((string)fx.Ask("build_shorthand")["message"]!);
 		Assert.Equal("Fatal", (string?)fatal["errors"]![0]!["type"]);
+	}
+
+	[Fact]
+	public void Shorthand_WiresOntoAnObjectAlreadyOnTheCanvas()
+	{
+		var doc = fx.NewDocument();
+		var pt = (string)JObject.Parse((string)fx.Ask("build_shorthand", new { shorthand = "N pt|Construct Point|Vector|Point" })["message"]!)["spawned_guids"]![0]!;
+		var onto = fx.Ask("build_shorthand", new { shorthand = $"N s|Number Slider\nN {pt}|Construct Point|Vector|Point\nW s.o0>{pt}.i1" });
+		Assert.Equal("success", (string?)onto["status"]);
+		Assert.Equal(1, Host.Current.OnUi(() => ((IGH_Component)doc.FindObject(new Guid(pt), false)).Params.Input[1].SourceCount));
+	}
+
+	[Fact]
+	public void ExamineCanvas_AnswersJson_WhateverTheNicknames()
+	{
+		var doc = fx.NewDocument();
+		fx.Ask("build_shorthand", new { shorthand = "N e|Number|Params|Primitive\nN q|Construct Point|Vector|Point\nW e.o0>q.i0" });
+		Host.Current.OnUi(() => { doc.Objects.OfType<IGH_Component>().Single().NickName = "C:\\pts \"q\""; doc.NewSolution(false); return true; });
+		var report = JObject.Parse((string)fx.Ask("examine_canvas")["message"]!);
+		Assert.Equal("Warning on 'Construct Point' (C:\\pts \"q\"): Input parameter X failed to collect data", (string?)report["detailed_messages"]![0]);
+	}
+
+	[Fact]
+	public void ReverseEngineer_WritesNumbersWithADecimalPoint_UnderADecimalCommaCulture()
+	{
+		fx.NewDocument();
+		var culture = Host.Current.OnUi(() => Thread.CurrentThread.CurrentCulture);
+		Host.Current.OnUi(() => Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE"));
+		try
+		{
+			var guids = JObject.Parse((string)fx.Ask("build_shorthand", new { shorthand = "N s|Number Slider\nC s|min=0,max=10,val=2.5,d=1\nN n|Number|Params|Primitive\nC n|val=0.5" })["message"]!)["spawned_guids"];
+			var text = (string)fx.Ask("reverse_engineer", new { guids })["message"]!;
+			Assert.Contains("| val=2.5, min=0, max=10, d=1", text);
+			Assert.Contains("| val=0.5", text);
+		}
+		finally { Host.Current.OnUi(() => Thread.CurrentThread.CurrentCulture = culture); }
 	}
 
 	[Fact]
