@@ -78,7 +78,7 @@ namespace zalbetro
                     slider.Slider.Type = d == 0 ? Grasshopper.GUI.Base.GH_SliderAccuracy.Integer : Grasshopper.GUI.Base.GH_SliderAccuracy.Float;
                     slider.Slider.Minimum = (decimal)(v["min"] ?? 0d);
                     slider.Slider.Maximum = (decimal)(v["max"] ?? 10d);
-                    slider.SetSliderValue(decimal.Parse((v["val"] ?? "0.5").ToString()));
+                    slider.SetSliderValue((decimal)(v["val"] ?? 0.5m));
                 } catch {}
             }
             else if (obj is Grasshopper.Kernel.Special.GH_Panel panel)

@@ -222,9 +222,9 @@ public class AddonTests(AddonFixture fx) : IClassFixture<AddonFixture>
 	}
 
 	[Fact]
-	public void ReverseEngineer_WritesNumbersWithADecimalPoint_UnderADecimalCommaCulture()
+	public void Shorthand_ReadsAndWritesNumbersWithADecimalPoint_UnderADecimalCommaCulture()
 	{
-		fx.NewDocument();
+		var doc = fx.NewDocument();
 		var culture = Host.Current.OnUi(() => Thread.CurrentThread.CurrentCulture);
 		Host.Current.OnUi(() => Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE"));
 		try
@@ -233,6 +233,8 @@ public class AddonTests(AddonFixture fx) : IClassFixture<AddonFixture>
 			var text = (string)fx.Ask("reverse_engineer", new { guids })["message"]!;
 			Assert.Contains("| val=2.5, min=0, max=10, d=1", text);
 			Assert.Contains("| val=0.5", text);
+			fx.Ask("build_shorthand", new { shorthand = "N h|Number Slider\nC h|min=0,max=10" });
+			Assert.Equal(0.5m, Host.Current.OnUi(() => doc.Objects.OfType<GH_NumberSlider>().Single(o => o.NickName == "h").CurrentValue));
 		}
 		finally { Host.Current.OnUi(() => Thread.CurrentThread.CurrentCulture = culture); }
 	}
