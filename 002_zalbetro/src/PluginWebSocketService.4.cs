@@ -78,7 +78,7 @@ namespace zalbetro
                     slider.Slider.Type = d == 0 ? Grasshopper.GUI.Base.GH_SliderAccuracy.Integer : Grasshopper.GUI.Base.GH_SliderAccuracy.Float;
                     slider.Slider.Minimum = (decimal)(v["min"] ?? 0d);
                     slider.Slider.Maximum = (decimal)(v["max"] ?? 10d);
-                    slider.SetSliderValue(decimal.Parse((v["val"] ?? "0.5").ToString()));
+                    slider.SetSliderValue((decimal)(v["val"] ?? 0.5m));
                 } catch {}
             }
             else if (obj is Grasshopper.Kernel.Special.GH_Panel panel)
@@ -187,7 +187,8 @@ namespace zalbetro
             {
                 if (v["code"] != null) {
                     string newCode = (string)v["code"];
-                    newCode = newCode.Replace("\\n", "\n").Replace("\\\\n", "\n");
+                    // "\n" stands for a line break, "\\n" for a \n escape that stays in the code
+                    newCode = System.Text.RegularExpressions.Regex.Replace(newCode, @"\\(\\?)n", m => m.Groups[1].Length > 0 ? "\\n" : "\n");
                     
                     try {
                         var proInfo = comp0.GetType().GetProperty("Code", System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
