@@ -416,14 +416,13 @@ namespace zalbetro.UI
                                 if (System.IO.File.Exists(legacyFile)) System.IO.File.Delete(legacyFile);
                             }
                         }
-
-                        _instance.BroadcastRules();
                     }
                     catch (Exception ex)
                     {
                         RhinoApp.WriteLine("Failed to delete rule: " + ex.Message);
-                        _instance.BroadcastRules();
                     }
+                    // Sent whether or not the delete worked, so the page shows the rules as they are.
+                    _instance.BroadcastRules();
                 }
                 else if (title.StartsWith("zalbetro-request-rules|"))
                 {
