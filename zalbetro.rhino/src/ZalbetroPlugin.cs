@@ -35,8 +35,6 @@ namespace zalbetro
 
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
-            Type panelType = typeof(ZalbetroPanel);
-
             // Retrieve the panel icon from embedded resources
             Icon customIcon = null;
             // A missing or unreadable icon only logs; the panel is still registered, with a null
@@ -73,7 +71,7 @@ namespace zalbetro
             }
 
             // Register panel in the standard Rhino Sidebar under category "zalbetro.rhino"
-            Panels.RegisterPanel(this, panelType, "zalbetro.rhino", customIcon);
+            Panels.RegisterPanel(this, typeof(ZalbetroPanel), "zalbetro.rhino", customIcon);
 
             // Open the panel on the first idle cycle
             RhinoApp.Idle += OnRhinoIdle;
