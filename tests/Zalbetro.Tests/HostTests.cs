@@ -103,7 +103,7 @@ public sealed class HostFixture : IDisposable
 public class HostTests(HostFixture fx)
 {
 	[Fact]
-	public void H1_LoadOutsideRhinoStartsNothing()
+	public void LoadOutsideRhinoStartsNothing()
 	{
 		// The test process is not named Rhino…: the plug-in loads, its commands answer, no server starts.
 		Assert.False(fx.ServerAfterLoad);
@@ -111,7 +111,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void H2_ZalbetroOnStartsServerAndUserFolder()
+	public void ZalbetroOnStartsServerAndUserFolder()
 	{
 		fx.Host.Run("ZalbetroOff");
 		if (Directory.Exists(fx.UserDir)) Directory.Delete(fx.UserDir, true);
@@ -131,7 +131,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void H3_ZalbetroOffStopsServer()
+	public void ZalbetroOffStopsServer()
 	{
 		fx.On();
 		var port = (int)fx.Info()["port"]!;
@@ -155,7 +155,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void H4_ZalbetroCommandOptions()
+	public void ZalbetroCommandOptions()
 	{
 		fx.On();
 		Assert.True(fx.Host.Run("Zalbetro Off"));
@@ -173,7 +173,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void H5_ZalbetroFolderCreatesUserFolder()
+	public void ZalbetroFolderCreatesUserFolder()
 	{
 		// No explorer.exe here: its start fails and the command still creates the folder and succeeds.
 		if (Directory.Exists(fx.UserDir)) Directory.Delete(fx.UserDir, true);
@@ -182,7 +182,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void H6_HealthCallTokenAndPaths()
+	public void HealthCallTokenAndPaths()
 	{
 		fx.On();
 		Assert.True((bool)fx.Send("/health", null).body["ok"]!);
@@ -203,7 +203,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void H6_ReloadAndChangedEngineFile()
+	public void ReloadAndChangedEngineFile()
 	{
 		fx.On();
 		var gen = fx.Generation();
@@ -219,7 +219,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void H6_TimeoutBusyAndLateResult()
+	public void TimeoutBusyAndLateResult()
 	{
 		fx.On();
 		// A long computation holds the UI thread.
@@ -237,7 +237,7 @@ public class HostTests(HostFixture fx)
 		var busy = fx.Call("memory", new { action = "list" }, 30);
 		Assert.StartsWith("busy: earlier 'memory' still running", HostFixture.Text(busy));
 
-		// H7: the host answers a status query without the UI thread.
+		// The host answers a status query without the UI thread.
 		var status = fx.Call("query", new { scope = "status" });
 		Assert.True((bool)status["ok"]!);
 		Assert.Contains("; busy: 'memory' running for", HostFixture.Text(status));
@@ -252,7 +252,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void E1_MemoryEveryAction()
+	public void MemoryEveryAction()
 	{
 		fx.On();
 		string Do(object args, bool ok = true)
@@ -287,7 +287,7 @@ public class HostTests(HostFixture fx)
 	}
 
 	[Fact]
-	public void E1_MemoryErrorPaths()
+	public void MemoryErrorPaths()
 	{
 		fx.On();
 		string Fail(object args)
