@@ -236,18 +236,18 @@ internal static class DialogProbe
         foreach (var h in ms) Close(h);
         // WM_CLOSE only REQUESTS: a dialog can hold out (a confirmation with two clicks).
         // Wait for them to actually go; survivors are reported, never faked as closed.
-        var gone = new List<string>();
+        var stillOpen = new List<string>();
         // Polls at most 10 × 150 ms, about 1.5 s in total.
         for (int i = 0; i < 10; i++)
         {
             Thread.Sleep(150);
             // A destroyed or hidden window counts as gone.
-            gone = ms.Where(h => IsWindow(h) && IsWindowVisible(h)).Select(Text).ToList();
-            if (gone.Count == 0) break;
+            stillOpen = ms.Where(h => IsWindow(h) && IsWindowVisible(h)).Select(Text).ToList();
+            if (stillOpen.Count == 0) break;
         }
-        return gone.Count == 0
+        return stillOpen.Count == 0
             ? $"closed {ms.Count} dialog(s): " + string.Join(", ", titles)
             : $"asked {ms.Count} dialog(s) to close; still open: " +
-              string.Join(", ", gone) + " — ask the user to answer it in Rhino";
+              string.Join(", ", stillOpen) + " — ask the user to answer it in Rhino";
     }
 }
