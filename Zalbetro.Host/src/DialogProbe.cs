@@ -156,7 +156,7 @@ internal static class DialogProbe
         }
     }
 
-    static string Describe1(nint h)
+    static string DescribeDialog(nint h)
     {
         var title = Text(h);
         var kids = ChildTexts(h);
@@ -181,7 +181,7 @@ internal static class DialogProbe
         try
         {
             var ms = Modals();
-            return ms.Count == 0 ? null : "Modal dialog open: " + string.Join(" ; ", ms.Select(Describe1));
+            return ms.Count == 0 ? null : "Modal dialog open: " + string.Join(" ; ", ms.Select(DescribeDialog));
         }
         catch (Exception ex) { return "dialog probe failed: " + ex.Message; }
     }
