@@ -52,7 +52,7 @@ internal static class DialogProbe
     /// </summary>
     static string Text(nint h) { var b = new StringBuilder(512); InternalGetWindowText(h, b, 512); return b.ToString(); }
     static string Cls(nint h) { var b = new StringBuilder(128); GetClassName(h, b, 128); return b.ToString(); }
-    static nint Main()
+    static nint MainWindow()
     {
         if (MainHandle != IntPtr.Zero && IsWindow(MainHandle)) return MainHandle;
         try { return System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle; }
@@ -68,7 +68,7 @@ internal static class DialogProbe
         // Only windows of this process count; other applications' dialogs are never listed or
         // closed.
         var me = (uint)Environment.ProcessId;
-        var main = Main();
+        var main = MainWindow();
 
         EnumWindows((nint h, nint l) =>
         {
