@@ -202,24 +202,24 @@ internal static class DialogProbe
     /// read before closing and reported.</summary>
     public static string? AutoDismiss()
     {
-        var have = new List<string>();
+        var titleParts = new List<string>();
         try
         {
             // The config is read on every call. A missing or unparsable file, or an auto_dismiss
             // that is not an array, falls back to the default title. An empty array dismisses
             // nothing.
             var cfg = JsonNode.Parse(File.ReadAllText(Path.Combine(Server.AppDir, "config.json"))) as JsonObject;
-            if (cfg?["auto_dismiss"] is JsonArray a) foreach (var x in a) have.Add((string)x!);
-            else have.Add("Karamba3D compatibility problem");
+            if (cfg?["auto_dismiss"] is JsonArray a) foreach (var x in a) titleParts.Add((string)x!);
+            else titleParts.Add("Karamba3D compatibility problem");
         }
-        catch { have.Add("Karamba3D compatibility problem"); }
+        catch { titleParts.Add("Karamba3D compatibility problem"); }
 
         var closed = new List<string>();
         foreach (var m in Modals())
         {
             var t = Text(m);
             // A case-insensitive substring of the title is enough to match.
-            if (!have.Any(x => t.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
+            if (!titleParts.Any(x => t.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
             Close(m);
             closed.Add(t);
         }
