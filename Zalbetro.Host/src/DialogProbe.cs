@@ -193,7 +193,7 @@ internal static class DialogProbe
     static void Close(nint h)
     {
         // Dialog boxes get IDCANCEL first; every window then gets WM_CLOSE.
-        if (Cls(h) == "#32770") PostMessage(h, WM_COMMAND, (nint)IDCANCEL, IntPtr.Zero);
+        if (Cls(h) == "#32770") PostMessage(h, WM_COMMAND, IDCANCEL, IntPtr.Zero);
         PostMessage(h, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
     }
 
