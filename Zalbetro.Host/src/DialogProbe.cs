@@ -30,17 +30,17 @@ internal static class DialogProbe
     const int IDCANCEL = 2;
     const uint GW_OWNER = 4;
 
-    [DllImport("user32.dll", EntryPoint = "EnumWindows")] static extern bool EnumWindows(EnumProc cb, nint l);
-    [DllImport("user32.dll", EntryPoint = "EnumChildWindows")] static extern bool EnumChildWindows(nint parent, EnumProc cb, nint l);
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")] static extern uint GetWindowThreadProcessId(nint h, out uint pid);
-    [DllImport("user32.dll", EntryPoint = "IsWindowVisible")] static extern bool IsWindowVisible(nint h);
-    [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")] static extern bool IsWindowEnabled(nint h);
-    [DllImport("user32.dll", EntryPoint = "IsWindow")] static extern bool IsWindow(nint h);
-    [DllImport("user32.dll", EntryPoint = "InternalGetWindowText", CharSet = CharSet.Unicode)] static extern int InternalGetWindowText(nint h, StringBuilder s, int n);
-    [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)] static extern int GetClassName(nint h, StringBuilder s, int n);
-    [DllImport("user32.dll", EntryPoint = "GetLastActivePopup")] static extern nint GetLastActivePopup(nint h);
-    [DllImport("user32.dll", EntryPoint = "GetWindow")] static extern nint GetWindow(nint h, uint cmd);
-    [DllImport("user32.dll", EntryPoint = "PostMessage")] static extern bool PostMessage(nint h, uint msg, nint w, nint l);
+    [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc cb, nint l);
+    [DllImport("user32.dll")] static extern bool EnumChildWindows(nint parent, EnumProc cb, nint l);
+    [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(nint h, out uint pid);
+    [DllImport("user32.dll")] static extern bool IsWindowVisible(nint h);
+    [DllImport("user32.dll")] static extern bool IsWindowEnabled(nint h);
+    [DllImport("user32.dll")] static extern bool IsWindow(nint h);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int InternalGetWindowText(nint h, StringBuilder s, int n);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(nint h, StringBuilder s, int n);
+    [DllImport("user32.dll")] static extern nint GetLastActivePopup(nint h);
+    [DllImport("user32.dll")] static extern nint GetWindow(nint h, uint cmd);
+    [DllImport("user32.dll")] static extern bool PostMessage(nint h, uint msg, nint w, nint l);
 
     /// <summary>The host's main window when known; otherwise the process main window is used.</summary>
     public static nint MainHandle;
