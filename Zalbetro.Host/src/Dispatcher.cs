@@ -163,18 +163,18 @@ internal static class Dispatcher
         }
 
         // Results of earlier timed-out calls are prepended to this reply.
-        var res2 = AttachLate(p.Result!);
-        if (autoLog.Count == 0) return res2;
+        var reply = AttachLate(p.Result!);
+        if (autoLog.Count == 0) return reply;
         try
         {
             // Append to the reply's text field instead of splicing the JSON string.
-            var obj = JsonNode.Parse(res2) as JsonObject;
+            var obj = JsonNode.Parse(reply) as JsonObject;
             // If the reply is not a JSON object with a text field, it is returned unchanged and
             // the auto-dismiss log is dropped.
             obj!["text"] = (string)obj["text"]! + "\n(" + string.Join("; ", autoLog) + ")";
             return obj.ToJsonString();
         }
-        catch { return res2; }
+        catch { return reply; }
     }
 
     /// <summary>
