@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Windows.Automation;
 using System.Windows.Forms;
 using Grasshopper;
 using Grasshopper.GUI.Canvas;

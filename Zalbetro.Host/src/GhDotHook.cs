@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Windows.Automation;
 using System.Windows.Forms;
 using Rhino;
 
@@ -53,5 +52,3 @@ internal static class GhDotHook
         }
     }
 }
-
-#pragma warning restore CA1416
