@@ -30,17 +30,17 @@ internal static class DialogProbe
     const int IDCANCEL = 2;
     const uint GW_OWNER = 4;
 
-    [DllImport("user32.dll", EntryPoint = "EnumWindows")] static extern bool EnumWindows(EnumProc cb, nint l);
-    [DllImport("user32.dll", EntryPoint = "EnumChildWindows")] static extern bool EnumChildWindows(nint parent, EnumProc cb, nint l);
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")] static extern uint GetWindowThreadProcessId(nint h, out uint pid);
-    [DllImport("user32.dll", EntryPoint = "IsWindowVisible")] static extern bool IsWindowVisible(nint h);
-    [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")] static extern bool IsWindowEnabled(nint h);
-    [DllImport("user32.dll", EntryPoint = "IsWindow")] static extern bool IsWindow(nint h);
-    [DllImport("user32.dll", EntryPoint = "InternalGetWindowText", CharSet = CharSet.Unicode)] static extern int InternalGetWindowText(nint h, StringBuilder s, int n);
-    [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)] static extern int GetClassName(nint h, StringBuilder s, int n);
-    [DllImport("user32.dll", EntryPoint = "GetLastActivePopup")] static extern nint GetLastActivePopup(nint h);
-    [DllImport("user32.dll", EntryPoint = "GetWindow")] static extern nint GetWindow(nint h, uint cmd);
-    [DllImport("user32.dll", EntryPoint = "PostMessage")] static extern bool PostMessage(nint h, uint msg, nint w, nint l);
+    [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc cb, nint l);
+    [DllImport("user32.dll")] static extern bool EnumChildWindows(nint parent, EnumProc cb, nint l);
+    [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(nint h, out uint pid);
+    [DllImport("user32.dll")] static extern bool IsWindowVisible(nint h);
+    [DllImport("user32.dll")] static extern bool IsWindowEnabled(nint h);
+    [DllImport("user32.dll")] static extern bool IsWindow(nint h);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int InternalGetWindowText(nint h, StringBuilder s, int n);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(nint h, StringBuilder s, int n);
+    [DllImport("user32.dll")] static extern nint GetLastActivePopup(nint h);
+    [DllImport("user32.dll")] static extern nint GetWindow(nint h, uint cmd);
+    [DllImport("user32.dll")] static extern bool PostMessage(nint h, uint msg, nint w, nint l);
 
     /// <summary>The host's main window when known; otherwise the process main window is used.</summary>
     public static nint MainHandle;
@@ -52,7 +52,7 @@ internal static class DialogProbe
     /// </summary>
     static string Text(nint h) { var b = new StringBuilder(512); InternalGetWindowText(h, b, 512); return b.ToString(); }
     static string Cls(nint h) { var b = new StringBuilder(128); GetClassName(h, b, 128); return b.ToString(); }
-    static nint Main()
+    static nint MainWindow()
     {
         if (MainHandle != IntPtr.Zero && IsWindow(MainHandle)) return MainHandle;
         try { return System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle; }
@@ -68,7 +68,7 @@ internal static class DialogProbe
         // Only windows of this process count; other applications' dialogs are never listed or
         // closed.
         var me = (uint)Environment.ProcessId;
-        var main = Main();
+        var main = MainWindow();
 
         EnumWindows((nint h, nint l) =>
         {
@@ -156,7 +156,7 @@ internal static class DialogProbe
         }
     }
 
-    static string Describe1(nint h)
+    static string DescribeDialog(nint h)
     {
         var title = Text(h);
         var kids = ChildTexts(h);
@@ -181,7 +181,7 @@ internal static class DialogProbe
         try
         {
             var ms = Modals();
-            return ms.Count == 0 ? null : "Modal dialog open: " + string.Join(" ; ", ms.Select(Describe1));
+            return ms.Count == 0 ? null : "Modal dialog open: " + string.Join(" ; ", ms.Select(DescribeDialog));
         }
         catch (Exception ex) { return "dialog probe failed: " + ex.Message; }
     }
@@ -193,7 +193,7 @@ internal static class DialogProbe
     static void Close(nint h)
     {
         // Dialog boxes get IDCANCEL first; every window then gets WM_CLOSE.
-        if (Cls(h) == "#32770") PostMessage(h, WM_COMMAND, (nint)IDCANCEL, IntPtr.Zero);
+        if (Cls(h) == "#32770") PostMessage(h, WM_COMMAND, IDCANCEL, IntPtr.Zero);
         PostMessage(h, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
     }
 
@@ -202,24 +202,24 @@ internal static class DialogProbe
     /// read before closing and reported.</summary>
     public static string? AutoDismiss()
     {
-        var have = new List<string>();
+        var titleParts = new List<string>();
         try
         {
             // The config is read on every call. A missing or unparsable file, or an auto_dismiss
             // that is not an array, falls back to the default title. An empty array dismisses
             // nothing.
             var cfg = JsonNode.Parse(File.ReadAllText(Path.Combine(Server.AppDir, "config.json"))) as JsonObject;
-            if (cfg?["auto_dismiss"] is JsonArray a) foreach (var x in a) have.Add((string)x!);
-            else have.Add("Karamba3D compatibility problem");
+            if (cfg?["auto_dismiss"] is JsonArray a) foreach (var x in a) titleParts.Add((string)x!);
+            else titleParts.Add("Karamba3D compatibility problem");
         }
-        catch { have.Add("Karamba3D compatibility problem"); }
+        catch { titleParts.Add("Karamba3D compatibility problem"); }
 
         var closed = new List<string>();
         foreach (var m in Modals())
         {
             var t = Text(m);
             // A case-insensitive substring of the title is enough to match.
-            if (!have.Any(x => t.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
+            if (!titleParts.Any(x => t.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
             Close(m);
             closed.Add(t);
         }
@@ -236,18 +236,18 @@ internal static class DialogProbe
         foreach (var h in ms) Close(h);
         // WM_CLOSE only REQUESTS: a dialog can hold out (a confirmation with two clicks).
         // Wait for them to actually go; survivors are reported, never faked as closed.
-        var gone = new List<string>();
+        var stillOpen = new List<string>();
         // Polls at most 10 × 150 ms, about 1.5 s in total.
         for (int i = 0; i < 10; i++)
         {
             Thread.Sleep(150);
             // A destroyed or hidden window counts as gone.
-            gone = ms.Where(h => IsWindow(h) && IsWindowVisible(h)).Select(Text).ToList();
-            if (gone.Count == 0) break;
+            stillOpen = ms.Where(h => IsWindow(h) && IsWindowVisible(h)).Select(Text).ToList();
+            if (stillOpen.Count == 0) break;
         }
-        return gone.Count == 0
+        return stillOpen.Count == 0
             ? $"closed {ms.Count} dialog(s): " + string.Join(", ", titles)
             : $"asked {ms.Count} dialog(s) to close; still open: " +
-              string.Join(", ", gone) + " — ask the user to answer it in Rhino";
+              string.Join(", ", stillOpen) + " — ask the user to answer it in Rhino";
     }
 }
