@@ -31,7 +31,7 @@ namespace Zalbetro.code
         /// <summary>The code as the engine reads and sets it; set, the ports follow it as the editor's SAVE does.</summary>
         public string Code { get => Config.Code; set { Config.Code = value; SyncParamsFromCode(); ApplyVisibility(); } }
 
-        public string _lastConsoleOutput { get; set; } = "";
+        public string LastConsoleOutput { get; set; } = "";
 
         public CustomCSharpComponent()
           : base(".C#", ".C#", "A custom C# scriptable node using Monaco Editor and RhinoCode.", "Zalbetro.Code", "Script")
@@ -318,7 +318,7 @@ public class Script_Instance : GH_ScriptInstance
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             // The text is reset before each run because ExecuteCSharp only appends to it.
-            _lastConsoleOutput = "";
+            LastConsoleOutput = "";
             if (string.IsNullOrWhiteSpace(Config.Code)) return;
 
             // Console is redirected so Print and Console.WriteLine calls inside the script are
@@ -342,27 +342,27 @@ public class Script_Instance : GH_ScriptInstance
             {
                 // Text captured through Console goes first, followed by whatever ExecuteCSharp
                 // appended from the RunContext streams and error reports.
-                if (string.IsNullOrEmpty(_lastConsoleOutput))
-                    _lastConsoleOutput = consoleOutput;
+                if (string.IsNullOrEmpty(LastConsoleOutput))
+                    LastConsoleOutput = consoleOutput;
                 else
-                    _lastConsoleOutput = consoleOutput + "\n" + _lastConsoleOutput;
+                    LastConsoleOutput = consoleOutput + "\n" + LastConsoleOutput;
             }
 
             // Also capture any Grasshopper Runtime Messages (Errors & Warnings)
             if (RuntimeMessages(GH_RuntimeMessageLevel.Error).Count > 0)
             {
-                 _lastConsoleOutput += "\n[ERRORS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Error));
+                 LastConsoleOutput += "\n[ERRORS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Error));
             }
             if (RuntimeMessages(GH_RuntimeMessageLevel.Warning).Count > 0)
             {
-                 _lastConsoleOutput += "\n[WARNINGS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+                 LastConsoleOutput += "\n[WARNINGS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Warning));
             }
 
             // Cleanup empty or whitespace-only output
-            _lastConsoleOutput = _lastConsoleOutput.Trim();
-            if (string.IsNullOrEmpty(_lastConsoleOutput))
+            LastConsoleOutput = LastConsoleOutput.Trim();
+            if (string.IsNullOrEmpty(LastConsoleOutput))
             {
-                _lastConsoleOutput = "Execution Successful. (No console output)";
+                LastConsoleOutput = "Execution Successful. (No console output)";
             }
 
             // "out" is located by name because its position depends on the configured output
@@ -370,7 +370,7 @@ public class Script_Instance : GH_ScriptInstance
             int outIndex = Params.Output.FindIndex(p => p.Name == "out");
             if (outIndex >= 0)
             {
-                DA.SetData(outIndex, _lastConsoleOutput);
+                DA.SetData(outIndex, LastConsoleOutput);
             }
         }
 
@@ -661,7 +661,7 @@ var __instance = new Script_Instance();
                         string output = reader.ReadToEnd();
                         if (!string.IsNullOrEmpty(output))
                         {
-                            _lastConsoleOutput += output;
+                            LastConsoleOutput += output;
                         }
                     }
                 
@@ -675,7 +675,7 @@ var __instance = new Script_Instance();
                             // Anything the script wrote to the error stream is treated as an
                             // error, both as a runtime message and in the console text.
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"C# Script Error:\n{errOutput}");
-                            _lastConsoleOutput += $"\n[C# ERROR]\n{errOutput}";
+                            LastConsoleOutput += $"\n[C# ERROR]\n{errOutput}";
                         }
                     }
                 }
@@ -694,7 +694,7 @@ var __instance = new Script_Instance();
                     }
                 }
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"C# Execution Error: {errMsg}");
-                _lastConsoleOutput += $"\n[C# EXECUTION ERROR]\n{errMsg}";
+                LastConsoleOutput += $"\n[C# EXECUTION ERROR]\n{errMsg}";
             }
         }
 

@@ -28,7 +28,7 @@ namespace Zalbetro.code
 
         /// <summary>The code as the engine reads and sets it; set, the ports follow it as the editor's SAVE does.</summary>
         public string Code { get => Config.Code; set { Config.Code = value; SyncParamsFromCode(); ApplyVisibility(); } }
-        public string _lastConsoleOutput { get; set; } = "";
+        public string LastConsoleOutput { get; set; } = "";
 
         private static bool _rhinoCodeInitialized = false;
         private string _lastCompiledSource = null;
@@ -274,7 +274,7 @@ namespace Zalbetro.code
         {
             // Reset here and again in ExecutePython; text captured from Console.Out is put in
             // front of whatever the script run collected.
-            _lastConsoleOutput = "";
+            LastConsoleOutput = "";
 
             // Blank code returns before any output is set, so "out" receives nothing rather than
             // the success message.
@@ -300,41 +300,41 @@ namespace Zalbetro.code
             string capturedOut = stringWriter.ToString().Trim();
             if (!string.IsNullOrEmpty(capturedOut))
             {
-                if (string.IsNullOrEmpty(_lastConsoleOutput))
-                    _lastConsoleOutput = capturedOut;
+                if (string.IsNullOrEmpty(LastConsoleOutput))
+                    LastConsoleOutput = capturedOut;
                 else
-                    _lastConsoleOutput = capturedOut + "\n" + _lastConsoleOutput;
+                    LastConsoleOutput = capturedOut + "\n" + LastConsoleOutput;
             }
 
             // Errors and warnings include messages added during ExecutePython, so they must be
             // collected after it returns.
             if (RuntimeMessages(GH_RuntimeMessageLevel.Error).Count > 0)
             {
-                _lastConsoleOutput += "\n[ERRORS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Error));
+                LastConsoleOutput += "\n[ERRORS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Error));
             }
 
             if (RuntimeMessages(GH_RuntimeMessageLevel.Warning).Count > 0)
             {
-                _lastConsoleOutput += "\n[WARNINGS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+                LastConsoleOutput += "\n[WARNINGS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Warning));
             }
 
-            _lastConsoleOutput = _lastConsoleOutput.Trim();
-            if (string.IsNullOrEmpty(_lastConsoleOutput))
+            LastConsoleOutput = LastConsoleOutput.Trim();
+            if (string.IsNullOrEmpty(LastConsoleOutput))
             {
-                _lastConsoleOutput = "Execution Successful. (No console output)";
+                LastConsoleOutput = "Execution Successful. (No console output)";
             }
 
             // Set console output to out
             int outIdx = Params.Output.FindIndex(p => p.Name == "out");
             if (outIdx >= 0)
             {
-                DA.SetData(outIdx, _lastConsoleOutput);
+                DA.SetData(outIdx, LastConsoleOutput);
             }
         }
 
         private void ExecutePython(IGH_DataAccess DA)
         {
-            _lastConsoleOutput = "";
+            LastConsoleOutput = "";
             try
             {
                 var language = RhinoCode.Languages.FirstOrDefault(l => LanguageSpec.Python3.Matches(l.Id));
@@ -566,7 +566,7 @@ except Exception as e:
                         }
                     }
 
-                    // Append stdout and stderr streams to _lastConsoleOutput for the UI panel
+                    // Append stdout and stderr streams to LastConsoleOutput for the UI panel
                     stdoutStream.Position = 0;
                     using (var reader = new StreamReader(stdoutStream, System.Text.Encoding.UTF8))
                     {
@@ -575,7 +575,7 @@ except Exception as e:
                         {
                             // Script stdout is appended after the reset at the start of
                             // ExecutePython, so the console text from this run comes first.
-                            this._lastConsoleOutput += stdContent;
+                            this.LastConsoleOutput += stdContent;
                         }
                     }
                     stderrStream.Position = 0;
@@ -585,7 +585,7 @@ except Exception as e:
                         if (!string.IsNullOrEmpty(errContent))
                         {
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Python Script Error:\n" + errContent);
-                            this._lastConsoleOutput += "\n[PYTHON ERROR]\n" + errContent;
+                            this.LastConsoleOutput += "\n[PYTHON ERROR]\n" + errContent;
                         }
                     }
                 }
@@ -631,7 +631,7 @@ except Exception as e:
                 }
 
                 string exceptionDebug = "\n--- FAILING SCRIPT ---\n" + codeToDisplay;
-                this._lastConsoleOutput += exceptionDebug;
+                this.LastConsoleOutput += exceptionDebug;
             }
         }
 

@@ -62,7 +62,7 @@ namespace Zalbetro.code
 
         private void ConsoleTimer_Tick(object sender, EventArgs e)
         {
-            string currentOut = _component._lastConsoleOutput;
+            string currentOut = _component.LastConsoleOutput;
             if (currentOut != _lastSentConsole)
             {
                 _lastSentConsole = currentOut;

@@ -8,7 +8,7 @@ namespace Zalbetro.code
     /// </summary>
     public interface ICustomScriptComponent
     {
-        string _lastConsoleOutput { get; set; }
+        string LastConsoleOutput { get; set; }
         ComponentConfig Config { get; set; }
         void SyncParamsFromCode();
         void ApplyVisibility();
