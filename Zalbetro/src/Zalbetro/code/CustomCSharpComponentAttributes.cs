@@ -143,20 +143,20 @@ namespace Zalbetro.code
             else
             {
                 // If collapsed, move secondary params to a tiny space on the accordion bar
-                float tinyY_Offset = accordionBarY + 7.5f;
-                // Uses accordionBarY like the Y offset, so collapsed outputs land at the same
+                float parkedInputY = accordionBarY + 7.5f;
+                // Uses accordionBarY like parkedInputY, so collapsed outputs land at the same
                 // height as collapsed inputs.
-                float tinyX_Offset = accordionBarY + 7.5f;
+                float parkedOutputY = accordionBarY + 7.5f;
                 foreach (var param in secondaryInputs)
                 {
-                    param.Attributes.Pivot = new PointF(m_innerBounds.Left, tinyY_Offset);
-                    param.Attributes.Bounds = new RectangleF(m_innerBounds.Left, tinyY_Offset, 1f, 1f);
+                    param.Attributes.Pivot = new PointF(m_innerBounds.Left, parkedInputY);
+                    param.Attributes.Bounds = new RectangleF(m_innerBounds.Left, parkedInputY, 1f, 1f);
                     param.WireDisplay = GH_ParamWireDisplay.hidden;
                 }
                 foreach (var param in secondaryOutputs)
                 {
-                    param.Attributes.Pivot = new PointF(m_innerBounds.Right, tinyX_Offset);
-                    param.Attributes.Bounds = new RectangleF(m_innerBounds.Right, tinyX_Offset, 1f, 1f);
+                    param.Attributes.Pivot = new PointF(m_innerBounds.Right, parkedOutputY);
+                    param.Attributes.Bounds = new RectangleF(m_innerBounds.Right, parkedOutputY, 1f, 1f);
                     param.WireDisplay = GH_ParamWireDisplay.hidden;
 
                     // For each connected component downstream (recipient)...
@@ -253,12 +253,12 @@ namespace Zalbetro.code
 
                 // The centre area runs from the top of the node down to the accordion bar, so its
                 // height follows the taller primary column.
-                float easternLimit = _accordionBounds.Top - m_innerBounds.Top;
+                float iconAreaHeight = _accordionBounds.Top - m_innerBounds.Top;
                 var iconArea = new RectangleF(
                     m_innerBounds.X + (m_innerBounds.Width - (20 + 2)) / 2f,
                     m_innerBounds.Y,
                     20 + 2,
-                    easternLimit
+                    iconAreaHeight
                 );
                 
                 if (!isIconDisplay)
