@@ -810,7 +810,7 @@ var __instance = new Script_Instance();
             {
                 var dlg = new EditorDialog(this)
                 {
-                    Owner = (Eto.Forms.Window)Eto.Forms.Application.Instance.MainForm,
+                    Owner = Eto.Forms.Application.Instance.MainForm,
                     Topmost = true // Make it a floating window that stays above Rhino/Grasshopper
                 };
                 // The editor is opened non-modal, so several editors can be open at once for the

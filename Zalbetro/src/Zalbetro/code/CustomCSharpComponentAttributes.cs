@@ -286,7 +286,7 @@ namespace Zalbetro.code
                     // The name uses a bold 6pt standard font in white so it stands out on the grey
                     // capsule.
                     using var font = new System.Drawing.Font(GH_FontServer.Standard.FontFamily, 6f, FontStyle.Bold);
-                    graphics.DrawString(((GH_InstanceDescription)owner).NickName, font, Brushes.White, iconArea, nameStringFormat);
+                    graphics.DrawString(owner.NickName, font, Brushes.White, iconArea, nameStringFormat);
                 }
 
                 // --- Part 4: ACCORDION BAR (simple text capsule, between sections) ---

@@ -211,7 +211,7 @@ namespace Zalbetro.code
             cap.Dispose();
 
             // Draw Parameter Labels based on Expansion state
-            var brush = (Owner as IGH_PreviewObject)!.Hidden ? Brushes.Gray : Brushes.Black;
+            var brush = comp.Hidden ? Brushes.Gray : Brushes.Black;
             using var format = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
             foreach (var p in comp.Params.Input)
             {

@@ -223,9 +223,9 @@ namespace Zalbetro.code.Migration
                 {
                     RhinoApp.WriteLine("[Zalbetro] Attempting GH_Archive fallback...");
                     GH_Archive archive = new GH_Archive();
-                    // The cast throws if the component is not serializable, and it sits outside
-                    // the try below, so that exception is not caught here.
-                    archive.AppendObject((GH_ISerializable)legacy, "Component");
+                    // AppendObject sits outside the try below, so an exception it throws is not
+                    // caught here.
+                    archive.AppendObject(legacy, "Component");
                     try 
                     {
                         var chunk = archive.GetRootNode.FindChunk("Component");
