@@ -7,11 +7,11 @@ class Program
     {
         try
         {
-            var asm = System.Reflection.Assembly.LoadFrom(@"C:\Program Files\Rhino 8\Plug-ins\Grasshopper\Grasshopper.dll");
-            var rhinoAsm = System.Reflection.Assembly.LoadFrom(@"C:\Program Files\Rhino 8\System\RhinoCommon.dll");
+            var asm = Assembly.LoadFrom(@"C:\Program Files\Rhino 8\Plug-ins\Grasshopper\Grasshopper.dll");
+            Assembly.LoadFrom(@"C:\Program Files\Rhino 8\System\RhinoCommon.dll");
             // RhinoCommon and GH_IO are loaded before any type is reflected on, so that the
             // properties of Param_ScriptVariable can resolve their types from those libraries.
-            var ghIoAsm = System.Reflection.Assembly.LoadFrom(@"C:\Program Files\Rhino 8\Plug-ins\Grasshopper\GH_IO.dll");
+            Assembly.LoadFrom(@"C:\Program Files\Rhino 8\Plug-ins\Grasshopper\GH_IO.dll");
             // GetType returns null when the name is missing, so the next line throws and the
             // general catch prints that message.
             var t = asm.GetType("Grasshopper.Kernel.Parameters.Param_ScriptVariable");

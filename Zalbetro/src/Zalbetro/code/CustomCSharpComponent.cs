@@ -601,15 +601,13 @@ var __instance = new Script_Instance();
                         _compiledCode = csLang.CreateCode(codeToRun);
                     }
                     
-                    var runCode = _compiledCode;
-                    
                     // Execute
-                    RhinoCode.RunScript(runCode, context);
+                    RhinoCode.RunScript(_compiledCode, context);
                     
                     // Append compilation warnings & errors natively
-                    if (runCode.Diagnostics != null)
+                    if (_compiledCode.Diagnostics != null)
                     {
-                        foreach (var diag in runCode.Diagnostics)
+                        foreach (var diag in _compiledCode.Diagnostics)
                         {
                             if (diag.Severity == Rhino.Runtime.Code.Diagnostics.DiagnosticSeverity.Error)
                                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"C# Error: {diag.Message}");

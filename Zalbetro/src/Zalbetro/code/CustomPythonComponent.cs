@@ -171,9 +171,8 @@ namespace Zalbetro.code
                     var param = new Param_ScriptVariable { Name = inp, NickName = inp, Description = "Input " + inp, Access = GH_ParamAccess.item, Optional = true };
                     param.AllowTreeAccess = true;
                     param.ShowHints = true;
-                    var ghParam = (IGH_Param)param;
-                    ghParam.CreateAttributes();
-                    Params.RegisterInputParam(ghParam);
+                    param.CreateAttributes();
+                    Params.RegisterInputParam(param);
                 }
             }
 
@@ -182,9 +181,8 @@ namespace Zalbetro.code
                 if (!existingOutputsMap.ContainsKey(outp))
                 {
                     var param = new Param_GenericObject { Name = outp, NickName = outp, Description = outp == "out" ? "Console output" : "Output " + outp, Access = GH_ParamAccess.item };
-                    var ghParam = (IGH_Param)param;
-                    ghParam.CreateAttributes();
-                    Params.RegisterOutputParam(ghParam);
+                    param.CreateAttributes();
+                    Params.RegisterOutputParam(param);
                 }
             }
 
@@ -448,10 +446,9 @@ namespace Zalbetro.code
                     runContext.Outputs.Set("__zalbetro_iteration__", DA.Iteration);
 
                     // Define accessible variables for Python within Grasshopper
-                    string fullScript = sourceCode;
                     // The prelude is prepended before the user's code, so any line number the
                     // engine reports for the user's code is offset by the prelude's length.
-                    fullScript = @"
+                    string fullScript = @"
 class __GhEnv:
     def __init__(self, comp):
         self.Component = comp
@@ -462,7 +459,7 @@ try:
         ghenv = __GhEnv(__zalbetro_component__)
 except Exception as e:
     pass
-" + fullScript;
+" + sourceCode;
 
                     // Inject entry invocation call for C# style RunScript structured scripts
                     if (fullScript.Contains("class MyComponent"))
@@ -630,8 +627,7 @@ except Exception as e:
                     codeToDisplay = codeToDisplay + invokeTail;
                 }
 
-                string exceptionDebug = "\n--- FAILING SCRIPT ---\n" + codeToDisplay;
-                this.LastConsoleOutput += exceptionDebug;
+                this.LastConsoleOutput += "\n--- FAILING SCRIPT ---\n" + codeToDisplay;
             }
         }
 
