@@ -359,13 +359,13 @@ namespace Zalbetro.code.Migration
                 IGH_Param oldParam = legacy.Params.Output[i];
                 if (oldParam.NickName == "out") continue;
                 
-                string safeName2 = ReplaceSubscripts(oldParam.NickName ?? "var");
-                safeName2 = System.Text.RegularExpressions.Regex.Replace(safeName2, @"[^a-zA-Z0-9_]", "");
+                string safeName = ReplaceSubscripts(oldParam.NickName ?? "var");
+                safeName = System.Text.RegularExpressions.Regex.Replace(safeName, @"[^a-zA-Z0-9_]", "");
                 // This repeats the naming rule used for outputs above so that the lookup finds the
                 // same cleaned name.
-                if (string.IsNullOrEmpty(safeName2) || char.IsDigit(safeName2[0])) safeName2 = "out_" + safeName2;
+                if (string.IsNullOrEmpty(safeName) || char.IsDigit(safeName[0])) safeName = "out_" + safeName;
 
-                var newParam = zalbetro.Params.Output.FirstOrDefault(p => p.NickName == safeName2);
+                var newParam = zalbetro.Params.Output.FirstOrDefault(p => p.NickName == safeName);
                 if (newParam != null)
                 {
                     newParam.Description = oldParam.Description;
