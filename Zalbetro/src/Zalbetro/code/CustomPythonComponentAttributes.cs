@@ -86,13 +86,13 @@ namespace Zalbetro.code
             Pivot = GH_Convert.ToPoint(Pivot);
             PointF pivot = Pivot;
 
-            float leftY = pivot.Y;
+            float topY = pivot.Y;
             // Height starts at zero and is filled in at the end, once the bottom of the hidden
             // section is known.
-            m_innerBounds = new RectangleF(pivot.X - centerWidth / 2, leftY, centerWidth, 0);
+            m_innerBounds = new RectangleF(pivot.X - centerWidth / 2, topY, centerWidth, 0);
 
             // 2. Layout VISIBLE Parameters Only First
-            float currentY = leftY;
+            float currentY = topY;
             foreach (var p in visibleInputs)
             {
                 // Each row is 30 units tall, and the grip pivot sits at its vertical middle (+15).
@@ -102,7 +102,7 @@ namespace Zalbetro.code
                 currentY += 30;
             }
 
-            float rightY = leftY;
+            float rightY = topY;
             foreach (var p in visibleOutputs)
             {
                 p.Attributes.Pivot = new PointF(m_innerBounds.Right, rightY + 15);
@@ -114,11 +114,11 @@ namespace Zalbetro.code
                 rightY += 30;
             }
 
-            int accordionHeight = 60; // Minimum body height above the accordion bar
+            int minBodyHeight = 60; // Minimum body height above the accordion bar
             float contentBottom = Math.Max(currentY, rightY);
             // The bar sits below the taller column but never closer than 60 units to the top,
             // which leaves room for the icon or title even with no visible parameters.
-            float accordionY = Math.Max(contentBottom, pivot.Y + accordionHeight);
+            float accordionY = Math.Max(contentBottom, pivot.Y + minBodyHeight);
             // The bar is 15 units tall, so the collapsed node ends at its bottom edge.
             float bottomY = accordionY + 15f;
 
