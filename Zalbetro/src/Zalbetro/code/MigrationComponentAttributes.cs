@@ -132,9 +132,9 @@ namespace Zalbetro.code
             {
                 // 1. Core Button
                 bool isLocked = Owner.Locked;
-                GH_Capsule blackBox = GH_Capsule.CreateCapsule(new RectangleF(m_coreBounds.X - 2, m_coreBounds.Y - 2, m_coreBounds.Width + 4, m_coreBounds.Height + 4), GH_Palette.Normal, 2, 0);
-                blackBox.Render(graphics, Selected, isLocked, false);
-                blackBox.Dispose();
+                GH_Capsule coreCapsule = GH_Capsule.CreateCapsule(new RectangleF(m_coreBounds.X - 2, m_coreBounds.Y - 2, m_coreBounds.Width + 4, m_coreBounds.Height + 4), GH_Palette.Normal, 2, 0);
+                coreCapsule.Render(graphics, Selected, isLocked, false);
+                coreCapsule.Dispose();
 
                 RectangleF box = new RectangleF(m_coreBounds.X + (m_coreBounds.Width - 32) / 2f, m_coreBounds.Y + (m_coreBounds.Height - 32) / 2f, 32, 32);
                 GH_Capsule capsule = GH_Capsule.CreateCapsule(box, GH_Palette.Grey, 2, 0);
