@@ -28,7 +28,7 @@ namespace Zalbetro.code
 
         /// <summary>The code as the engine reads and sets it; set, the ports follow it as the editor's SAVE does.</summary>
         public string Code { get => Config.Code; set { Config.Code = value; SyncParamsFromCode(); ApplyVisibility(); } }
-        public string _lastConsoleOutput { get; set; } = "";
+        public string LastConsoleOutput { get; set; } = "";
 
         private static bool _rhinoCodeInitialized = false;
         private string _lastCompiledSource = null;
@@ -171,9 +171,8 @@ namespace Zalbetro.code
                     var param = new Param_ScriptVariable { Name = inp, NickName = inp, Description = "Input " + inp, Access = GH_ParamAccess.item, Optional = true };
                     param.AllowTreeAccess = true;
                     param.ShowHints = true;
-                    var ghParam = (IGH_Param)param;
-                    ghParam.CreateAttributes();
-                    Params.RegisterInputParam(ghParam);
+                    param.CreateAttributes();
+                    Params.RegisterInputParam(param);
                 }
             }
 
@@ -182,9 +181,8 @@ namespace Zalbetro.code
                 if (!existingOutputsMap.ContainsKey(outp))
                 {
                     var param = new Param_GenericObject { Name = outp, NickName = outp, Description = outp == "out" ? "Console output" : "Output " + outp, Access = GH_ParamAccess.item };
-                    var ghParam = (IGH_Param)param;
-                    ghParam.CreateAttributes();
-                    Params.RegisterOutputParam(ghParam);
+                    param.CreateAttributes();
+                    Params.RegisterOutputParam(param);
                 }
             }
 
@@ -274,7 +272,7 @@ namespace Zalbetro.code
         {
             // Reset here and again in ExecutePython; text captured from Console.Out is put in
             // front of whatever the script run collected.
-            _lastConsoleOutput = "";
+            LastConsoleOutput = "";
 
             // Blank code returns before any output is set, so "out" receives nothing rather than
             // the success message.
@@ -300,41 +298,41 @@ namespace Zalbetro.code
             string capturedOut = stringWriter.ToString().Trim();
             if (!string.IsNullOrEmpty(capturedOut))
             {
-                if (string.IsNullOrEmpty(_lastConsoleOutput))
-                    _lastConsoleOutput = capturedOut;
+                if (string.IsNullOrEmpty(LastConsoleOutput))
+                    LastConsoleOutput = capturedOut;
                 else
-                    _lastConsoleOutput = capturedOut + "\n" + _lastConsoleOutput;
+                    LastConsoleOutput = capturedOut + "\n" + LastConsoleOutput;
             }
 
             // Errors and warnings include messages added during ExecutePython, so they must be
             // collected after it returns.
             if (RuntimeMessages(GH_RuntimeMessageLevel.Error).Count > 0)
             {
-                _lastConsoleOutput += "\n[ERRORS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Error));
+                LastConsoleOutput += "\n[ERRORS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Error));
             }
 
             if (RuntimeMessages(GH_RuntimeMessageLevel.Warning).Count > 0)
             {
-                _lastConsoleOutput += "\n[WARNINGS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+                LastConsoleOutput += "\n[WARNINGS]\n" + string.Join("\n", RuntimeMessages(GH_RuntimeMessageLevel.Warning));
             }
 
-            _lastConsoleOutput = _lastConsoleOutput.Trim();
-            if (string.IsNullOrEmpty(_lastConsoleOutput))
+            LastConsoleOutput = LastConsoleOutput.Trim();
+            if (string.IsNullOrEmpty(LastConsoleOutput))
             {
-                _lastConsoleOutput = "Execution Successful. (No console output)";
+                LastConsoleOutput = "Execution Successful. (No console output)";
             }
 
             // Set console output to out
             int outIdx = Params.Output.FindIndex(p => p.Name == "out");
             if (outIdx >= 0)
             {
-                DA.SetData(outIdx, _lastConsoleOutput);
+                DA.SetData(outIdx, LastConsoleOutput);
             }
         }
 
         private void ExecutePython(IGH_DataAccess DA)
         {
-            _lastConsoleOutput = "";
+            LastConsoleOutput = "";
             try
             {
                 var language = RhinoCode.Languages.FirstOrDefault(l => LanguageSpec.Python3.Matches(l.Id));
@@ -448,10 +446,9 @@ namespace Zalbetro.code
                     runContext.Outputs.Set("__zalbetro_iteration__", DA.Iteration);
 
                     // Define accessible variables for Python within Grasshopper
-                    string fullScript = sourceCode;
                     // The prelude is prepended before the user's code, so any line number the
                     // engine reports for the user's code is offset by the prelude's length.
-                    fullScript = @"
+                    string fullScript = @"
 class __GhEnv:
     def __init__(self, comp):
         self.Component = comp
@@ -462,7 +459,7 @@ try:
         ghenv = __GhEnv(__zalbetro_component__)
 except Exception as e:
     pass
-" + fullScript;
+" + sourceCode;
 
                     // Inject entry invocation call for C# style RunScript structured scripts
                     if (fullScript.Contains("class MyComponent"))
@@ -566,7 +563,7 @@ except Exception as e:
                         }
                     }
 
-                    // Append stdout and stderr streams to _lastConsoleOutput for the UI panel
+                    // Append stdout and stderr streams to LastConsoleOutput for the UI panel
                     stdoutStream.Position = 0;
                     using (var reader = new StreamReader(stdoutStream, System.Text.Encoding.UTF8))
                     {
@@ -575,7 +572,7 @@ except Exception as e:
                         {
                             // Script stdout is appended after the reset at the start of
                             // ExecutePython, so the console text from this run comes first.
-                            this._lastConsoleOutput += stdContent;
+                            this.LastConsoleOutput += stdContent;
                         }
                     }
                     stderrStream.Position = 0;
@@ -585,7 +582,7 @@ except Exception as e:
                         if (!string.IsNullOrEmpty(errContent))
                         {
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Python Script Error:\n" + errContent);
-                            this._lastConsoleOutput += "\n[PYTHON ERROR]\n" + errContent;
+                            this.LastConsoleOutput += "\n[PYTHON ERROR]\n" + errContent;
                         }
                     }
                 }
@@ -630,8 +627,7 @@ except Exception as e:
                     codeToDisplay = codeToDisplay + invokeTail;
                 }
 
-                string exceptionDebug = "\n--- FAILING SCRIPT ---\n" + codeToDisplay;
-                this._lastConsoleOutput += exceptionDebug;
+                this.LastConsoleOutput += "\n--- FAILING SCRIPT ---\n" + codeToDisplay;
             }
         }
 
