@@ -251,9 +251,9 @@ namespace zalbetro
 
                         if (componentToHandle.GetType().FullName.Contains("RhinoCodePluginGH")) {
                             try {
-                                object c = componentToHandle;
-                                try { ((dynamic)c).SetParametersToScript(); } catch { }
-                                ((dynamic)c).VariableParameterMaintenance();
+                                dynamic c = componentToHandle;
+                                try { c.SetParametersToScript(); } catch { }
+                                c.VariableParameterMaintenance();
                             } catch { }
                         }
 
@@ -415,7 +415,7 @@ namespace zalbetro
                     var component = doc.FindObject(targetGuid, false) as IGH_Component;
                     if (component != null)
                     {
-                        ZUIData zuiData = ((JToken)mo.request).ToObject<ZUIData>();
+                        ZUIData zuiData = mo.request.ToObject<ZUIData>();
                         PluginWebSocketService.HandleZUI(component, zuiData);
                         component.Attributes.ExpireLayout();
                         component.Attributes.PerformLayout();

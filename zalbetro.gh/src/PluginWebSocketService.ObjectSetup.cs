@@ -152,7 +152,7 @@ namespace zalbetro
                             for (int i = 0; i < points.Count; i++) {
                                 rootNode.SetPoint2D("Node", i, points[i]);
                             }
-                            graph.Read((GH_IO.Serialization.GH_IReader)rootNode);
+                            graph.Read(rootNode);
                         }
 
                         var container = new Grasshopper.Kernel.Graphs.GH_GraphContainer(graph);
@@ -169,7 +169,7 @@ namespace zalbetro
                             arch.CreateNewRoot(true);
                             var rootNode = arch.GetRootNode;
                             mapper.Write(rootNode);
-                            mapper.Read((GH_IO.Serialization.GH_IReader)rootNode);
+                            mapper.Read(rootNode);
                         } catch {}
 
                         using (var bmp = new System.Drawing.Bitmap(10, 10))

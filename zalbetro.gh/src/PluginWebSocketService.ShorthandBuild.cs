@@ -111,7 +111,7 @@ namespace zalbetro
                 var b = tree.get_Branch(0);
                 // One branch prints its path and item count, e.g. "t={0}(5)"; more branches print
                 // only the totals, e.g. "t=3 branches (N=12)".
-                int i = b != null ? ((System.Collections.IList)b).Count : 0;
+                int i = b != null ? b.Count : 0;
                 return $"t={p}({i})";
             }
             return $"t={bCount} branches (N={tree.DataCount})";

@@ -137,7 +137,7 @@ namespace zalbetro
 
         public override bool Contains(System.Drawing.Point pt_control, System.Drawing.PointF pt_canvas)
         {
-            PointF local_point = new PointF((float)pt_control.X, (float)pt_control.Y);
+            PointF local_point = new PointF(pt_control.X, pt_control.Y);
             return widgetBounds.Contains(local_point);
         }
     }
