@@ -57,7 +57,7 @@ namespace zalbetro
                     float x = mo.request["x"]?.ToObject<float>() ?? 0;
                     float y = mo.request["y"]?.ToObject<float>() ?? 0;
 
-                    IGH_DocumentObject obj = PluginWebSocketService.CreateObject(new PluginWebSocketService.Node{ id = "new", t = ghType, c = category, sc = subCategory }, doc , new System.Drawing.PointF(x, y));
+                    IGH_DocumentObject obj = CreateObject(new Node{ id = "new", t = ghType, c = category, sc = subCategory }, doc , new System.Drawing.PointF(x, y));
                     
                     if (obj != null)
                     {
@@ -416,7 +416,7 @@ namespace zalbetro
                     if (component != null)
                     {
                         ZUIData zuiData = mo.request.ToObject<ZUIData>();
-                        PluginWebSocketService.HandleZUI(component, zuiData);
+                        HandleZUI(component, zuiData);
                         component.Attributes.ExpireLayout();
                         component.Attributes.PerformLayout();
                         component.ExpireSolution(false);

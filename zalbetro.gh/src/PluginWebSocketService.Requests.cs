@@ -352,7 +352,7 @@ namespace zalbetro
                             // Solve the document and check for errors
                             doc.NewSolution(true);
 
-                            var errorsList = PluginWebSocketService.GetCanvasErrors(doc, result.GuidToIdMap);
+                            var errorsList = GetCanvasErrors(doc, result.GuidToIdMap);
                             output = JsonConvert.SerializeObject(new
                             {
                                 status = "success",
