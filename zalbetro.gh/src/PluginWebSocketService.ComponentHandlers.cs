@@ -42,20 +42,20 @@ namespace zalbetro
 
         private static (string status, string output) RunHandler(Action<GH_Document, WsMessage> handler, GH_Document doc, string type, JObject request)
         {
-            var mo = new WsMessage { request = request, type = type };
-            handler(doc, mo);
-            return (mo.status, mo.output);
+            var message = new WsMessage { request = request, type = type };
+            handler(doc, message);
+            return (message.status, message.output);
         }
 
-        private static void handle_add_component(GH_Document doc, WsMessage mo)
+        private static void handle_add_component(GH_Document doc, WsMessage message)
         {
             ExecuteOnMainThread(d => {
                 try {
-                    string ghType = mo.request["type_name"]?.ToString() ?? mo.request["type"]?.ToString();
-                    string category = mo.request["category"]?.ToString() ?? "";
-                    string subCategory = mo.request["subcategory"]?.ToString() ?? "";
-                    float x = mo.request["x"]?.ToObject<float>() ?? 0;
-                    float y = mo.request["y"]?.ToObject<float>() ?? 0;
+                    string ghType = message.request["type_name"]?.ToString() ?? message.request["type"]?.ToString();
+                    string category = message.request["category"]?.ToString() ?? "";
+                    string subCategory = message.request["subcategory"]?.ToString() ?? "";
+                    float x = message.request["x"]?.ToObject<float>() ?? 0;
+                    float y = message.request["y"]?.ToObject<float>() ?? 0;
 
                     IGH_DocumentObject obj = CreateObject(new Node{ id = "new", t = ghType, c = category, sc = subCategory }, doc , new System.Drawing.PointF(x, y));
                     
@@ -71,38 +71,38 @@ namespace zalbetro
                         if (obj is IGH_Component comp) comp.ExpireSolution(true);
                         else if (obj is IGH_Param param) param.ExpireSolution(true);
                         
-                        mo.status = "success";
-                        mo.output = createdGuid.ToString();
+                        message.status = "success";
+                        message.output = createdGuid.ToString();
                     }
                     else
                     {
-                        mo.status = "error";
-                        mo.output = $"Component '{ghType}' not found.";
+                        message.status = "error";
+                        message.output = $"Component '{ghType}' not found.";
                     }
                 }
                 catch (Exception ex)
                 {
-                    mo.status = "error";
-                    mo.output = "Failed to add component: " + ex.Message; 
+                    message.status = "error";
+                    message.output = "Failed to add component: " + ex.Message; 
                 }
             });
         }
-        private static void handle_modify_script_component(GH_Document doc, WsMessage mo)
+        private static void handle_modify_script_component(GH_Document doc, WsMessage message)
         {
             ExecuteOnMainThread(d => {
                 try {
-                    string lang = mo.request["lang"]?.ToString() ?? "csharp";
-                    string code = mo.request["code"]?.ToString() ?? "";
+                    string lang = message.request["lang"]?.ToString() ?? "csharp";
+                    string code = message.request["code"]?.ToString() ?? "";
                     
                     IGH_Component componentToHandle = null;
 
-                    if (mo.type == "modify_script_component") {
-                        Guid cGuid = Guid.Parse(mo.request["guid"].ToString());
+                    if (message.type == "modify_script_component") {
+                        Guid cGuid = Guid.Parse(message.request["guid"].ToString());
                         componentToHandle = doc.FindObject(cGuid, false) as IGH_Component;
-                        if (componentToHandle == null) { mo.status = "error"; mo.output = "Component not found."; return; }
+                        if (componentToHandle == null) { message.status = "error"; message.output = "Component not found."; return; }
                     } else {
-                        float x = mo.request["x"]?.ToObject<float>() ?? 0;
-                        float y = mo.request["y"]?.ToObject<float>() ?? 0;
+                        float x = message.request["x"]?.ToObject<float>() ?? 0;
+                        float y = message.request["y"]?.ToObject<float>() ?? 0;
 
                         string fullTypeName = lang == "csharp" 
                             ? "RhinoCodePluginGH.Components.CSharpComponent, RhinoCodePluginGH" 
@@ -110,8 +110,8 @@ namespace zalbetro
 
                         Type t = Type.GetType(fullTypeName);
                         if (t == null) {
-                            mo.status = "error";
-                            mo.output = "Error: Rhino 8 " + lang + " assembly could not be resolved.";
+                            message.status = "error";
+                            message.output = "Error: Rhino 8 " + lang + " assembly could not be resolved.";
                             return;
                         }
 
@@ -184,8 +184,8 @@ namespace zalbetro
                         }
                         else if (lang == "python")
                         {
-                            var inGrips = mo.request["in_grips"]?.ToObject<List<string>>() ?? new List<string>();
-                            var outGrips = mo.request["out_grips"]?.ToObject<List<string>>() ?? new List<string>();
+                            var inGrips = message.request["in_grips"]?.ToObject<List<string>>() ?? new List<string>();
+                            var outGrips = message.request["out_grips"]?.ToObject<List<string>>() ?? new List<string>();
 
                             var varComp = componentToHandle as IGH_VariableParameterComponent;
                             int inCount = 0;
@@ -258,28 +258,28 @@ namespace zalbetro
                         }
 
                         componentToHandle.ExpireSolution(false);
-                        mo.status = "success";
-                        mo.output = componentToHandle.InstanceGuid.ToString();
+                        message.status = "success";
+                        message.output = componentToHandle.InstanceGuid.ToString();
                     }
                 } catch (Exception ex) {
-                    mo.status = "error";
-                    mo.output = "Failed to manipulate component: " + ex.Message;
+                    message.status = "error";
+                    message.output = "Failed to manipulate component: " + ex.Message;
                 }
             });
         }
-        private static void handle_modify_component_variable(GH_Document doc, WsMessage mo)
+        private static void handle_modify_component_variable(GH_Document doc, WsMessage message)
         {
             ExecuteOnMainThread(d => {
                 try {
-                    Guid cGuid = Guid.Parse(mo.request["guid"].ToString());
-                    string targetMode = mo.request["target_mode"]?.ToString() ?? "Input";
-                    string action = mo.request["action"]?.ToString() ?? "rename";
-                    var indices = mo.request["indices"]?.ToObject<List<int>>() ?? new List<int>();
-                    var names = mo.request["names"]?.ToObject<List<string>>();
-                    var accessTypes = mo.request["access_types"]?.ToObject<List<string>>();
+                    Guid cGuid = Guid.Parse(message.request["guid"].ToString());
+                    string targetMode = message.request["target_mode"]?.ToString() ?? "Input";
+                    string action = message.request["action"]?.ToString() ?? "rename";
+                    var indices = message.request["indices"]?.ToObject<List<int>>() ?? new List<int>();
+                    var names = message.request["names"]?.ToObject<List<string>>();
+                    var accessTypes = message.request["access_types"]?.ToObject<List<string>>();
 
                     IGH_Component component = doc.FindObject(cGuid, false) as IGH_Component;
-                    if (component == null) { mo.status = "error"; mo.output = "Component not found."; return; }
+                    if (component == null) { message.status = "error"; message.output = "Component not found."; return; }
 
                     bool isOutput = targetMode == "Output";
                     var paramsList = isOutput ? component.Params.Output : component.Params.Input;
@@ -358,24 +358,24 @@ namespace zalbetro
                     }
 
                     component.ExpireSolution(false);
-                    mo.status = "success";
-                    mo.output = "Variables modified.";
+                    message.status = "success";
+                    message.output = "Variables modified.";
                 } catch (Exception ex) {
-                    mo.status = "error";
-                    mo.output = ex.Message;
+                    message.status = "error";
+                    message.output = ex.Message;
                 }
             });
         }
-        private static void handle_modify_parameter_modifiers(GH_Document doc, WsMessage mo)
+        private static void handle_modify_parameter_modifiers(GH_Document doc, WsMessage message)
         {
             ExecuteOnMainThread(d => {
                 try {
-                    Guid cGuid = Guid.Parse(mo.request["guid"].ToString());
-                    string targetMode = mo.request["target_mode"]?.ToString() ?? "Input";
-                    var modifiers = mo.request["modifiers"]?.ToObject<List<string>>();
+                    Guid cGuid = Guid.Parse(message.request["guid"].ToString());
+                    string targetMode = message.request["target_mode"]?.ToString() ?? "Input";
+                    var modifiers = message.request["modifiers"]?.ToObject<List<string>>();
 
                     IGH_Component component = doc.FindObject(cGuid, false) as IGH_Component;
-                    if (component == null) { mo.status = "error"; mo.output = "Component not found."; return; }
+                    if (component == null) { message.status = "error"; message.output = "Component not found."; return; }
 
                     var paramsList = targetMode == "Output" ? component.Params.Output : component.Params.Input;
                     for (int i = 0; i < paramsList.Count; i++) {
@@ -398,42 +398,42 @@ namespace zalbetro
 
                     component.Params.OnParametersChanged();
                     component.ExpireSolution(false);
-                    mo.status = "success";
-                    mo.output = "Modifiers updated.";
+                    message.status = "success";
+                    message.output = "Modifiers updated.";
                 } catch (Exception ex) {
-                    mo.status = "error";
-                    mo.output = ex.Message;
+                    message.status = "error";
+                    message.output = ex.Message;
                 }
             });
         }
-        private static void handle_modify_grips(GH_Document doc, WsMessage mo)
+        private static void handle_modify_grips(GH_Document doc, WsMessage message)
         {
             ExecuteOnMainThread(d => {
                 try
                 {
-                    Guid targetGuid = Guid.Parse(mo.request["guid"].ToString());
+                    Guid targetGuid = Guid.Parse(message.request["guid"].ToString());
                     var component = doc.FindObject(targetGuid, false) as IGH_Component;
                     if (component != null)
                     {
-                        ZUIData zuiData = mo.request.ToObject<ZUIData>();
+                        ZUIData zuiData = message.request.ToObject<ZUIData>();
                         HandleZUI(component, zuiData);
                         component.Attributes.ExpireLayout();
                         component.Attributes.PerformLayout();
                         component.ExpireSolution(false);
                         
-                        mo.status = "success";
-                        mo.output = $"Grips modified. Inputs: {component.Params.Input.Count}, Outputs: {component.Params.Output.Count}";
+                        message.status = "success";
+                        message.output = $"Grips modified. Inputs: {component.Params.Input.Count}, Outputs: {component.Params.Output.Count}";
                     }
                     else
                     {
-                        mo.status = "error";
-                        mo.output = "Component not found or is not a valid component.";
+                        message.status = "error";
+                        message.output = "Component not found or is not a valid component.";
                     }
                 }
                 catch (Exception ex)
                 {
-                    mo.status = "error";
-                    mo.output = "modify_grips failed: " + ex.Message;
+                    message.status = "error";
+                    message.output = "modify_grips failed: " + ex.Message;
                 }
             });
         }
