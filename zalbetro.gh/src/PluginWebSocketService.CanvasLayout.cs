@@ -156,7 +156,6 @@ namespace zalbetro {
 
                 bds = obj.Attributes.Bounds;
                 macro.Width = bds.Width;
-                bds = obj.Attributes.Bounds;
                 macro.Height = bds.Height;
                 macro.LocalBounds = obj.Attributes.Bounds;
             }
@@ -220,7 +219,7 @@ namespace zalbetro {
 
             // 2. Identify directional spatial plane
             IGH_DocumentObject anchorObj = null;
-            bool hasSpatialAnchor = true;
+            bool insertAfter = true;
             foreach (var w in allDocWires) {
                 // The first wire crossing the moved set decides the side. A wire from an unmoved
                 // object into the set puts the set to the right of that source. A wire from the
@@ -231,7 +230,7 @@ namespace zalbetro {
                 if (!isFromMoving && isToMoving) {
                     anchorObj = doc.FindObject(Guid.Parse(w.from), false);
                     if (anchorObj != null) {
-                        hasSpatialAnchor = true;
+                        insertAfter = true;
                         break;
                     }
                 }
@@ -239,7 +238,7 @@ namespace zalbetro {
                 if (isFromMoving && !isToMoving) {
                     anchorObj = doc.FindObject(Guid.Parse(w.to), false);
                     if (anchorObj != null) {
-                        hasSpatialAnchor = false;
+                        insertAfter = false;
                         break;
                     }
                 }
@@ -248,7 +247,7 @@ namespace zalbetro {
             float planeTargetX = globalMinX;
             float planeTargetY = globalMinY;
             if (anchorObj != null && anchorObj.Attributes != null) {
-                if (hasSpatialAnchor) {
+                if (insertAfter) {
                     // Incoming anchor drives execution: target to the right
                     planeTargetX = anchorObj.Attributes.Bounds.Right + 150;
                     planeTargetY = anchorObj.Attributes.Pivot.Y;

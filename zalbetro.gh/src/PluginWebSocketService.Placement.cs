@@ -71,10 +71,10 @@ namespace zalbetro
             }
 
             // Lock inputs left and outputs right
-            int maxCdRank = ranks.Count > 0 ? ranks.Values.Max() : 0;
+            int maxFlowRank = ranks.Count > 0 ? ranks.Values.Max() : 0;
             // Taken before the overrides below, so all _In params share one rank just past the
             // highest, and all _Out params one rank below the lowest.
-            int minCdRank = ranks.Count > 0 ? ranks.Values.Min() : 0;
+            int minFlowRank = ranks.Count > 0 ? ranks.Values.Min() : 0;
 
             foreach (var f in functional)
             {
@@ -85,8 +85,8 @@ namespace zalbetro
                     var docObj = tracker[f.Id] as IGH_Param;
                     if (docObj != null && !(tracker[f.Id] is IGH_Component))
                     {
-                        if (docObj.NickName.EndsWith("_In")) ranks[f.Id] = maxCdRank + 1;
-                        else if (docObj.NickName.EndsWith("_Out")) ranks[f.Id] = minCdRank - 1;
+                        if (docObj.NickName.EndsWith("_In")) ranks[f.Id] = maxFlowRank + 1;
+                        else if (docObj.NickName.EndsWith("_Out")) ranks[f.Id] = minFlowRank - 1;
                     }
                 }
             }

@@ -261,9 +261,9 @@ namespace zalbetro
 
                             if (allCanvasComps.Count > 0)
                             {
-                                var rightmostComp = allCanvasComps.Max(c => c.Attributes.Pivot.X);
-                                var topComp = allCanvasComps.Min(c => c.Attributes.Pivot.Y);
-                                anchorPos = new PointF(rightmostComp + 50, topComp);
+                                var rightmostX = allCanvasComps.Max(c => c.Attributes.Pivot.X);
+                                var topY = allCanvasComps.Min(c => c.Attributes.Pivot.Y);
+                                anchorPos = new PointF(rightmostX + 50, topY);
                             }
                         }
 
