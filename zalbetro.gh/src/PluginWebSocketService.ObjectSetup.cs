@@ -131,11 +131,11 @@ namespace zalbetro
             else if (obj is Grasshopper.Kernel.Special.GH_GraphMapper mapper && v["gt"] != null)
             {
                 try {
-                    string gT = (string)v["gt"];
+                    string graphType = (string)v["gt"];
                     Grasshopper.Kernel.Graphs.IGH_Graph? graph = null;
                     var points = new List<GH_IO.Types.GH_Point2D>();
 
-                    switch (gT.ToLower()) {
+                    switch (graphType.ToLower()) {
                         case "linear": graph = new Grasshopper.Kernel.Graphs.GH_LinearGraph(); points.Add(new GH_IO.Types.GH_Point2D(0.0, 0.0)); points.Add(new GH_IO.Types.GH_Point2D(1.0, 1.0)); break;
                         case "bezier": graph = new Grasshopper.Kernel.Graphs.GH_BezierGraph(); points.Add(new GH_IO.Types.GH_Point2D(0.0, 0.0)); points.Add(new GH_IO.Types.GH_Point2D(0.3, 0.3)); points.Add(new GH_IO.Types.GH_Point2D(0.6, 0.6)); points.Add(new GH_IO.Types.GH_Point2D(1.0, 1.0)); break;
                         case "conic": graph = new Grasshopper.Kernel.Graphs.GH_ConicGraph(); points.Add(new GH_IO.Types.GH_Point2D(0.0, 0.0)); points.Add(new GH_IO.Types.GH_Point2D(0.5, 0.5)); points.Add(new GH_IO.Types.GH_Point2D(1.0, 1.0)); break;
@@ -183,7 +183,7 @@ namespace zalbetro
                     }
                 } catch {}
             }
-            else if (obj is Grasshopper.Kernel.IGH_Component comp0 && (comp0.Name.Contains("Script") || comp0.ComponentGuid.ToString() == "b6ba1144-02d6-4a2d-b53c-ec62e290eeb7" || comp0.ComponentGuid.ToString().Equals("77E486D2-4752-44f2-95DF-CAEFDFE2CD8D", StringComparison.OrdinalIgnoreCase) || comp0.ComponentGuid.ToString().Equals("6C185A48-E3CE-45eb-89F1-E644A1439F57", StringComparison.OrdinalIgnoreCase)))
+            else if (obj is Grasshopper.Kernel.IGH_Component scriptComp && (scriptComp.Name.Contains("Script") || scriptComp.ComponentGuid.ToString() == "b6ba1144-02d6-4a2d-b53c-ec62e290eeb7" || scriptComp.ComponentGuid.ToString().Equals("77E486D2-4752-44f2-95DF-CAEFDFE2CD8D", StringComparison.OrdinalIgnoreCase) || scriptComp.ComponentGuid.ToString().Equals("6C185A48-E3CE-45eb-89F1-E644A1439F57", StringComparison.OrdinalIgnoreCase)))
             {
                 if (v["code"] != null) {
                     string newCode = (string)v["code"];
@@ -191,13 +191,13 @@ namespace zalbetro
                     newCode = System.Text.RegularExpressions.Regex.Replace(newCode, @"\\(\\?)n", m => m.Groups[1].Length > 0 ? "\\n" : "\n");
                     
                     try {
-                        var proInfo = comp0.GetType().GetProperty("Code", System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                        if (proInfo != null && proInfo.CanWrite) {
-                            proInfo.SetValue(comp0, newCode);
+                        var codeProp = scriptComp.GetType().GetProperty("Code", System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                        if (codeProp != null && codeProp.CanWrite) {
+                            codeProp.SetValue(scriptComp, newCode);
                         } else {
-                            var scProp = comp0.GetType().GetProperty("SourceCode", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                            var scProp = scriptComp.GetType().GetProperty("SourceCode", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                             if (scProp != null) {
-                                var scVal = scProp.GetValue(comp0);
+                                var scVal = scProp.GetValue(scriptComp);
                                 if (scVal != null) {
                                     var cp = scVal.GetType().GetProperty("Code", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                                     if (cp == null) cp = scVal.GetType().GetProperty("ScriptCode", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
@@ -258,21 +258,21 @@ namespace zalbetro
             }
         }
 
-        private static Grasshopper.Kernel.IGH_Param? ResolveParam(Grasshopper.Kernel.GH_Document ghDoc, Dictionary<string, Grasshopper.Kernel.IGH_DocumentObject> t, string id, int port, bool outP)
+        private static Grasshopper.Kernel.IGH_Param? ResolveParam(Grasshopper.Kernel.GH_Document ghDoc, Dictionary<string, Grasshopper.Kernel.IGH_DocumentObject> spawned, string id, int port, bool isOutput)
         {
-            if (t.ContainsKey(id))
+            if (spawned.ContainsKey(id))
             {
-                var c = t[id];
+                var c = spawned[id];
                 if (c is Grasshopper.Kernel.IGH_Component comp)
                 {
-                    var list = outP ? comp.Params.Output : comp.Params.Input;
+                    var list = isOutput ? comp.Params.Output : comp.Params.Input;
                     if (port >= list.Count && comp is Grasshopper.Kernel.IGH_VariableParameterComponent vc)
                     {
                         int safety = 0;
-                        var side = outP ? Grasshopper.Kernel.GH_ParameterSide.Output : Grasshopper.Kernel.GH_ParameterSide.Input;
+                        var side = isOutput ? Grasshopper.Kernel.GH_ParameterSide.Output : Grasshopper.Kernel.GH_ParameterSide.Input;
                         if (vc.CanInsertParameter(side, list.Count))
                         {
-                            if (!outP)
+                            if (!isOutput)
                             {
                                 while (comp.Params.Input.Count <= port && safety++ < 100)
                                 {
@@ -292,7 +292,7 @@ namespace zalbetro
                             }
                             vc.VariableParameterMaintenance();
                             comp.Params.OnParametersChanged();
-                            list = outP ? comp.Params.Output : comp.Params.Input;
+                            list = isOutput ? comp.Params.Output : comp.Params.Input;
                         }
                     }
                     return port < list.Count ? list[port] : null;
@@ -306,7 +306,7 @@ namespace zalbetro
                 {
                     if (targetObj is Grasshopper.Kernel.IGH_Component comp)
                     {
-                        var list = outP ? comp.Params.Output : comp.Params.Input;
+                        var list = isOutput ? comp.Params.Output : comp.Params.Input;
                         return port < list.Count ? list[port] : null;
                     }
                     return targetObj as Grasshopper.Kernel.IGH_Param;
