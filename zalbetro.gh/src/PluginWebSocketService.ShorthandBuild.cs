@@ -103,18 +103,18 @@ namespace zalbetro
         {
             if (param.VolatileData == null || param.VolatileData.DataCount == 0) return "Empty";
             var tree = param.VolatileData;
-            int bCount = tree.PathCount;
-            if (bCount == 0) return "Empty";
-            if (bCount == 1)
+            int branchCount = tree.PathCount;
+            if (branchCount == 0) return "Empty";
+            if (branchCount == 1)
             {
-                var p = tree.Paths[0];
-                var b = tree.get_Branch(0);
+                var path = tree.Paths[0];
+                var branch = tree.get_Branch(0);
                 // One branch prints its path and item count, e.g. "t={0}(5)"; more branches print
                 // only the totals, e.g. "t=3 branches (N=12)".
-                int i = b != null ? b.Count : 0;
-                return $"t={p}({i})";
+                int itemCount = branch != null ? branch.Count : 0;
+                return $"t={path}({itemCount})";
             }
-            return $"t={bCount} branches (N={tree.DataCount})";
+            return $"t={branchCount} branches (N={tree.DataCount})";
         }
         #endregion
 
