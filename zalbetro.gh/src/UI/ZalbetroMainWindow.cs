@@ -72,17 +72,17 @@ namespace zalbetro.UI
                         string content = System.IO.File.ReadAllText(file);
                         
                         string type = "rule";
-                        string tempFilename = filename;
+                        string ruleName = filename;
                         
                         if (filename.EndsWith(".workflow"))
                         {
                             type = "workflow";
-                            tempFilename = filename.Substring(0, filename.Length - ".workflow".Length);
+                            ruleName = filename.Substring(0, filename.Length - ".workflow".Length);
                         }
                         else if (filename.EndsWith(".rule"))
                         {
                             type = "rule";
-                            tempFilename = filename.Substring(0, filename.Length - ".rule".Length);
+                            ruleName = filename.Substring(0, filename.Length - ".rule".Length);
                         }
                         else
                         {
@@ -91,7 +91,7 @@ namespace zalbetro.UI
 
                         var ruleObj = new JObject
                         {
-                            ["name"] = tempFilename,
+                            ["name"] = ruleName,
                             ["type"] = type,
                             ["content"] = content
                         };
