@@ -100,13 +100,13 @@ public class Args
         if (n == null) return null;
         try
         {
-            // Any non-numeric element, including null, ends up as the NxError below rather than an
+            // Any non-numeric element, including null, ends up as the ToolError below rather than an
             // internal error.
             if (n is JsonArray arr) return arr.Select(x => x.GetValue<double>()).ToArray();
             return Str(k).Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         }
-        catch { throw new NxError($"'{k}' must be a list of numbers"); }
+        catch { throw new ToolError($"'{k}' must be a list of numbers"); }
     }
     public JsonArray Arr(string k) => Raw(k) as JsonArray;
     public JsonObject Obj(string k) => Raw(k) as JsonObject;

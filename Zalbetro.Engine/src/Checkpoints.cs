@@ -91,12 +91,12 @@ public static class Checkpoints
         if (!string.IsNullOrEmpty(id))
         {
             idx = list.FindIndex(c => (string)c["id"] == id);
-            if (idx < 0) throw new NxError($"checkpoint '{id}' not found", "undo {list:true} shows available checkpoints (last 30 kept)");
+            if (idx < 0) throw new ToolError($"checkpoint '{id}' not found", "undo {list:true} shows available checkpoints (last 30 kept)");
         }
         else idx = Math.Max(0, list.Count - Math.Max(1, steps));
         // This check must stay before any indexing; with an empty list idx is 0 and the loop would
         // not run, so it would otherwise report success.
-        if (list.Count == 0) throw new NxError("nothing to undo");
+        if (list.Count == 0) throw new ToolError("nothing to undo");
         var rd = RhinoDoc.ActiveDoc;
         var notes = new List<string>();
         // Walk newest-first down to `idx` inclusive. Rhino changes are reverted

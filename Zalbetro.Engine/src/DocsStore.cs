@@ -20,7 +20,7 @@ public static class DocsStore
 
     public static void Query(Args a, Reply r)
     {
-        string dir = Dir() ?? throw new NxError("docs folder not found", "set skill_dir in %APPDATA%/Zalbetro/config.json");
+        string dir = Dir() ?? throw new ToolError("docs folder not found", "set skill_dir in %APPDATA%/Zalbetro/config.json");
         var files = Directory.EnumerateFiles(dir, "*.md", SearchOption.AllDirectories).ToList();
         // The user's files join the same search, tagged so a match tells you where it lives.
         var rel = new List<(string path, string label)>();

@@ -49,7 +49,7 @@ public static class Entry
             // Skipped when a tool throws, so an error reply carries no ignored-args note.
             a.ReportUnused(r);
         }
-        catch (NxError e) { r.Fail(e.Message, e.Hint); }
+        catch (ToolError e) { r.Fail(e.Message, e.Hint); }
         catch (Exception e)
         {
             // Exceptions raised through reflection are unwrapped so the log and message show the
@@ -65,10 +65,10 @@ public static class Entry
 }
 
 /// Errors the model can act on.
-public class NxError : Exception
+public class ToolError : Exception
 {
     public string Hint;
-    public NxError(string msg, string hint = null) : base(msg) { Hint = hint; }
+    public ToolError(string msg, string hint = null) : base(msg) { Hint = hint; }
 }
 
 internal static class Log

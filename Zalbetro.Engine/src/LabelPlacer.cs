@@ -229,7 +229,7 @@ public static class GridOverlay
         // Rejects anything outside A1..H8; Parse upper-cases input first so lower-case letters are
         // accepted.
         if (s.Length < 2 || s[0] < 'A' || s[0] > 'H' || !int.TryParse(s[1..], out var row) || row < 1 || row > N)
-            throw new NxError($"bad cell '{s}'", "cells are A1..H8 (column letter, row number), ranges like C3:E5");
+            throw new ToolError($"bad cell '{s}'", "cells are A1..H8 (column letter, row number), ranges like C3:E5");
         return (s[0] - 'A', row - 1);
     }
 

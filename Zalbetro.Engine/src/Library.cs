@@ -107,7 +107,7 @@ public static class Library
             // Suggestions match in both directions: names containing the stem and names the stem
             // contains.
             var near = Files().Select(Path.GetFileNameWithoutExtension).Where(x => x.IndexOf(stem, StringComparison.OrdinalIgnoreCase) >= 0 || stem.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0).Take(5);
-            throw new NxError($"library script '{name}' not found", "similar: " + string.Join(", ", near) + " · list: query {scope:'library'}");
+            throw new ToolError($"library script '{name}' not found", "similar: " + string.Join(", ", near) + " · list: query {scope:'library'}");
         }
         lang = hits[0].EndsWith(".cs") ? "cs" : "py";
         return hits[0];

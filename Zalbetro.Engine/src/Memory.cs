@@ -142,7 +142,7 @@ public static class Memory
         // The cap is checked on the whole new file, and nothing is written when it would be
         // exceeded.
         if (content.Length > PrefsCap)
-            throw new NxError($"prefs.md would be {content.Length} chars (cap {PrefsCap})", "merge or shorten prefs: memory {action:'set_prefs', text:'…full new prefs…'}");
+            throw new ToolError($"prefs.md would be {content.Length} chars (cap {PrefsCap})", "merge or shorten prefs: memory {action:'set_prefs', text:'…full new prefs…'}");
         File.WriteAllText(P("prefs.md"), content);
         return idx >= 0 ? "pref updated" : "pref added";
     }
@@ -152,7 +152,7 @@ public static class Memory
     {
         var content = (text ?? "").Trim() + "\n";
         if (content.Length > cap)
-            throw new NxError($"{file} would be {content.Length} chars (cap {cap})", "merge similar items, drop stale ones, keep each line one rule");
+            throw new ToolError($"{file} would be {content.Length} chars (cap {cap})", "merge similar items, drop stale ones, keep each line one rule");
         // Keeps one backup, overwritten on each save, so the previous version can be restored.
         if (File.Exists(P(file))) File.Copy(P(file), P(file + ".bak"), true);
         File.WriteAllText(P(file), content);
@@ -254,16 +254,16 @@ public static class MemoryTool
                 // Deletion is limited to paths under the memory folder, compared
                 // case-insensitively.
                 if (!path.StartsWith(Memory.Dir, StringComparison.OrdinalIgnoreCase))
-                    throw new NxError("only scripts in the memory library can be deleted", path);
+                    throw new ToolError("only scripts in the memory library can be deleted", path);
                 File.Delete(path);
                 r.Line("deleted " + path);
                 return;
             }
 
             default:
-                throw new NxError($"memory action '{action}' unknown", "actions: list | save_pref | set_prefs | log_mistake | compact | set_rules | save_script | read_script | delete_script | save_workflow | save_guide");
+                throw new ToolError($"memory action '{action}' unknown", "actions: list | save_pref | set_prefs | log_mistake | compact | set_rules | save_script | read_script | delete_script | save_workflow | save_guide");
         }
     }
 
-    private static string Req(Args a, string k) => a.Str(k) ?? throw new NxError($"'{k}' is required for this action");
+    private static string Req(Args a, string k) => a.Str(k) ?? throw new ToolError($"'{k}' is required for this action");
 }

@@ -20,13 +20,13 @@ public static class QueryTool
             case "library": Library.Query(a, r); break;
             case "rhinocommon": case "api": case "sdk": ApiDocs.Query(a, r); break;
             case "status": r.Line("engine ok; " + (RhinoDoc.ActiveDoc?.Name ?? "untitled") + "; gh " + (Gh.GhCore.Doc(false) != null ? "open" : "not open")); break;
-            default: throw new NxError("scope '" + scope + "' unknown", "scope: rhino | gh | components | api | docs | library | status");
+            default: throw new ToolError("scope '" + scope + "' unknown", "scope: rhino | gh | components | api | docs | library | status");
         }
     }
 
     static void Rhino(Args a, Reply r)
     {
-        var doc = RhinoDoc.ActiveDoc ?? throw new NxError("no active Rhino document");
+        var doc = RhinoDoc.ActiveDoc ?? throw new ToolError("no active Rhino document");
         string filter = a.Str("filter", null);
         var f = Filter.Parse(filter);
         if (f.BadHandles.Count > 0)

@@ -55,7 +55,7 @@ namespace Zalbetro.Engine
             if (lang == "python" || lang == "python3" || lang == "py3") lang = "py";
             if (lang == "c#" || lang == "csharp") lang = "cs";
             if (lang != "py" && lang != "cs")
-                throw new NxError("lang '" + lang + "' unsupported", "lang: py | cs");
+                throw new ToolError("lang '" + lang + "' unsupported", "lang: py | cs");
             string code, origin;
             code = Source(a, ref lang, out origin);
             var label = a.Str("label", null) ?? FirstLine(code);
@@ -91,7 +91,7 @@ namespace Zalbetro.Engine
                 var last = Entry.State.TryGetValue("run.last." + lang, out prev) ? prev as string : null;
                 // Patches apply to the last code stored for this language, so a py patch never
                 // touches cs code.
-                if (last == null) throw new NxError("no previous code to patch for lang " + lang, "send full `code` first");
+                if (last == null) throw new ToolError("no previous code to patch for lang " + lang, "send full `code` first");
                 var patched = Patch.Apply(last, a.Arr("patch"));
                 origin = "patched previous code";
                 return patched;
@@ -99,7 +99,7 @@ namespace Zalbetro.Engine
             if (a.Has("file"))
             {
                 var f = a.Str("file", null);
-                if (!System.IO.File.Exists(f)) throw new NxError("file not found: " + f);
+                if (!System.IO.File.Exists(f)) throw new ToolError("file not found: " + f);
                 origin = "file " + f;
                 return System.IO.File.ReadAllText(f).Replace("\r\n", "\n");
             }
@@ -111,12 +111,12 @@ namespace Zalbetro.Engine
                 origin = "library " + lf;
                 return System.IO.File.ReadAllText(lf).Replace("\r\n", "\n");
             }
-            throw new NxError("nothing to run", "give one of: code, patch [{find,replace}], file, lib");
+            throw new ToolError("nothing to run", "give one of: code, patch [{find,replace}], file, lib");
         }
         public static Result Execute(string code, string lang, string argsJson, string label, Reply r)
         {
             var doc = RhinoDoc.ActiveDoc;
-            if (doc == null) throw new NxError("no active Rhino document");
+            if (doc == null) throw new ToolError("no active Rhino document");
             // Grasshopper is only snapshotted and checkpointed when the script text looks as if it
             // touches it: the word Grasshopper, a ghdoc( call or h(' with a g-handle.
             var ghRef = Regex.IsMatch(code, @"Grasshopper|ghdoc\(|h\(\s*['""]g\d", RegexOptions.IgnoreCase);
@@ -217,7 +217,7 @@ namespace Zalbetro.Engine
             lang = RhinoCode.Languages.QueryLatest(spec);
             if (lang != null) return lang;
             var names = string.Join(", ", PlugIn.GetInstalledPlugIns().Values.Where(n => n.IndexOf("code", StringComparison.OrdinalIgnoreCase) >= 0));
-            throw new NxError("RhinoCode language " + spec + " not available (plug-ins: " + names + ")",
+            throw new ToolError("RhinoCode language " + spec + " not available (plug-ins: " + names + ")",
                 "run the ScriptEditor command once so Rhino initialises Python 3 / C#, then retry");
         }
         static void SetHelpers(string argsJson)
@@ -305,11 +305,11 @@ namespace Zalbetro.Engine
             if (e != null)
             {
                 bool own = false;
-                // Our own NxError anywhere in the inner chain wins: its message and hint are
+                // Our own ToolError anywhere in the inner chain wins: its message and hint are
                 // reported in place of the host's wrapper text.
                 for (var cur = e; cur != null; cur = cur.InnerException)
                 {
-                    var ne = cur as NxError;
+                    var ne = cur as ToolError;
                     if (ne != null)
                     {
                         sb.Append(ne.Message);
@@ -417,14 +417,14 @@ namespace Zalbetro.Engine
     {
         public static string Apply(string src, JsonArray patches)
         {
-            if (patches == null || patches.Count == 0) throw new NxError("patch must be a list of {find, replace}");
+            if (patches == null || patches.Count == 0) throw new ToolError("patch must be a list of {find, replace}");
             int n = 0;
             foreach (var pn in patches)
             {
                 n++;
                 var find = (string)pn?["find"];
                 var rep = (string)(pn?["replace"]) ?? "";
-                if (string.IsNullOrEmpty(find)) throw new NxError("patch #" + n + ": empty find");
+                if (string.IsNullOrEmpty(find)) throw new ToolError("patch #" + n + ": empty find");
                 find = find.Replace("\r\n", "\n");
                 rep = rep.Replace("\r\n", "\n");
                 int at = src.IndexOf(find, StringComparison.Ordinal);
@@ -442,10 +442,10 @@ namespace Zalbetro.Engine
                         src = src.Substring(0, m[0].Index) + rep + src.Substring(m[0].Index + m[0].Length);
                         continue;
                     }
-                    throw new NxError("patch #" + n + ": find text not found", "closest line: " + Closest(src, find) + " — copy the exact text, or send full code");
+                    throw new ToolError("patch #" + n + ": find text not found", "closest line: " + Closest(src, find) + " — copy the exact text, or send full code");
                 }
                 if (src.IndexOf(find, at + find.Length, StringComparison.Ordinal) >= 0)
-                    throw new NxError("patch #" + n + ": find text occurs more than once", "include more surrounding text to make it unique");
+                    throw new ToolError("patch #" + n + ": find text occurs more than once", "include more surrounding text to make it unique");
                 src = src.Substring(0, at) + rep + src.Substring(at + find.Length);
             }
             return src;

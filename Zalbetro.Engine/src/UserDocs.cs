@@ -249,7 +249,7 @@ x = Some Component @CategoryName (In=…) {$Key=""Option""}
             if (Meta(text, "when") == null)
             {
                 if (string.IsNullOrWhiteSpace(when))
-                    throw new NxError("a workflow needs a `when` line (one sentence: when should it be used?)", "memory {action:'save_workflow', name, when:'…', text}");
+                    throw new ToolError("a workflow needs a `when` line (one sentence: when should it be used?)", "memory {action:'save_workflow', name, when:'…', text}");
                 text = "---\nwhen: " + when.Trim() + "\n---\n" + text;
             }
             return Write(path, text + "\n");
@@ -258,7 +258,7 @@ x = Some Component @CategoryName (In=…) {$Key=""Option""}
         public static string SaveGuide(string plugin, string text)
         {
             if (string.IsNullOrWhiteSpace(plugin))
-                throw new NxError("plugin category required (as shown by query {scope:'components', filter:'@Name'})", null);
+                throw new ToolError("plugin category required (as shown by query {scope:'components', filter:'@Name'})", null);
             var path = Path.Combine(Plugins, Slug(plugin) + ".md");
             text = (text ?? "").Replace("\r\n", "\n").Trim();
             // The category keeps its original spelling here, while the file name uses the slug, so
@@ -289,7 +289,7 @@ x = Some Component @CategoryName (In=…) {$Key=""Option""}
             // underscores are trimmed, so "My Facade/Panels!" becomes "My_Facade_Panels"; a name
             // made only of symbols ends up empty and is rejected.
             var n = Regex.Replace((s ?? "").Trim(), @"[^\w\-]+", "_").Trim('_');
-            if (n.Length == 0) throw new NxError("name required", null);
+            if (n.Length == 0) throw new ToolError("name required", null);
             return n;
         }
     }

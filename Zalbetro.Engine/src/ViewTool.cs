@@ -25,7 +25,7 @@ public static class ViewTool
 		// 'gh' = canvas geometry. 'gh_preview' = live viewport render of the same components.
 		if (target == "gh" || target == "grasshopper") { GhView.Run(a, r); return; }
 		if (target == "gh_preview" || target == "preview") { GhPreviewView.Run(a, r); return; }
-		if (target != "rhino") throw new NxError($"target '{target}' unknown", "target: rhino | gh | gh_preview");
+		if (target != "rhino") throw new ToolError($"target '{target}' unknown", "target: rhino | gh | gh_preview");
 		RhinoCapture(a, r, null);
 	}
 
@@ -119,7 +119,7 @@ public static class ViewTool
 	public static Func<Point3d, bool> CellTest(string cells, string target)
 	{
 		if (target == "gh") return null; // canvas drawings are never viewport-refilterable
-		var prev = Record ?? throw new NxError("no previous rhino view", "call view first, then use cells from its grid");
+		var prev = Record ?? throw new ToolError("no previous rhino view", "call view first, then use cells from its grid");
 		var xf = (Rhino.Geometry.Transform)prev["xform"];
 		int bw = (int)prev["bw"], bh = (int)prev["bh"];
 		var crop = (RectangleF)prev["crop"];
@@ -143,7 +143,7 @@ public static class ViewTool
 	/// <param name="extra">Optional per-call hook that fills the capture context before the camera is set.</param>
 	public static void RhinoCapture(Args a, Reply r, Action<RhinoDoc, CaptureContext> extra)
 	{
-		var doc = RhinoDoc.ActiveDoc ?? throw new NxError("no active Rhino document");
+		var doc = RhinoDoc.ActiveDoc ?? throw new ToolError("no active Rhino document");
 		var (w, h) = Size(a);
 		string focus = a.Str("focus", null)?.Trim();
 		string tags = (a.Str("tags", "auto") ?? "auto").ToLowerInvariant();
@@ -183,7 +183,7 @@ public static class ViewTool
 			// ----- focus / camera -----
 			if (IsCells(focus))
 			{
-				if (prev == null) throw new NxError("no previous rhino view to zoom into", "call view without focus first");
+				if (prev == null) throw new ToolError("no previous rhino view to zoom into", "call view without focus first");
 
 				vp.SetViewProjection(prev["cam"] as ViewportInfo, true);
 				var oldCrop = (RectangleF)prev["crop"];
@@ -198,7 +198,7 @@ public static class ViewTool
 				w = oldW; h = oldH;
 				// With an 800x600 previous view, factor 10 already makes an 8000-pixel-wide
 				// render, so deeper nesting is refused.
-				if (w * zoomFactor > 8000 || h * zoomFactor > 8000) throw new NxError("zoom too deep for region crop",
+				if (w * zoomFactor > 8000 || h * zoomFactor > 8000) throw new ToolError("zoom too deep for region crop",
 					"focus on handles (e.g. focus:'r12 r13') or a filter instead of nested cells");
 				focus = $"region {focus} of previous view (x{zoomFactor})";
 				if (prev.TryGetValue("isolate", out var iv) && iv is HashSet<Guid> h0) { focusIds = h0; conduit.Show = h0; }
@@ -219,7 +219,7 @@ public static class ViewTool
 				else if (!string.IsNullOrEmpty(focus) && focus != "all" && focus != "extents" && focus != "keep")
 				{
 					var objs = Filter.Parse(focus).Apply(doc);
-					if (objs.Count == 0) throw new NxError($"focus '{focus}' matched nothing",
+					if (objs.Count == 0) throw new ToolError($"focus '{focus}' matched nothing",
 						"use handles from query/view, a filter like 'layer:Walls', or cells like C3:E5");
 					var bb = BoundingBox.Empty;
 					foreach (var o in objs) bb.Union(o.Geometry.GetBoundingBox(true));
@@ -284,7 +284,7 @@ public static class ViewTool
 				}
 			}
 			finally { conduit.Enabled = false; }
-			if (full == null) throw new NxError("capture returned nothing", "Rhino could not render offscreen; try a smaller size or another display mode");
+			if (full == null) throw new ToolError("capture returned nothing", "Rhino could not render offscreen; try a smaller size or another display mode");
 
 			if (a.Bool("debug", false)) r.Note($"vp {vpSz.Width}x{vpSz.Height}, mode {vp.DisplayMode.EnglishName}, capture {full.Width}x{full.Height}");
 
@@ -446,7 +446,7 @@ public static class ViewTool
 	{
 		proj = null; iso = false;
 		var rv = doc.Views.ActiveView ?? doc.Views.GetViewList(ViewTypeFilter.Model).FirstOrDefault();
-		if (rv == null) throw new NxError("no Rhino view available", "open a viewport in Rhino");
+		if (rv == null) throw new ToolError("no Rhino view available", "open a viewport in Rhino");
 		if (string.IsNullOrEmpty(name) || name == "current" || name == "active") return rv;
 
 		switch (name.ToLowerInvariant())
@@ -467,7 +467,7 @@ public static class ViewTool
 				// A named view is restored into the active viewport, changing the camera before
 				// the capture.
 				if (nv >= 0) { doc.NamedViews.Restore(nv, rv.ActiveViewport); return rv; }
-				throw new NxError($"view '{name}' not found", "view: current | top | front | right | left | back | persp | iso | <viewport name>");
+				throw new ToolError($"view '{name}' not found", "view: current | top | front | right | left | back | persp | iso | <viewport name>");
 		}
 		return rv;
 	}
@@ -482,7 +482,7 @@ public static class ViewTool
 		var m = all.FirstOrDefault(d => d.EnglishName.Equals(mode, StringComparison.OrdinalIgnoreCase))
 			 ?? all.FirstOrDefault(d => d.EnglishName.StartsWith(mode, StringComparison.OrdinalIgnoreCase))
 			 ?? all.FirstOrDefault(d => d.EnglishName.IndexOf(mode, StringComparison.OrdinalIgnoreCase) >= 0);
-		if (m == null) throw new NxError($"display mode '{mode}' not found", "modes: " + string.Join(", ", all.Select(d => d.EnglishName)));
+		if (m == null) throw new ToolError($"display mode '{mode}' not found", "modes: " + string.Join(", ", all.Select(d => d.EnglishName)));
 		vp.DisplayMode = m;
 	}
 

@@ -223,10 +223,10 @@ public class EngineRhinoTests : IDisposable
 		Assert.Equal("r1 r2 r3 r4", Names("hidden"));
 
 		Assert.Equal(new[] { "r42" }, Filter.Parse("r42").BadHandles);
-		Assert.Contains("unknown filter key 'foo'", Assert.Throws<NxError>(() => Filter.Parse("foo:bar")).Message);
-		Assert.Contains("bbox needs 6 numbers", Assert.Throws<NxError>(() => Filter.Parse("bbox:1,2,3")).Message);
-		Assert.Contains("cannot parse filter token", Assert.Throws<NxError>(() => Filter.Parse("one two")).Message);
-		Assert.Contains("no previous rhino view", Assert.Throws<NxError>(() => Filter.Parse("cells:A1").Apply(doc)).Message);
+		Assert.Contains("unknown filter key 'foo'", Assert.Throws<ToolError>(() => Filter.Parse("foo:bar")).Message);
+		Assert.Contains("bbox needs 6 numbers", Assert.Throws<ToolError>(() => Filter.Parse("bbox:1,2,3")).Message);
+		Assert.Contains("cannot parse filter token", Assert.Throws<ToolError>(() => Filter.Parse("one two")).Message);
+		Assert.Contains("no previous rhino view", Assert.Throws<ToolError>(() => Filter.Parse("cells:A1").Apply(doc)).Message);
 	}
 
 	[Fact]

@@ -49,7 +49,7 @@ namespace Zalbetro.Engine.Gh
 
             // A guid must match a compiled object exactly; no alias, scope or fuzzy step runs for
             // it.
-            if (Guid.TryParse(name, out var g)) return comps.FirstOrDefault(p => p.Guid == g) ?? throw new NxError($"no component with guid {g}");
+            if (Guid.TryParse(name, out var g)) return comps.FirstOrDefault(p => p.Guid == g) ?? throw new ToolError($"no component with guid {g}");
 
             IEnumerable<IGH_ObjectProxy> Scope(IEnumerable<IGH_ObjectProxy> src)
             {
@@ -108,14 +108,14 @@ namespace Zalbetro.Engine.Gh
                 // Every remaining entry sits in the same Category/SubCategory, so the first is
                 // taken; otherwise the error lists at most six choices to qualify with @Category.
                 if (catDistinct.Count() == 1) { note = $"'{name}': {cand.Count} identical entries in {cand[0].Desc.Category}; used the first"; return cand[0]; }
-                throw new NxError("'"+name+"' is ambiguous", "add @Category: " + string.Join("; ", cand.Take(6).Select(p => $"{StripSuffix(p.Desc.Name)} @{p.Desc.Category}/{p.Desc.SubCategory}")));
+                throw new ToolError("'"+name+"' is ambiguous", "add @Category: " + string.Join("; ", cand.Take(6).Select(p => $"{StripSuffix(p.Desc.Name)} @{p.Desc.Category}/{p.Desc.SubCategory}")));
             }
 
             // Fuzzy guesses ignore cat and obsolete components; they are only suggestions and
             // never resolve the call.
             var guesses = comps.Where(p => !p.Obsolete).Select(p => (p, s: Score(p, name))).Where(x => x.s > 0).OrderByDescending(x => x.s).Take(6)
                 .Select(x => x.p.Desc.Name + " @" + x.p.Desc.Category).ToList();
-            throw new NxError("no component named '" + name + "'" + (cat != null ? " in " + cat : ""),
+            throw new ToolError("no component named '" + name + "'" + (cat != null ? " in " + cat : ""),
                 guesses.Count > 0 ? "did you mean: " + string.Join("; ", guesses) + " · query {scope:'components', filter:'…'} shows ports" : "query {scope:'components', filter:'keyword'}");
         }
 

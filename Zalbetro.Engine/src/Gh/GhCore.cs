@@ -28,7 +28,7 @@ public static class GhCore
     public static GH_RhinoScriptInterface Plugin()
     {
         var gh = Rhino.RhinoApp.GetPlugInObject("Grasshopper") as GH_RhinoScriptInterface
-                 ?? throw new NxError("Grasshopper plug-in not available");
+                 ?? throw new ToolError("Grasshopper plug-in not available");
         return gh;
     }
 
@@ -37,7 +37,7 @@ public static class GhCore
         var gh = Plugin();
         if (!gh.IsEditorLoaded()) gh.LoadEditor();
         if (Instances.ActiveCanvas is null)
-            throw new NxError("Grasshopper canvas not available after loading",
+            throw new ToolError("Grasshopper canvas not available after loading",
                 "run GrasshopperShow once, then retry");
     }
 
@@ -103,7 +103,7 @@ public static class GhCore
     /// </summary>
     public static string OpenFile(string path, bool solve, out GH_Document doc, bool reload = false)
     {
-        if (!File.Exists(path)) throw new NxError("file not found: " + path);
+        if (!File.Exists(path)) throw new ToolError("file not found: " + path);
         EnsureEditor();
         var full = Path.GetFullPath(path);
         // Paths are compared fully resolved and without case, so relative or differently cased
@@ -126,7 +126,7 @@ public static class GhCore
         {
             var io = new GH_DocumentIO();
             if (!io.Open(path) || io.Document is null)
-                throw new NxError("Grasshopper could not read " + path, "file may be corrupt or from a newer version");
+                throw new ToolError("Grasshopper could not read " + path, "file may be corrupt or from a newer version");
             // On reload, the open copy is removed once the file is read, so the re-read file does
             // not sit beside it and a failed read keeps it.
             if (open != null) Instances.DocumentServer.RemoveDocument(open);

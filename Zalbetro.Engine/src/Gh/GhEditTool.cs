@@ -222,8 +222,8 @@ public static class GhEditTool
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 var ar = new GH_Archive();
                 // The archive holds the document under the key "Definition".
-                if (!ar.AppendObject(d, "Definition")) throw new NxError("could not serialise the GH document");
-                if (!ar.WriteToFile(path, true, false)) throw new NxError("save failed: " + path, "check the path is writable / not open elsewhere");
+                if (!ar.AppendObject(d, "Definition")) throw new ToolError("could not serialise the GH document");
+                if (!ar.WriteToFile(path, true, false)) throw new ToolError("save failed: " + path, "check the path is writable / not open elsewhere");
                 // Set only after a successful write, so a failed save leaves the document's path
                 // unchanged.
                 d.FilePath = path;
@@ -292,11 +292,11 @@ public static class GhEditTool
         comp = null;
         // Exactly one source is used, checked in order: code, patch, file, from_mirror, then
         // mirror; mirror only writes the file and changes no code.
-        if (s == null) throw new NxError("script must be an object {handle, code|patch|file|mirror}");
+        if (s == null) throw new ToolError("script must be an object {handle, code|patch|file|mirror}");
         var a = Args.From(s);
-        var handle = a.Str("handle") ?? throw new NxError("script.handle required (e.g. g7)");
+        var handle = a.Str("handle") ?? throw new ToolError("script.handle required (e.g. g7)");
         comp = GhCore.Find(d, handle) as IGH_Component;
-        if (comp == null || !Scripts.IsScript(comp)) throw new NxError(handle + " is not a script component");
+        if (comp == null || !Scripts.IsScript(comp)) throw new ToolError(handle + " is not a script component");
 
         var cur = Scripts.GetCode(comp);
         string code;
@@ -305,17 +305,17 @@ public static class GhEditTool
         else if (a.Has("file"))
         {
             var p = a.Str("file")!;
-            if (!File.Exists(p)) throw new NxError("file not found: " + p);
+            if (!File.Exists(p)) throw new ToolError("file not found: " + p);
             code = File.ReadAllText(p);
         }
         else if (a.Bool("from_mirror"))
         {
             var p = Scripts.MirrorPath(d, comp);
-            if (!File.Exists(p)) throw new NxError("no mirror file " + p, "script {handle, mirror:true} writes it first");
+            if (!File.Exists(p)) throw new ToolError("no mirror file " + p, "script {handle, mirror:true} writes it first");
             code = File.ReadAllText(p);
         }
         else if (a.Bool("mirror")) return "mirror: " + Scripts.Mirror(d, comp) + " (edit the file, then script {handle, from_mirror:true})";
-        else throw new NxError("script needs code | patch [{find,replace}] | file | from_mirror | mirror");
+        else throw new ToolError("script needs code | patch [{find,replace}] | file | from_mirror | mirror");
 
         // Line endings are normalised first, so the line count and the mirrored file agree with
         // the stored code.
@@ -355,7 +355,7 @@ public static class GhEditTool
                     path = path.Length == 0 ? part : path + "::" + part;
                     li = doc.Layers.FindByFullPath(path, -1);
                     if (li < 0) li = doc.Layers.Add(new Rhino.DocObjects.Layer { Name = part, ParentLayerId = parent, Color = System.Drawing.Color.Black });
-                    if (li < 0) throw new NxError($"cannot add layer '{layer}'");
+                    if (li < 0) throw new ToolError($"cannot add layer '{layer}'");
                     parent = doc.Layers[li].Id;
                 }
             }
@@ -375,7 +375,7 @@ public static class GhEditTool
             var ids = new List<Guid>();
             if (bits.Length > 1 && o is IGH_Component c)
             {
-                var port = ComponentSearch.FindPort(c, bits[1], true, out var err) ?? throw new NxError(err!);
+                var port = ComponentSearch.FindPort(c, bits[1], true, out var err) ?? throw new ToolError(err!);
                 if (port is IGH_BakeAwareObject p) p.BakeGeometry(doc, attr, ids);
                 continue;
             }

@@ -11,7 +11,7 @@ namespace Zalbetro.Engine.Gh;
 /// <summary>s.view in GH geometry space: capture the focused components' preview geometry — the same data Grasshopper draws, with our relational labels + cells as overlay.</summary>
 public static class GhPreviewView {
     public static void Run(Args a, Reply r) {
-        var d = GhCore.Doc(false) ?? throw new NxError("no GH document open", null);
+        var d = GhCore.Doc(false) ?? throw new ToolError("no GH document open", null);
         var focus = a.Str("focus");
         // An empty focus or a cells focus takes every object on the canvas instead of a query
         // selection.
@@ -19,7 +19,7 @@ public static class GhPreviewView {
         // Only objects with a valid clipping box are kept, so every one adds to the zoom box and
         // gets a tag at its center.
         var prev = comps.OfType<IGH_PreviewObject>().Where(p => p.IsPreviewCapable && !p.Hidden && p.ClippingBox.IsValid).ToList();
-        if (prev.Count == 0) throw new NxError("no visible GH preview geometry for that focus", "check preview is on (not hidden) and the component produced geometry");
+        if (prev.Count == 0) throw new ToolError("no visible GH preview geometry for that focus", "check preview is on (not hidden) and the component produced geometry");
         var bb = BoundingBox.Empty;
         foreach (var p in prev) bb.Union(p.ClippingBox);
         var geo = new List<GeometryBase>();

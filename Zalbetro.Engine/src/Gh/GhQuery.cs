@@ -73,7 +73,7 @@ public static class GhQuery
                 {
                     // near:handle[:n] — objects within n hops on the wire graph (default 1)
                     var parts = val!.Split(':');
-                    var start = GhCore.Find(d, parts[0]) ?? throw new NxError($"{parts[0]} not found");
+                    var start = GhCore.Find(d, parts[0]) ?? throw new ToolError($"{parts[0]} not found");
                     // Depth defaults to 1 and is clamped to 1..10, so "near:g12:0" still gives one
                     // hop and large values cannot walk the whole graph.
                     int n = parts.Length > 1 && int.TryParse(parts[1], out var m) ? Math.Clamp(m, 1, 10) : 1;
@@ -82,7 +82,7 @@ public static class GhQuery
                     break;
                 }
                 default:
-                    throw new NxError($"unknown gh filter '{t}'", "g12 · group:Name · type:Loft · name:nick · errors · warnings · sel · scripts · cells:C3:E5 · near:g12[:2]");
+                    throw new ToolError($"unknown gh filter '{t}'", "g12 · group:Name · type:Loft · name:nick · errors · warnings · sel · scripts · cells:C3:E5 · near:g12[:2]");
             }
         }
         // Handle tokens replace the result set rather than narrowing it, but the other filters
@@ -175,12 +175,12 @@ public static class GhQuery
                     // A named port is looked up among outputs first, then inputs; only the error
                     // from the input lookup is reported. A parameter is its own port; other
                     // objects (scribbles, groups) carry no data.
-                    var ports = o is IGH_Component c ? (port == null ? c.Params.Output : new List<IGH_Param> { ComponentSearch.FindPort(c, port, true, out _) ?? ComponentSearch.FindPort(c, port, false, out var e) ?? throw new NxError(e) }) : o is IGH_Param op ? new List<IGH_Param> { op } : new List<IGH_Param>();
+                    var ports = o is IGH_Component c ? (port == null ? c.Params.Output : new List<IGH_Param> { ComponentSearch.FindPort(c, port, true, out _) ?? ComponentSearch.FindPort(c, port, false, out var e) ?? throw new ToolError(e) }) : o is IGH_Param op ? new List<IGH_Param> { op } : new List<IGH_Param>();
                     foreach (var p in ports) Data(doc, o, p, a.Int("items", 20), r);
                 }
                 return;
             }
-            default: throw new NxError($"level '{level}' unknown", "summary | list | detail | data");
+            default: throw new ToolError($"level '{level}' unknown", "summary | list | detail | data");
         }
     }
 

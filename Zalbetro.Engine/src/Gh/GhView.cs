@@ -23,7 +23,7 @@ public static class GhView
     // Canvas rect of cells in the last gh view, for "C3:E5"-style refs
     public static RectangleF CellRect(string cells)
     {
-        var rec = Record ?? throw new NxError("no previous gh view", "view {target:'gh'} first");
+        var rec = Record ?? throw new ToolError("no previous gh view", "view {target:'gh'} first");
         var r = (RectangleF)rec["region"];
         var g = GridOverlay.Parse(cells);
         // The grid is in unit fractions of the recorded region: with a region 800 wide at X=100, a
@@ -51,7 +51,7 @@ public static class GhView
         else if (!string.IsNullOrEmpty(focus) && focus != "all")
         {
             var objs = GhQuery.Select(doc, focus, out _);
-            if (objs.Count == 0) throw new NxError($"focus '{focus}' matched nothing on the canvas");
+            if (objs.Count == 0) throw new ToolError($"focus '{focus}' matched nothing on the canvas");
             focusObjs = objs;
             region = Layout.Bounds(objs);
             // A group only widens the region when every one of its members is in the focus set, so

@@ -56,7 +56,7 @@ public static class GhsFile
     // Opens the file as a new document on the canvas. Returns a short summary.
     public static string Open(string path, bool solve, out GH_Document doc)
     {
-        if (!File.Exists(path)) throw new NxError("file not found: " + path);
+        if (!File.Exists(path)) throw new ToolError("file not found: " + path);
         var text = File.ReadAllText(path);
         GhCore.EnsureEditor();
         doc = new GH_Document();

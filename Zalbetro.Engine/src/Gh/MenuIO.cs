@@ -21,9 +21,9 @@ namespace Zalbetro.Engine.Gh {
         /// </summary>
         static List<(ToolStripMenuItem Item, string Path)> Items(IGH_DocumentObject o) => Items(o, new ToolStripDropDownMenu());
         static List<(ToolStripMenuItem Item, string Path)> Items(IGH_DocumentObject o, ToolStripDropDownMenu menu) {
-            // Plugin menu code can throw anything, so the failure is rethrown as NxError naming
+            // Plugin menu code can throw anything, so the failure is rethrown as ToolError naming
             // the object and the message.
-            try { o.AppendMenuItems(menu); } catch (Exception e) { throw new NxError($"{o.Name} menu could not be built: {e.Message}"); }
+            try { o.AppendMenuItems(menu); } catch (Exception e) { throw new ToolError($"{o.Name} menu could not be built: {e.Message}"); }
             var res = new List<(ToolStripMenuItem, string)>();
             void Walk(ToolStripItemCollection items, string prefix) {
                 foreach (ToolStripItem it in items) {
@@ -73,13 +73,13 @@ namespace Zalbetro.Engine.Gh {
                 // paths that contain it.
                 var hits = all.Where(x => x.Path.Equals(spec, StringComparison.OrdinalIgnoreCase) || Clean(x.Item1.Text).Equals(spec, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (hits.Count == 0) hits = all.Where(x => x.Path.IndexOf(spec, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
-                if (hits.Count == 0) throw new NxError($"no menu item '{spec}' on {o.Name}", "menu: " + (Describe(o) ?? "(only standard items)"));
-                if (hits.Count > 1) throw new NxError($"menu item '{spec}' is ambiguous", string.Join(" | ", hits.Select(x => x.Path)));
+                if (hits.Count == 0) throw new ToolError($"no menu item '{spec}' on {o.Name}", "menu: " + (Describe(o) ?? "(only standard items)"));
+                if (hits.Count > 1) throw new ToolError($"menu item '{spec}' is ambiguous", string.Join(" | ", hits.Select(x => x.Path)));
                 var it = hits[0].Item1;
                 // Labels ending in an ellipsis usually open modal dialogs. Those are refused
                 // before the click.
-                if (it.Text.EndsWith("...") || it.Text.EndsWith("…")) throw new NxError($"'{hits[0].Path}' opens a dialog (would block Rhino)", "use $state keys or inputs instead, or ask the user to do this one by hand");
-                if (!it.Enabled) throw new NxError($"'{hits[0].Path}' is disabled right now");
+                if (it.Text.EndsWith("...") || it.Text.EndsWith("…")) throw new ToolError($"'{hits[0].Path}' opens a dialog (would block Rhino)", "use $state keys or inputs instead, or ask the user to do this one by hand");
+                if (!it.Enabled) throw new ToolError($"'{hits[0].Path}' is disabled right now");
                 bool? wantOn = want == null ? null : (want == "on" || want == "true");
                 // With an explicit state, a click is skipped when the item is already in that
                 // state, because PerformClick would toggle it the other way.
@@ -97,8 +97,8 @@ namespace Zalbetro.Engine.Gh {
             float fx, fy;
             // Parsing uses the invariant culture so "0.3" reads the same under any locale. Values
             // outside 0..1 are not rejected and land outside the box.
-            if (ab.Length != 2 || !float.TryParse(ab[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fx) || !float.TryParse(ab[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fy)) throw new NxError("click needs 'fx,fy' fractions of the component box, e.g. click=\"0.3,0.85\"", "view {target:'gh', focus:'gN'} first to see where the widget is");
-            var canvas = Instances.ActiveCanvas ?? throw new NxError("no GH canvas");
+            if (ab.Length != 2 || !float.TryParse(ab[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fx) || !float.TryParse(ab[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fy)) throw new ToolError("click needs 'fx,fy' fractions of the component box, e.g. click=\"0.3,0.85\"", "view {target:'gh', focus:'gN'} first to see where the widget is");
+            var canvas = Instances.ActiveCanvas ?? throw new ToolError("no GH canvas");
             var bounds = o.Attributes.Bounds;
             var pt = new PointF(bounds.X + fx * bounds.Width, bounds.Y + fy * bounds.Height);
             // Attribute bounds are in canvas coordinates, but the mouse event expects control

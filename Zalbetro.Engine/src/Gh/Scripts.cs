@@ -52,7 +52,7 @@ public static class Scripts {
       var p = src.GetType().GetProperty("ScriptCode");
       if (p != null) return ((string?)p.GetValue(src) ?? "").Replace("\r\n", "\n");
     }
-    throw new NxError($"cannot read code of {c.Name}");
+    throw new ToolError($"cannot read code of {c.Name}");
   }
 
   public static void SetCode(IGH_Component c, string code) {
@@ -64,7 +64,7 @@ public static class Scripts {
       else {
         object? src = c.GetType().GetProperty("ScriptSource", F)?.GetValue(c);
         var sp = src?.GetType().GetProperty("ScriptCode");
-        if (sp == null) throw new NxError($"cannot set code on {c.Name}");
+        if (sp == null) throw new ToolError($"cannot set code on {c.Name}");
         sp.SetValue(src, code);
       }
     }
@@ -88,7 +88,7 @@ public static class Scripts {
   static bool IsStdOut(IGH_Param p) => p.Name == "out" || p.NickName == "out";
 
   public static void SetInputs(IGH_Component c, List<PortOp> decl) {
-    if (c is not IGH_VariableParameterComponent vp) throw new NxError($"{c.Name} inputs cannot be changed");
+    if (c is not IGH_VariableParameterComponent vp) throw new ToolError($"{c.Name} inputs cannot be changed");
     var keep = decl.Select(d => d.Port).ToList();
     // Iterates a copy because unregistering changes Params.Input during the loop.
     foreach (var p in c.Params.Input.ToList())
@@ -101,7 +101,7 @@ public static class Scripts {
         // exceed the current count; e.g. i=4 with 2 inputs inserts at 2.
         int at = Math.Min(i, c.Params.Input.Count);
         ex = vp.CreateParameter(GH_ParameterSide.Input, at)
-          ?? throw new NxError($"{c.Name} refused a new input '{name}'");
+          ?? throw new ToolError($"{c.Name} refused a new input '{name}'");
         ex.Name = ex.NickName = ex.Description = name;
         c.Params.RegisterInputParam(ex, at);
       }
@@ -112,10 +112,10 @@ public static class Scripts {
   }
 
   public static void AddInput(IGH_Component c, PortOp d) {
-    if (c is not IGH_VariableParameterComponent vp) throw new NxError($"{c.Name} inputs cannot be added");
+    if (c is not IGH_VariableParameterComponent vp) throw new ToolError($"{c.Name} inputs cannot be added");
     int at = c.Params.Input.Count;
     var p = vp.CreateParameter(GH_ParameterSide.Input, at)
-      ?? throw new NxError($"{c.Name} refused a new input '{d.Port}'");
+      ?? throw new ToolError($"{c.Name} refused a new input '{d.Port}'");
     p.Name = p.NickName = p.Description = d.Port;
     c.Params.RegisterInputParam(p, at);
     ApplyAccess(p, d.Access, d.TypeHint);
@@ -141,7 +141,7 @@ public static class Scripts {
 
   public static void RemoveInput(IGH_Component c, string name) {
     var p = c.Params.Input.FirstOrDefault(x => x.NickName == name || x.Name == name)
-      ?? throw new NxError($"no input '{name}' on {c.Name}");
+      ?? throw new ToolError($"no input '{name}' on {c.Name}");
     c.Params.UnregisterInputParameter(p, true);
     if (c is IGH_VariableParameterComponent vp) vp.VariableParameterMaintenance();
     c.Params.OnParametersChanged();
@@ -149,7 +149,7 @@ public static class Scripts {
 
   // The standard "out" output is kept untouched. Add/remove around it.
   public static void SetOutputs(IGH_Component c, List<OutDecl> decl) {
-    if (c is not IGH_VariableParameterComponent vp) throw new NxError($"{c.Name} outputs cannot be changed");
+    if (c is not IGH_VariableParameterComponent vp) throw new ToolError($"{c.Name} outputs cannot be changed");
     var keep = decl.Select(d => d.Name).ToList();
     foreach (var p in c.Params.Output.ToList())
       if (!IsStdOut(p) && !keep.Contains(p.NickName)) c.Params.UnregisterOutputParameter(p, true);
@@ -162,7 +162,7 @@ public static class Scripts {
       // with only 2 outputs gives 2.
       int at = Math.Min(i + std, c.Params.Output.Count);
       var p = vp.CreateParameter(GH_ParameterSide.Output, at)
-        ?? throw new NxError($"{c.Name} refused output '{name}'");
+        ?? throw new ToolError($"{c.Name} refused output '{name}'");
       p.Name = p.NickName = p.Description = name;
       c.Params.RegisterOutputParam(p, at);
     }

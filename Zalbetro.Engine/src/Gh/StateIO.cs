@@ -187,7 +187,7 @@ namespace Zalbetro.Engine.Gh {
             var m = all.Where(k => k.EndsWith("/" + key, StringComparison.OrdinalIgnoreCase)).ToList();
             if (m.Count == 1) return m[0];
             // Only the first six candidates are listed, to keep the message short.
-            if (m.Count > 1) throw new NxError($"state key '{key}' is ambiguous", "use a longer suffix: " + string.Join(", ", m.Take(6)));
+            if (m.Count > 1) throw new ToolError($"state key '{key}' is ambiguous", "use a longer suffix: " + string.Join(", ", m.Take(6)));
             return key;
         }
 
@@ -204,12 +204,12 @@ namespace Zalbetro.Engine.Gh {
                     var (cn, ci) = SplitIndex(segs[i]);
                     // Index -1 matches the first chunk with that name whose index is 0 or below.
                     var next = c.Chunks.FirstOrDefault(x => x.Name.Equals(cn, StringComparison.OrdinalIgnoreCase) && (x.Index == ci || (ci == -1 && x.Index <= 0)));
-                    if (next == null) throw new NxError($"state chunk '{segs[i]}' not found on {o.Name}", "known keys: " + string.Join(", ", Read(o).Keys.Take(25)));
+                    if (next == null) throw new ToolError($"state chunk '{segs[i]}' not found on {o.Name}", "known keys: " + string.Join(", ", Read(o).Keys.Take(25)));
                     c = next;
                 }
                 var (name, idx) = SplitIndex(segs.Last());
                 var item = c.Items.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && (x.Index == idx || (idx == -1 && x.Index <= 0)));
-                if (item == null) throw new NxError($"state key '{kv.Key}' not found on {o.Name}", "known keys: " + string.Join(", ", Read(o).Keys.Take(25)));
+                if (item == null) throw new ToolError($"state key '{kv.Key}' not found on {o.Name}", "known keys: " + string.Join(", ", Read(o).Keys.Take(25)));
                 GH_IWriter w = c; // typed setters live on GH_IWriter
                 string v = kv.Value.Trim();
                 // Read shows strings wrapped in quotes, so one surrounding pair is stripped.
@@ -246,12 +246,12 @@ namespace Zalbetro.Engine.Gh {
                         // back round-trips.
                         case GH_Types.gh_string: { string x = v; if (i >= 0) w.SetString(item.Name, i, x); else w.SetString(item.Name, x); break; }
                         default:
-                            throw new NxError($"state key '{kv.Key}' has type {item.Type}, not editable as text");
+                            throw new ToolError($"state key '{kv.Key}' has type {item.Type}, not editable as text");
                     }
                 } catch (FormatException) {
                     // Parse overflow raises OverflowException, not FormatException, so it is not
                     // reworded here.
-                    throw new NxError($"value '{v}' does not fit {item.Type} for '{kv.Key}'");
+                    throw new ToolError($"value '{v}' does not fit {item.Type} for '{kv.Key}'");
                 }
                 applied.Add(kv.Key);
             }
@@ -260,7 +260,7 @@ namespace Zalbetro.Engine.Gh {
             var pivotHold = o.Attributes?.Pivot;
             // Every set is applied to one serialized copy, and that copy is read back once. If a
             // later key is not found, nothing has been changed yet.
-            if (!o.Read(root)) throw new NxError($"{o.Name} rejected the new state", "the component may validate values; check allowed options with query level:'detail'");
+            if (!o.Read(root)) throw new ToolError($"{o.Name} rejected the new state", "the component may validate values; check allowed options with query level:'detail'");
             if (pivotHold.HasValue && o.Attributes != null) o.Attributes.Pivot = pivotHold.Value;
             // keep existing wires: Read re-instantiated the parameter objects, so proxy
             // sources must be resolved against the new instances

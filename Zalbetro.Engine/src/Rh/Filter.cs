@@ -68,7 +68,7 @@ public class Filter
                     // bbox and inside share Box; the later term wins, and Inside stays true once
                     // any inside term was seen.
                     case "inside": case "in": f.Box = ParseBox(val); f.Inside = true; break;
-                    default: throw new NxError($"unknown filter key '{key}'",
+                    default: throw new ToolError($"unknown filter key '{key}'",
                         "filter keys: layer: type: name: cells: bbox: inside: plus handles (r3), 'sel', 'hidden'");
                 }
                 continue;
@@ -79,7 +79,7 @@ public class Filter
             else if (Zalbetro.Engine.Handles.TryRh(tok, out var g)) f.Ids.Add(g);
             else if (Zalbetro.Engine.Handles.IsRhHandle(tok)) f.BadHandles.Add(tok);
             else if (c < 0 && f.Name == null) f.Name = tok;
-            else throw new NxError($"cannot parse filter token '{tok}'", null);
+            else throw new ToolError($"cannot parse filter token '{tok}'", null);
         }
         return f;
     }
@@ -90,7 +90,7 @@ public class Filter
                  .Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         // Exactly six numbers are required; double.Parse throws on a non-numeric part before this
         // check. Corners may be given in either order.
-        if (p.Length != 6) throw new NxError("bbox needs 6 numbers: x0,y0,z0,x1,y1,z1", null);
+        if (p.Length != 6) throw new ToolError("bbox needs 6 numbers: x0,y0,z0,x1,y1,z1", null);
         return new BoundingBox(new[] { new Point3d(p[0], p[1], p[2]), new Point3d(p[3], p[4], p[5]) });
     }
 

@@ -55,7 +55,7 @@ public static class Builder
                     var found = d.FindObject(gid, true);
                     if (found != null) return found;
                 }
-                throw new NxError("'" + id + "' does not exist on the canvas (deleted, or handle from an older document)");
+                throw new ToolError("'" + id + "' does not exist on the canvas (deleted, or handle from an older document)");
             }
             // Groups are excluded so a group caption cannot capture a node id; a nickname resolves
             // only when exactly one object carries it.
@@ -65,7 +65,7 @@ public static class Builder
                 res.Notes.Add("'" + id + "' resolved by nickname to " + GhCore.Handle(d, byNick[0]));
                 return byNick[0];
             }
-            throw new NxError("unknown id '" + id + "'" + (byNick.Count > 1 ? " (nickname is ambiguous)" : ""),
+            throw new ToolError("unknown id '" + id + "'" + (byNick.Count > 1 ? " (nickname is ambiguous)" : ""),
                 "use a handle (g12) or an id defined with `id = Type`; strings need quotes");
         }
 
@@ -78,7 +78,7 @@ public static class Builder
             foreach (var id in del.Ids)
             {
                 try { kill.Add(Resolve(id, del)); }
-                catch (NxError e) { Fail(del, e.Message); }
+                catch (ToolError e) { Fail(del, e.Message); }
             }
             if (kill.Count > 0) { d.RemoveObjects(kill, false); res.Deleted += kill.Count; }
             // A delete line counts as fully applied only when none of its ids failed; a partly
@@ -109,7 +109,7 @@ public static class Builder
                 var proxy = ComponentSearch.Resolve(n.Type, n.Category, out var note,
                     n.Inputs.Select(x => x.Port).Where(x => x != null).ToList()!);
                 if (note != null) res.Notes.Add($"L{n.Line}: {note}");
-                var obj = proxy.CreateInstance() ?? throw new NxError($"could not instantiate {n.Type}");
+                var obj = proxy.CreateInstance() ?? throw new ToolError($"could not instantiate {n.Type}");
                 if (obj.Attributes == null) obj.CreateAttributes();
                 // Every new node starts at the origin; the program or a later layout pass moves
                 // it.
@@ -121,7 +121,7 @@ public static class Builder
                 // the new nodes afterwards.
                 res.IdMap[n.Id] = GhCore.Handle(d, obj);
             }
-            catch (NxError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); }
+            catch (ToolError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); }
         }
 
         // ---------- touch ----------
@@ -132,7 +132,7 @@ public static class Builder
             if (res.FailedLines.Contains(n.Line) && n.Create) continue;
             IGH_DocumentObject obj;
             try { obj = Resolve(n.Id, n); }
-            catch (NxError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); continue; }
+            catch (ToolError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); continue; }
             if (n.BareMember) { res.LinesOk++; continue; }  // group membership only — nothing to touch
             res.Touched.Add(obj);
             bool ok = true;
@@ -140,21 +140,21 @@ public static class Builder
             // Script parameters are shaped before config and inputs, because `code` and named
             // inputs need those ports to exist.
             try { ScriptParams(obj, n); }
-            catch (NxError e) { Fail(n, e.Message); ok = false; }
+            catch (ToolError e) { Fail(n, e.Message); ok = false; }
 
             // Config keys run in ConfigOrder, so slider ranges and list items are in place before
             // values are set, and code comes last.
             foreach (var kv in n.Config.OrderBy(kv => ConfigOrder(kv.Key)))
             {
                 try { ApplyConfig(d, obj, kv.Key, kv.Value, n); }
-                catch (NxError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); ok = false; }
+                catch (ToolError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); ok = false; }
             }
             // Keys starting with `$` are skipped by ApplyConfig and written here in one batch
             // without the prefix. Strings are passed raw and other values in their printed form.
             var state = n.Config.Where(kv => kv.Key.StartsWith("$"))
                                 .Select(kv => new KeyValuePair<string, string>(kv.Key[1..], kv.Value.Kind == VK.Str ? kv.Value.Str! : kv.Value.ToString())).ToList();
             if (state.Count > 0)
-                try { StateIO.Write(obj, state); } catch (NxError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); ok = false; }
+                try { StateIO.Write(obj, state); } catch (ToolError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); ok = false; }
 
             // A new non-C# script that has only positional inputs drops its unused default inputs.
             // This step is best-effort, and any exception is ignored.
@@ -164,13 +164,13 @@ public static class Builder
 
             foreach (var p in n.Inputs)
                 try { ApplyInput(d, obj, p, false, Resolve, n, res); }
-                catch (NxError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); ok = false; }
+                catch (ToolError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); ok = false; }
 
             // Output entries only carry flags; ApplyInput returns after applying them when output
             // is true.
             foreach (var p in n.OutputMods)
                 try { ApplyInput(d, obj, p, true, Resolve, n, res); }
-                catch (NxError e) { Fail(n, e.Message); ok = false; }
+                catch (ToolError e) { Fail(n, e.Message); ok = false; }
 
             if (ok) res.LinesOk++;
         }
@@ -183,14 +183,14 @@ public static class Builder
                 var from = Resolve(w.From, w);
                 var to = Resolve(w.To, w);
                 var fp = ComponentSearch.FindPort(from, w.FromPort, output: true, out var err)
-                         ?? throw new NxError(err!);
+                         ?? throw new ToolError(err!);
                 var tp = ComponentSearch.FindPort(to, w.ToPort, output: false, out var err2, grow: true)
-                         ?? throw new NxError(err2!);
+                         ?? throw new ToolError(err2!);
                 if (w.Remove)
                 {
                     // Removing a wire that isn't there is an error. Adding one that already exists
                     // is not, and it still counts toward Wires.
-                    if (!tp.Sources.Contains(fp)) throw new NxError("no such wire");
+                    if (!tp.Sources.Contains(fp)) throw new ToolError("no such wire");
                     tp.RemoveSource(fp);
                 }
                 else
@@ -203,7 +203,7 @@ public static class Builder
                 res.Touched.Add(to);
                 res.LinesOk++;
             }
-            catch (NxError e) { Fail(w, e.Message + (e.Hint != null ? " — " + e.Hint : "")); }
+            catch (ToolError e) { Fail(w, e.Message + (e.Hint != null ? " — " + e.Hint : "")); }
         }
 
         // ---------- groups ----------
@@ -325,7 +325,7 @@ public static class Builder
             if (hex.Length == 9) alpha = int.Parse(hex.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
             return System.Drawing.Color.FromArgb(alpha, c);
         }
-        catch { throw new NxError("bad colour '" + hex + "'", "use #RRGGBB"); }
+        catch { throw new ToolError("bad colour '" + hex + "'", "use #RRGGBB"); }
     }
 
     /// <summary>Non-numeric ports on a script component are its parameter names, not IO names.</summary>
@@ -384,7 +384,7 @@ public static class Builder
                 LastNotes?.Add($"L{n.Line}: " + MenuIO.ClickAt(o, s!)); return;
             case "nick": ((IGH_InstanceDescription)o).NickName = s!; return;
             case "pos":
-                if (v!.Kind != VK.Point) throw new NxError("pos must be {x,y}");
+                if (v!.Kind != VK.Point) throw new ToolError("pos must be {x,y}");
                 Layout.SetPivot(o, new PointF((float)v.Xyz[0], (float)v.Xyz[1]));
                 // Recording the object here is what stops a later layout pass from moving it.
                 LastPlaced?.Add(o);     // explicit — layout pass leaves it alone
@@ -407,7 +407,7 @@ public static class Builder
                     case "min": s3.Minimum = (decimal)Num(v!, key); return;
                     case "max": s3.Maximum = (decimal)Num(v!, key); return;
                     case "range" or "r":
-                        if (v!.Kind != VK.Interval) throw new NxError("r must be a..b");
+                        if (v!.Kind != VK.Interval) throw new ToolError("r must be a..b");
                         // The ends are sorted, so r=5..0 gives the same range as r=0..5.
                         s3.Minimum = (decimal)Math.Min(v.Xyz[0], v.Xyz[1]);
                         s3.Maximum = (decimal)Math.Max(v.Xyz[0], v.Xyz[1]);
@@ -465,7 +465,7 @@ public static class Builder
                     case "mode":
                         // Parsing ignores case, so "Dropdown" and "dropdown" are both accepted.
                         if (Enum.TryParse<GH_ValueListMode>(s, true, out var m)) { vl.ListMode = m; return; }
-                        throw new NxError("mode: " + "dropdown | checklist | sequence | cycle");
+                        throw new ToolError("mode: " + "dropdown | checklist | sequence | cycle");
                 }
                 break;
             }
@@ -489,7 +489,7 @@ public static class Builder
                 // Found by reflection: any component that has a public settable Expression
                 // property accepts expr.
                 var prop = ec.GetType().GetProperty("Expression");
-                if (prop == null) throw new NxError(ec.Name + " has no expression");
+                if (prop == null) throw new ToolError(ec.Name + " has no expression");
                 prop.SetValue(ec, s);
                 ec.Params.OnParametersChanged();
                 ec.ExpireSolution(false);
@@ -504,7 +504,7 @@ public static class Builder
                 if (src.StartsWith("@"))
                 {
                     var path = src[1..];
-                    if (!System.IO.File.Exists(path)) throw new NxError("code file not found: " + path);
+                    if (!System.IO.File.Exists(path)) throw new ToolError("code file not found: " + path);
                     src = System.IO.File.ReadAllText(path);
                 }
                 var note = Scripts.SetCodeSmart(ec, src.Replace("\r\n", "\n"));
@@ -520,7 +520,7 @@ public static class Builder
         }
         // The error lists the keys valid for this object's type, which Keys builds from the same
         // cases as above.
-        throw new NxError("unknown setting '" + key + "' for " + ((IGH_InstanceDescription)o).Name, "valid: " + Keys(o));
+        throw new ToolError("unknown setting '" + key + "' for " + ((IGH_InstanceDescription)o).Name, "valid: " + Keys(o));
     }
     static void SetGraph(GH_GraphMapper gm, string type)
     {
@@ -534,7 +534,7 @@ public static class Builder
             "gaussian" => new Grasshopper.Kernel.Graphs.GH_GaussianGraph(),
             "power" => new Grasshopper.Kernel.Graphs.GH_PowerGraph(),
             "square" => new Grasshopper.Kernel.Graphs.GH_SquareRootGraph(),
-            _ => throw new NxError("graph '" + type + "' unknown", "linear | bezier | conic | sine | parabola | gaussian | power | square"),
+            _ => throw new ToolError("graph '" + type + "' unknown", "linear | bezier | conic | sine | parabola | gaussian | power | square"),
         };
         gm.Container = new Grasshopper.Kernel.Graphs.GH_GraphContainer(g);
         gm.ExpireSolution(false);
@@ -542,13 +542,13 @@ public static class Builder
 
     static double Num(Val v, string key)
     {
-        if (v == null) throw new NxError($"'{key}' needs a number");
+        if (v == null) throw new ToolError($"'{key}' needs a number");
         if (v.Kind == VK.Num) return v.Num;
         // A boolean gives 1 for true and 0 otherwise. A number in string or identifier form is
         // parsed with the invariant culture, so "1.5" is read correctly in every locale.
         if (v.Kind == VK.Bool) return v.Str == "true" ? 1 : 0;
         if ((v.Kind == VK.Ident || v.Kind == VK.Str) && double.TryParse(v.Str, NumberStyles.Float, C, out var d)) return d;
-        throw new NxError($"'{key}' needs a number, got {v}");
+        throw new ToolError($"'{key}' needs a number, got {v}");
     }
     static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
@@ -569,7 +569,7 @@ public static class Builder
                            Func<string, Op, IGH_DocumentObject> resolve, NodeOp n, BuildResult res)
     {
         var port = ComponentSearch.FindPort(obj, p.Port, output, out var err, grow: !output)
-                   ?? throw new NxError(err!);
+                   ?? throw new ToolError(err!);
         if (output) { ApplyFlags(port, p.Flags); return; }
 
         var v = p.Value;
@@ -597,9 +597,9 @@ public static class Builder
             foreach (var (id, sport) in v.Refs)
             {
                 var src = resolve(id, n);
-                if (ReferenceEquals(src, obj)) throw new NxError("cannot wire a component to itself");
+                if (ReferenceEquals(src, obj)) throw new ToolError("cannot wire a component to itself");
                 var sp = ComponentSearch.FindPort(src, sport, output: true, out var serr)
-                         ?? throw new NxError("source " + id + ": " + serr);
+                         ?? throw new ToolError("source " + id + ": " + serr);
                 srcs.Add(sp);
             }
             // "=" replaces the existing wires, "-=" removes the listed ones, and any other mode
@@ -624,7 +624,7 @@ public static class Builder
         if (p.Expr != null)
         {
             var pr = port.GetType().GetProperty("Expression");
-            if (pr == null) throw new NxError("input " + port.NickName + " does not support expressions");
+            if (pr == null) throw new ToolError("input " + port.NickName + " does not support expressions");
             pr.SetValue(port, p.Expr);
         }
     }
@@ -669,7 +669,7 @@ public static class Builder
                     p.GetType().GetProperty("Reparameterize")?.SetValue(p, false);
                     p.GetType().GetProperty("Invert")?.SetValue(p, false);
                     break;
-                default: throw new NxError($"unknown flag '^{ch}'", "flags: f flatten, g graft, s simplify, r reverse, p reparam, i invert, h hidden wire, d faint wire, x clear");
+                default: throw new ToolError($"unknown flag '^{ch}'", "flags: f flatten, g graft, s simplify, r reverse, p reparam, i invert, h hidden wire, d faint wire, x clear");
             }
         }
     }
@@ -690,7 +690,7 @@ public static class Builder
                 if (IsGeoParam(p) && Regex.IsMatch(v.Str!, @"^(layer|type|name|sel|bbox|inside|cells):|^sel$"))
                 {
                     var objs = Zalbetro.Engine.Rh.Filter.Parse(v.Str!).Apply(RhinoDoc.ActiveDoc);
-                    if (objs.Count == 0) throw new NxError($"Rhino filter '{v.Str}' matched nothing");
+                    if (objs.Count == 0) throw new ToolError($"Rhino filter '{v.Str}' matched nothing");
                     foreach (var o in objs) yield return Reference(p, o.Id, Handles.Rh(o.Id));
                 }
                 else yield return v.Str!;
@@ -707,9 +707,9 @@ public static class Builder
             case VK.Ref:
                 foreach (var (id, _) in v.Refs)
                 {
-                    if (!Handles.IsRhHandle(id)) throw new NxError($"'{id}' is not a Rhino handle (r12) — only Rhino objects can be referenced as values");
+                    if (!Handles.IsRhHandle(id)) throw new ToolError($"'{id}' is not a Rhino handle (r12) — only Rhino objects can be referenced as values");
                     if (!Handles.TryRh(id, out var uid) || RhinoDoc.ActiveDoc.Objects.FindId(uid) == null)
-                        throw new NxError($"Rhino object {id} not found");
+                        throw new ToolError($"Rhino object {id} not found");
                     yield return Reference(p, uid, id);
                 }
                 break;
@@ -717,7 +717,7 @@ public static class Builder
                 if (Guid.TryParse(v.Str, out var g))
                 {
                     if (RhinoDoc.ActiveDoc.Objects.FindId(g) == null)
-                        throw new NxError($"Rhino object {g} is not in this document", "open the .3dm the definition was saved with, or set the input again");
+                        throw new ToolError($"Rhino object {g} is not in this document", "open the .3dm the definition was saved with, or set the input again");
                     yield return Reference(p, g, Handles.Rh(g));
                 }
                 else if (Handles.IsRhHandle(v.Str!))
@@ -735,7 +735,7 @@ public static class Builder
                     default: yield return v.Str!; break;
                 }
                 break;
-            default: throw new NxError($"value {v} not supported here");
+            default: throw new ToolError($"value {v} not supported here");
         }
     }
 
@@ -769,7 +769,7 @@ public static class Builder
             if (!g.LoadGeometry(doc))
             {
                 var ro = doc.Objects.FindId(id);
-                throw new NxError($"{handle} ({(ro == null ? "missing" : Rh.Geo.TypeWord(ro.Geometry))}) cannot be referenced as {p.TypeName}",
+                throw new ToolError($"{handle} ({(ro == null ? "missing" : Rh.Geo.TypeWord(ro.Geometry))}) cannot be referenced as {p.TypeName}",
                         "use a param of the matching type (Curve, Brep, Mesh, Point, Geometry)");
             }
             return g;
@@ -777,7 +777,7 @@ public static class Builder
         // Filter values and params with no usable persistent type (IGH_GeometricGoo item type):
         // resolve through the object's geometry type.
         var resolved = Grasshopper.Kernel.GH_Convert.ObjRefToGeometry(new ObjRef(doc, id));
-        return resolved ?? throw new NxError($"{handle} cannot be referenced in Grasshopper");
+        return resolved ?? throw new ToolError($"{handle} cannot be referenced in Grasshopper");
     }
 
     public static void SetPersistent(IGH_Param p, Val v)
@@ -786,7 +786,7 @@ public static class Builder
         // existing persistent data in place.
         var vals = Values(v, p).ToArray();
         var m = p.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) });
-        if (m == null) throw new NxError(p.Name + " (" + p.TypeName + ") cannot store values",
+        if (m == null) throw new ToolError(p.Name + " (" + p.TypeName + ") cannot store values",
             "wire a component or param into it instead");
         // The old data is cleared before setting, so the new values replace it instead of being
         // added to it.
@@ -799,7 +799,7 @@ public static class Builder
         // Values the param couldn't convert are dropped silently by the set call, so a count lower
         // than the number given is reported as an error.
         if (kept < vals.Length)
-            throw new NxError($"{p.NickName} ({p.TypeName}) accepted {kept}/{vals.Length} values from {v}", "give values of type " + p.TypeName);
+            throw new ToolError($"{p.NickName} ({p.TypeName}) accepted {kept}/{vals.Length} values from {v}", "give values of type " + p.TypeName);
         p.ExpireSolution(false);
     }
 }
