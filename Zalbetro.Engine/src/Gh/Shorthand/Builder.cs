@@ -152,7 +152,7 @@ public static class Builder
             // Keys starting with `$` are skipped by ApplyConfig and written here in one batch
             // without the prefix. Strings are passed raw and other values in their printed form.
             var state = n.Config.Where(kv => kv.Key.StartsWith("$"))
-                                .Select(kv => new KeyValuePair<string, string>(kv.Key[1..], kv.Value.Kind == VK.Str ? kv.Value.Str! : kv.Value.ToString())).ToList();
+                                .Select(kv => new KeyValuePair<string, string>(kv.Key[1..], kv.Value.Kind == ValKind.Str ? kv.Value.Str! : kv.Value.ToString())).ToList();
             if (state.Count > 0)
                 try { StateIO.Write(obj, state); } catch (ToolError e) { Fail(n, e.Message + (e.Hint != null ? " — " + e.Hint : "")); ok = false; }
 
@@ -371,20 +371,20 @@ public static class Builder
         if (key.StartsWith("$")) return;               // script state — handled after config, via StateIO
         // s is the raw text for strings and the printed form for any other value kind; it is null
         // when v is null.
-        string? s = v?.Kind == VK.Str ? v.Str : v?.ToString();
+        string? s = v?.Kind == ValKind.Str ? v.Str : v?.ToString();
         switch (key)
         {
             case "menu":  // right-click-menu item by name
                 // A list value clicks several menu items in order, and each click's result is
                 // added as a note.
-                foreach (var item in (v!.Kind != VK.List ? new[] { s! } : v.Items.Select(x => x.Kind == VK.Str ? x.Str! : x.ToString()))!)
+                foreach (var item in (v!.Kind != ValKind.List ? new[] { s! } : v.Items.Select(x => x.Kind == ValKind.Str ? x.Str! : x.ToString()))!)
                     LastNotes?.Add($"L{n.Line}: " + MenuIO.Click(o, item));
                 return;
             case "click":  // left click at a viewport fraction
                 LastNotes?.Add($"L{n.Line}: " + MenuIO.ClickAt(o, s!)); return;
             case "nick": ((IGH_InstanceDescription)o).NickName = s!; return;
             case "pos":
-                if (v!.Kind != VK.Point) throw new ToolError("pos must be {x,y}");
+                if (v!.Kind != ValKind.Point) throw new ToolError("pos must be {x,y}");
                 Layout.SetPivot(o, new PointF((float)v.Xyz[0], (float)v.Xyz[1]));
                 // Recording the object here is what stops a later layout pass from moving it.
                 LastPlaced?.Add(o);     // explicit — layout pass leaves it alone
@@ -407,7 +407,7 @@ public static class Builder
                     case "min": s3.Minimum = (decimal)Num(v!, key); return;
                     case "max": s3.Maximum = (decimal)Num(v!, key); return;
                     case "range" or "r":
-                        if (v!.Kind != VK.Interval) throw new ToolError("r must be a..b");
+                        if (v!.Kind != ValKind.Interval) throw new ToolError("r must be a..b");
                         // The ends are sorted, so r=5..0 gives the same range as r=0..5.
                         s3.Minimum = (decimal)Math.Min(v.Xyz[0], v.Xyz[1]);
                         s3.Maximum = (decimal)Math.Max(v.Xyz[0], v.Xyz[1]);
@@ -442,8 +442,8 @@ public static class Builder
                 {
                     case "items":
                         vl.ListItems.Clear();
-                        var raw = v!.Kind != VK.List ? s!.Split('|').AsEnumerable()
-                                  : v.Items.Select(x => x.Kind == VK.Str ? x.Str! : x.ToString());
+                        var raw = v!.Kind != ValKind.List ? s!.Split('|').AsEnumerable()
+                                  : v.Items.Select(x => x.Kind == ValKind.Str ? x.Str! : x.ToString());
                         int k = 0;
                         foreach (var it in raw)
                         {
@@ -543,11 +543,11 @@ public static class Builder
     static double Num(Val v, string key)
     {
         if (v == null) throw new ToolError($"'{key}' needs a number");
-        if (v.Kind == VK.Num) return v.Num;
+        if (v.Kind == ValKind.Num) return v.Num;
         // A boolean gives 1 for true and 0 otherwise. A number in string or identifier form is
         // parsed with the invariant culture, so "1.5" is read correctly in every locale.
-        if (v.Kind == VK.Bool) return v.Str == "true" ? 1 : 0;
-        if ((v.Kind == VK.Ident || v.Kind == VK.Str) && double.TryParse(v.Str, NumberStyles.Float, C, out var d)) return d;
+        if (v.Kind == ValKind.Bool) return v.Str == "true" ? 1 : 0;
+        if ((v.Kind == ValKind.Ident || v.Kind == ValKind.Str) && double.TryParse(v.Str, NumberStyles.Float, C, out var d)) return d;
         throw new ToolError($"'{key}' needs a number, got {v}");
     }
     static readonly CultureInfo C = CultureInfo.InvariantCulture;
@@ -577,19 +577,19 @@ public static class Builder
         // A bare object id as the value is how Grasshopper shows a param's persistent data,
         // and how a trimmed-down program still names the values — it must validate and
         // reference even without ref=.
-        if (v != null && v.Kind == VK.Clear)
+        if (v != null && v.Kind == ValKind.Clear)
         {
             // A clear value removes both the wires and any stored values from the input.
             port.RemoveAllSources();
             port.GetType().GetMethod("Script_ClearPersistentData")?.Invoke(port, null);
         }
-        else if (v != null && v.Kind == VK.Ref && v.Refs.All(r => Handles.IsRhHandle(r.Item1) && r.Item2 == null))
+        else if (v != null && v.Kind == ValKind.Ref && v.Refs.All(r => Handles.IsRhHandle(r.Item1) && r.Item2 == null))
         {
             if (p.Mode == "=") port.RemoveAllSources();
             SetPersistent(port, v);
             res.Values++;
         }
-        else if (v != null && v.Kind == VK.Ref)
+        else if (v != null && v.Kind == ValKind.Ref)
         {
             // All sources are resolved before any wiring changes, so a bad source fails the input
             // without removing the existing wires.
@@ -678,13 +678,13 @@ public static class Builder
     {
         switch (v.Kind)
         {
-            case VK.List:
+            case ValKind.List:
                 // Lists are flattened recursively into one flat value sequence; nesting isn't
                 // kept.
                 foreach (var x in v.Items) foreach (var o in Values(x, p)) yield return o; break;
-            case VK.Num: yield return v.Num; break;
-            case VK.Bool: yield return v.Str == "true"; break;
-            case VK.Str:
+            case ValKind.Num: yield return v.Num; break;
+            case ValKind.Bool: yield return v.Str == "true"; break;
+            case ValKind.Str:
                 // A Rhino filter string into a geometry param: each match becomes a live reference
                 // — one string wires the whole set, no Grasshopper list plumbing in between.
                 if (IsGeoParam(p) && Regex.IsMatch(v.Str!, @"^(layer|type|name|sel|bbox|inside|cells):|^sel$"))
@@ -695,16 +695,16 @@ public static class Builder
                 }
                 else yield return v.Str!;
                 break;
-            case VK.Point:
+            case ValKind.Point:
                 // Vector params get a Vector3d, and every other param gets a Point3d from the same
                 // three numbers.
                 yield return p.TypeName == "Vector"
                     ? (object)new Vector3d(v.Xyz[0], v.Xyz[1], v.Xyz[2])
                     : new Point3d(v.Xyz[0], v.Xyz[1], v.Xyz[2]);
                 break;
-            case VK.Interval: yield return new Interval(v.Xyz[0], v.Xyz[1]); break;
-            case VK.Color: yield return ParseColor(v.Str!, 255); break;
-            case VK.Ref:
+            case ValKind.Interval: yield return new Interval(v.Xyz[0], v.Xyz[1]); break;
+            case ValKind.Color: yield return ParseColor(v.Str!, 255); break;
+            case ValKind.Ref:
                 foreach (var (id, _) in v.Refs)
                 {
                     if (!Handles.IsRhHandle(id)) throw new ToolError($"'{id}' is not a Rhino handle (r12) — only Rhino objects can be referenced as values");
@@ -713,7 +713,7 @@ public static class Builder
                     yield return Reference(p, uid, id);
                 }
                 break;
-            case VK.Ident:
+            case ValKind.Ident:
                 if (Guid.TryParse(v.Str, out var g))
                 {
                     if (RhinoDoc.ActiveDoc.Objects.FindId(g) == null)
@@ -723,7 +723,7 @@ public static class Builder
                 else if (Handles.IsRhHandle(v.Str!))
                 {
                     // r12 etc — means "the object with handle r12"; wire a reference
-                    var w = new Val { Kind = VK.Ref, Refs = new() { (v.Str!, null) } };
+                    var w = new Val { Kind = ValKind.Ref, Refs = new() { (v.Str!, null) } };
                     foreach (var o in Values(w, p)) yield return o;
                 }
                 else switch (v.Str!.ToUpperInvariant())

@@ -46,22 +46,22 @@ public class GroupOp : Op { public string Handle, Name, Color; public bool End; 
 /// <summary>
 /// Value categories of the shorthand notation; order defines underlying int values.
 /// </summary>
-public enum VK { Num, Str, Bool, Point, List, Interval, Ref, Clear, Color, Ident, Comp, Path, Enum, Slider }
+public enum ValKind { Num, Str, Bool, Point, List, Interval, Ref, Clear, Color, Ident, Comp, Path, Enum, Slider }
 
 public class Val {
-    public VK Kind;
+    public ValKind Kind;
     public double Num;          // Num value
     public string Str;          // Str / Bool / Color name
     public double[] Xyz;        // Point {x,y,z} / Interval {lo,hi}
     public List<Val> Items;     // List [a,b,c]
     public List<(string Id, string Port)> Refs;  // reference(s): `id.Port` or just `id`
     public override string ToString() => Kind switch {
-        VK.Num => Fmt.N(Num), VK.Str => "\"" + Str + "\"", VK.Bool => Str,
-        VK.Point => "{" + string.Join(",", Xyz.Select(Fmt.N)) + "}",
-        VK.List => "[" + string.Join(",", Items) + "]",
-        VK.Interval => Fmt.N(Xyz[0]) + ".." + Fmt.N(Xyz[1]),
-        VK.Ref  => string.Join("+", Refs.Select(r => r.Port == null ? r.Id : r.Id + "." + r.Port)),
-        VK.Color => Str, VK.Clear => "_",
+        ValKind.Num => Fmt.N(Num), ValKind.Str => "\"" + Str + "\"", ValKind.Bool => Str,
+        ValKind.Point => "{" + string.Join(",", Xyz.Select(Fmt.N)) + "}",
+        ValKind.List => "[" + string.Join(",", Items) + "]",
+        ValKind.Interval => Fmt.N(Xyz[0]) + ".." + Fmt.N(Xyz[1]),
+        ValKind.Ref  => string.Join("+", Refs.Select(r => r.Port == null ? r.Id : r.Id + "." + r.Port)),
+        ValKind.Color => Str, ValKind.Clear => "_",
         _ => Str
     };
 }
@@ -281,7 +281,7 @@ public static class Parser {
             }
             // A quoted string after the type or blocks becomes the "nick" setting and is added to
             // Config in order.
-            if (k == '"') { var nick = ReadString(l, ref i); n.Config.Add(new KeyValuePair<string, Val>("nick", new Val { Kind = VK.Str, Str = nick })); continue; }
+            if (k == '"') { var nick = ReadString(l, ref i); n.Config.Add(new KeyValuePair<string, Val>("nick", new Val { Kind = ValKind.Str, Str = nick })); continue; }
             throw new FormatException($"unexpected '{l.Substring(i, Math.Min(12, l.Length - i))}'");
         }
         return n;
@@ -325,41 +325,41 @@ public static class Parser {
             var piece = raw.Trim(); if (piece.Length == 0) continue;
             int eq = TopLevelIndex(piece, '=');
             // A key with no '=' is a switch and is stored as Bool "true".
-            if (eq < 0) { n.Config.Add(new KeyValuePair<string, Val>(piece, new Val { Kind = VK.Bool, Str = "true" })); continue; }
+            if (eq < 0) { n.Config.Add(new KeyValuePair<string, Val>(piece, new Val { Kind = ValKind.Bool, Str = "true" })); continue; }
             var key = piece.Substring(0, eq).Trim();
             var vs  = piece.Substring(eq + 1).Trim();
             // {User=@someone} — whole value after @ is a name, don't parse as Ident
-            Val val = vs.StartsWith("@") && vs.Length > 1 ? new Val { Kind = VK.Str, Str = vs } : Zalbetro.Engine.Gh.Shorthand.Parser.ParseValue(vs, true);
+            Val val = vs.StartsWith("@") && vs.Length > 1 ? new Val { Kind = ValKind.Str, Str = vs } : Zalbetro.Engine.Gh.Shorthand.Parser.ParseValue(vs, true);
             n.Config.Add(new KeyValuePair<string, Val>(key, val));
         }
     }
 
     public static Val ParseValue(string s, bool configMode = false) {
         s = s.Trim();
-        if (s == "_") return new Val { Kind = VK.Clear };
+        if (s == "_") return new Val { Kind = ValKind.Clear };
         // Triple-quoted text drops its edge newlines, and an escaped \""" becomes a literal """.
-        if (s.StartsWith("\"\"\"") && s.EndsWith("\"\"\"") && s.Length >= 6) return new Val { Kind = VK.Str, Str = s.Substring(3, s.Length - 6).Trim('\n').Replace("\\\"\"\"", "\"\"\"") };
-        if (s.StartsWith("\"")) { int j = 0; return new Val { Kind = VK.Str, Str = ReadString(s, ref j) }; }
+        if (s.StartsWith("\"\"\"") && s.EndsWith("\"\"\"") && s.Length >= 6) return new Val { Kind = ValKind.Str, Str = s.Substring(3, s.Length - 6).Trim('\n').Replace("\\\"\"\"", "\"\"\"") };
+        if (s.StartsWith("\"")) { int j = 0; return new Val { Kind = ValKind.Str, Str = ReadString(s, ref j) }; }
         if (s.StartsWith("{") && s.EndsWith("}")) {
             var p = s.Substring(1, s.Length - 2).Split(',');
             // Points take up to three numbers; missing ones are padded with 0, so "{1,2}" gives
             // {1,2,0}, and extra ones are dropped. A bad number throws.
-            return new Val { Kind = VK.Point, Xyz = p.Select(x => double.Parse(x.Trim(), C)).Concat(new double[3]).Take(3).ToArray() };
+            return new Val { Kind = ValKind.Point, Xyz = p.Select(x => double.Parse(x.Trim(), C)).Concat(new double[3]).Take(3).ToArray() };
         }
-        if (s.StartsWith("[") && s.EndsWith("]")) return new Val { Kind = VK.List, Items = SplitTop(s.Substring(1, s.Length - 2), ',').Where(x => x.Trim().Length > 0).Select(x => Zalbetro.Engine.Gh.Shorthand.Parser.ParseValue(x, configMode)).ToList() };
-        if (s.Equals("true", System.StringComparison.OrdinalIgnoreCase) || s.Equals("false", System.StringComparison.OrdinalIgnoreCase)) return new Val { Kind = VK.Bool, Str = s.ToLowerInvariant() };
-        if (Regex.IsMatch(s, @"^#[0-9A-Fa-f]{6}([0-9A-Fa-f]{2})?$")) return new Val { Kind = VK.Color, Str = s };
+        if (s.StartsWith("[") && s.EndsWith("]")) return new Val { Kind = ValKind.List, Items = SplitTop(s.Substring(1, s.Length - 2), ',').Where(x => x.Trim().Length > 0).Select(x => Zalbetro.Engine.Gh.Shorthand.Parser.ParseValue(x, configMode)).ToList() };
+        if (s.Equals("true", System.StringComparison.OrdinalIgnoreCase) || s.Equals("false", System.StringComparison.OrdinalIgnoreCase)) return new Val { Kind = ValKind.Bool, Str = s.ToLowerInvariant() };
+        if (Regex.IsMatch(s, @"^#[0-9A-Fa-f]{6}([0-9A-Fa-f]{2})?$")) return new Val { Kind = ValKind.Color, Str = s };
         // The interval test runs before the number test, so "0..1" is not taken for a malformed
         // number; "1..5" gives lo 1, hi 5.
         var iv = Regex.Match(s, @"^([-+]?[\d.eE+-]+)\s*\.\.\s*([-+]?[\d.eE+-]+)$");
-        if (iv.Success) return new Val { Kind = VK.Interval, Xyz = new[] { double.Parse(iv.Groups[1].Value, C), double.Parse(iv.Groups[2].Value, C) } };
-        if (NumRx.IsMatch(s)) return new Val { Kind = VK.Num, Num = double.Parse(s, C) };
+        if (iv.Success) return new Val { Kind = ValKind.Interval, Xyz = new[] { double.Parse(iv.Groups[1].Value, C), double.Parse(iv.Groups[2].Value, C) } };
+        if (NumRx.IsMatch(s)) return new Val { Kind = ValKind.Num, Num = double.Parse(s, C) };
         // Port references are "id" or "id.Port" joined by '+'. Port names may be words with spaces
         // or operator symbols such as "a.<".
         if (Regex.IsMatch(s, @"^[A-Za-z_][\w]*(\.(?:[\w ]+|[<>=!|&*/%^~-]+))?(\s*\+\s*[A-Za-z_][\w]*(\.(?:[\w ]+|[<>=!|&*/%^~-]+))?)*$") && !configMode)
-            return new Val { Kind = VK.Ref, Refs = s.Split('+').Select(x => SplitRef(x.Trim())).ToList() };
+            return new Val { Kind = ValKind.Ref, Refs = s.Split('+').Select(x => SplitRef(x.Trim())).ToList() };
         // Anything else, including every word in config mode, is kept as a raw identifier.
-        return new Val { Kind = VK.Ident, Str = s };
+        return new Val { Kind = ValKind.Ident, Str = s };
     }
 
     static readonly CultureInfo C = CultureInfo.InvariantCulture;
