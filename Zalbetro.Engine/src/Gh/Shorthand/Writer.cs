@@ -35,7 +35,7 @@ public static class Writer
     /// </summary>
     static IGH_DocumentObject SafeInst(Guid id) { try { return Grasshopper.Instances.ComponentServer.EmitObjectProxy(id)?.CreateInstance(); } catch { return null; } }
     /// <summary>Type names we write out MUST parse back to the same component. Bare name when unique; when ambiguous use “Name @Category”. Internal parentheses stay.</summary>
-    internal static string hk(string s) => Regex.Replace(s ?? "", @"\s*\([^)]*\)\s*$", "").Trim();   // variant suffix is optional at parse-time, never part of the type NAME
+    internal static string StripSuffix(string s) => Regex.Replace(s ?? "", @"\s*\([^)]*\)\s*$", "").Trim();   // variant suffix is optional at parse-time, never part of the type NAME
 
     public static string TypeName(IGH_DocumentObject o)
     {
@@ -49,7 +49,7 @@ public static class Writer
         if (clean.Length == 0) clean = n;                       // a name that is ALL suffix, e.g. "(5 colours)"
         // Is the bare name ambiguous (siblings, or GH's own suffix-strip produced a different name)?
         int same = 0;
-        try { same = Grasshopper.Instances.ComponentServer.ObjectProxies.Count(p => !p.Obsolete && (p.Desc.Name.Trim() == clean || hk(p.Desc.Name) == clean)); } catch { }
+        try { same = Grasshopper.Instances.ComponentServer.ObjectProxies.Count(p => !p.Obsolete && (p.Desc.Name.Trim() == clean || StripSuffix(p.Desc.Name) == clean)); } catch { }
         // The bare name is returned only if at most one non-obsolete registry entry matches it and
         // nothing was stripped; otherwise "@Category" is appended so the reader can disambiguate.
         if (same <= 1 && clean == n) return clean;
@@ -141,7 +141,7 @@ public static class Writer
         // The in-degree counts only producers inside this batch and ignores self-wiring, so a node
         // fed from outside the set or from itself still counts as a source.
         var indeg = objs.ToDictionary(o => o.InstanceGuid, o => Upstream(o).Count(u => set.Contains(u.InstanceGuid) && u != o));
-        var orderedAll = orderedAll0(objs);
+        var orderedAll = ReadingOrder(objs);
         var outL = new List<IGH_DocumentObject>();
         var done = new HashSet<Guid>();
         while (outL.Count < objs.Count)
@@ -161,7 +161,7 @@ public static class Writer
     /// Columns are 60 canvas units wide: X is rounded, divided by 60 and rounded again, so pivots
     /// at X=100 and X=110 share column 2 and are then ordered by Y.
     /// </summary>
-    static List<IGH_DocumentObject> orderedAll0(List<IGH_DocumentObject> objs) =>
+    static List<IGH_DocumentObject> ReadingOrder(List<IGH_DocumentObject> objs) =>
         objs.OrderBy(o => (double)Math.Round(Math.Round((double)(o.Attributes?.Pivot.X ?? 0)) / 60))
             .ThenBy(o => Math.Round((double)(o.Attributes?.Pivot.Y ?? 0)))
             .ThenBy(o => Math.Round((double)(o.Attributes?.Pivot.X ?? 0))).ToList();
@@ -239,10 +239,10 @@ public static class Writer
         if (p.GetType().GetProperty("Reparameterize")?.GetValue(p) is bool rp && rp) s += "p";
         if (p.GetType().GetProperty("Invert")?.GetValue(p) is bool iv && iv) s += "i";
         if (p.WireDisplay == GH_ParamWireDisplay.hidden) s += "h"; else if (p.WireDisplay == GH_ParamWireDisplay.faint) s += "d";
-        var out_ = s.Length > 0 ? "^" + s : "";
+        var text = s.Length > 0 ? "^" + s : "";
         // Expressions on params are just properties → travel as a flag
-        var e = p.GetType().GetProperty("Expression"); if (e != null && (e.GetValue(p) is string ex) && ex.Length > 0) out_ += "^e(" + ex + ")";
-        return out_;
+        var e = p.GetType().GetProperty("Expression"); if (e != null && (e.GetValue(p) is string ex) && ex.Length > 0) text += "^e(" + ex + ")";
+        return text;
     }
 
     // ― literals ―
