@@ -448,8 +448,6 @@ public static class Layout
         public int FromPort, ToPort;
     }
 
-    private static Edge E0(List<Edge> l) => l[0];
-
     /// <summary>Where things point, for ordering: first consumer's column then Y.</summary>
     private static (float k, float y) ConsumerKey(Item i)
     {
@@ -500,16 +498,16 @@ public static class Layout
         foreach (var id in g.ObjectIDs)
             if (set.Contains(id) && !ownerOf.ContainsKey(id)) ownerOf[id] = "G" + g.InstanceGuid;
 
-        var comp = new List<Item>();
+        var units = new List<Item>();
         var loc = new Dictionary<Guid, PointF>();
-        var of = new Dictionary<Guid, string>();
+        var unitOf = new Dictionary<Guid, string>();
 
         // The keys "G"+group and "S"+object keep grouped and standalone units distinct from each
         // other.
-        foreach (var comv in objs.GroupBy(o => ownerOf.TryGetValue(o.InstanceGuid, out var c) ? c : "S" + o.InstanceGuid))
+        foreach (var unit in objs.GroupBy(o => ownerOf.TryGetValue(o.InstanceGuid, out var c) ? c : "S" + o.InstanceGuid))
         {
-            var ms = comv.ToList();
-            var its = ms.Select(o => new Item
+            var ms = unit.ToList();
+            var items = ms.Select(o => new Item
             {
                 Id = o.InstanceGuid.ToString(), Obj = o,
                 W = o.Attributes.Bounds.Width, H = o.Attributes.Bounds.Height,
@@ -520,13 +518,13 @@ public static class Layout
             // A single-object unit needs no inner layout.
             if (ms.Count > 1)
             {
-                var ids = new HashSet<string>(its.Select(i => i.Id));
-                Layer(its, edges.Where(e => ids.Contains(e.From) && ids.Contains(e.To)).ToList(),
+                var ids = new HashSet<string>(items.Select(i => i.Id));
+                Layer(items, edges.Where(e => ids.Contains(e.From) && ids.Contains(e.To)).ToList(),
                     MicroX, MicroY, micro: true);
             }
 
             var span = Bounds(ms);
-            bool g = comv.Key.StartsWith("G");
+            bool g = unit.Key.StartsWith("G");
             // Groups reserve GroupPad on each side, and GroupTitle+GroupPad above their members,
             // so the macro block is the size of the drawn group.
             float pw = g ? GroupPad : 0, th = g ? GroupTitle + GroupPad : 0;
@@ -536,31 +534,31 @@ public static class Layout
                 // so it can be replayed after the unit is moved.
                 loc[o.InstanceGuid] = new PointF(
                     o.Attributes.Pivot.X - span.X + pw, o.Attributes.Pivot.Y - span.Y + th);
-                of[o.InstanceGuid] = comv.Key;
+                unitOf[o.InstanceGuid] = unit.Key;
             }
-            comp.Add(new Item
+            units.Add(new Item
             {
-                Id = comv.Key,
+                Id = unit.Key,
                 W = span.Width + 2 * pw,
                 H = span.Height + th + (g ? GroupPad : 0),
                 X = span.X, Y = span.Y,
             });
         }
 
-        var edges2 = new List<Edge>();
+        var unitEdges = new List<Edge>();
         foreach (var e in edges)
         {
-            var cf = of[Guid.Parse(e.From)]; var ct = of[Guid.Parse(e.To)];
+            var cf = unitOf[Guid.Parse(e.From)]; var ct = unitOf[Guid.Parse(e.To)];
             // Wires inside a unit are dropped; only wires between units drive the macro layout.
-            if (cf != ct) edges2.Add(new Edge { From = cf, To = ct, FromPort = e.FromPort, ToPort = e.ToPort });
+            if (cf != ct) unitEdges.Add(new Edge { From = cf, To = ct, FromPort = e.FromPort, ToPort = e.ToPort });
         }
 
-        Layer(comp, edges2, MacroX, MacroY, micro: false);
+        Layer(units, unitEdges, MacroX, MacroY, micro: false);
 
-        var byComp = comp.ToDictionary(i => i.Id);
+        var byUnit = units.ToDictionary(i => i.Id);
         foreach (var o in objs)
         {
-            var c = byComp[of[o.InstanceGuid]];
+            var c = byUnit[unitOf[o.InstanceGuid]];
             var l = loc[o.InstanceGuid];
             SetPivot(o, new PointF(c.X + l.X, c.Y + l.Y));
         }
@@ -650,7 +648,7 @@ public static class Layout
                     // Line the node's first output up with the average of
                     // the points its consumers read it at.
                     want = outs.Average(e => InY(byId[e.To], e.ToPort, micro))
-                           - OutOffset(it, E0(outs).FromPort, micro);
+                           - OutOffset(it, outs[0].FromPort, micro);
                 Move(it, xOf[r], want, micro);
             }
             Resolve(col, yGap, micro);
@@ -690,9 +688,9 @@ public static class Layout
         }
 
         // Move the block back so its top sits where the topmost node started.
-        float black = std.Min(i => i.Y);
-        // black is the new top. This shifts the block so its top returns to y.
-        foreach (var i in std) Move(i, i.X, i.Y - black + y, micro);
+        float newTop = std.Min(i => i.Y);
+        // This shifts the block so its top returns to y.
+        foreach (var i in std) Move(i, i.X, i.Y - newTop + y, micro);
 
         // Scribbles stack upward, above the top of their column.
         foreach (var grp in scr.GroupBy(s => scrTo[s]?.Rank ?? 0))
