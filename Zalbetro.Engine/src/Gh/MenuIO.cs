@@ -51,12 +51,12 @@ namespace Zalbetro.Engine.Gh {
             using (var menu = new ToolStripDropDownMenu()) try {
                 // Std, wire-display, Input:/Output: and Help entries are dropped, as are disabled
                 // items. Only plugin-specific switches are left.
-                var live = Items(o, menu).Where(x => !Std.Contains(Clean(x.Item1.Text)) && !x.Item2.Contains("Wire Display>") && x.Item1.Enabled && !x.Item2.StartsWith("Input:") && !x.Item2.StartsWith("Output:") && !x.Item2.Contains(">Help")).ToList();
+                var live = Items(o, menu).Where(x => !Std.Contains(Clean(x.Item.Text)) && !x.Path.Contains("Wire Display>") && x.Item.Enabled && !x.Path.StartsWith("Input:") && !x.Path.StartsWith("Output:") && !x.Path.Contains(">Help")).ToList();
                 if (live.Count == 0) return null;
                 // Capped at 30 entries to keep the line short. Checkable items get a "[x] " or "[
                 // ] " prefix. The " (disabled)" suffix never shows here because the filter above
                 // already removed disabled items.
-                return string.Join(" | ", live.Take(30).Select(x => (x.Item1.CheckOnClick || x.Item1.Checked ? (x.Item1.Checked ? "[x] " : "[ ] ") : "") + x.Path + (x.Item1.Enabled ? "" : " (disabled)")));
+                return string.Join(" | ", live.Take(30).Select(x => (x.Item.CheckOnClick || x.Item.Checked ? (x.Item.Checked ? "[x] " : "[ ] ") : "") + x.Path + (x.Item.Enabled ? "" : " (disabled)")));
             } catch { return null; }
         }
 
@@ -71,11 +71,11 @@ namespace Zalbetro.Engine.Gh {
                 // An exact path or bare label match wins. A substring match is only tried when
                 // nothing matched exactly, so a short label does not become ambiguous with longer
                 // paths that contain it.
-                var hits = all.Where(x => x.Path.Equals(spec, StringComparison.OrdinalIgnoreCase) || Clean(x.Item1.Text).Equals(spec, StringComparison.OrdinalIgnoreCase)).ToList();
+                var hits = all.Where(x => x.Path.Equals(spec, StringComparison.OrdinalIgnoreCase) || Clean(x.Item.Text).Equals(spec, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (hits.Count == 0) hits = all.Where(x => x.Path.IndexOf(spec, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
                 if (hits.Count == 0) throw new ToolError($"no menu item '{spec}' on {o.Name}", "menu: " + (Describe(o) ?? "(only standard items)"));
                 if (hits.Count > 1) throw new ToolError($"menu item '{spec}' is ambiguous", string.Join(" | ", hits.Select(x => x.Path)));
-                var it = hits[0].Item1;
+                var it = hits[0].Item;
                 // Labels ending in an ellipsis usually open modal dialogs. Those are refused
                 // before the click.
                 if (it.Text.EndsWith("...") || it.Text.EndsWith("…")) throw new ToolError($"'{hits[0].Path}' opens a dialog (would block Rhino)", "use $state keys or inputs instead, or ask the user to do this one by hand");

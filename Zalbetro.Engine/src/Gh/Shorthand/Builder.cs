@@ -583,7 +583,7 @@ public static class Builder
             port.RemoveAllSources();
             port.GetType().GetMethod("Script_ClearPersistentData")?.Invoke(port, null);
         }
-        else if (v != null && v.Kind == ValKind.Ref && v.Refs.All(r => Handles.IsRhHandle(r.Item1) && r.Item2 == null))
+        else if (v != null && v.Kind == ValKind.Ref && v.Refs.All(r => Handles.IsRhHandle(r.Id) && r.Port == null))
         {
             if (p.Mode == "=") port.RemoveAllSources();
             SetPersistent(port, v);
