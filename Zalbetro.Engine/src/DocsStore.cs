@@ -11,9 +11,9 @@ public static class DocsStore
         // directory from engine state.
         string cfg = EngineConfig.Str("skill_dir", null);
         if (!string.IsNullOrEmpty(cfg) && Directory.Exists(cfg)) return cfg;
-        string baked = Path.Combine(Zalbetro.Engine.Entry.AppDir, "skill");
+        string baked = Path.Combine(Entry.AppDir, "skill");
         if (Directory.Exists(baked)) return baked;
-        if (Zalbetro.Engine.Entry.State != null && Zalbetro.Engine.Entry.State.TryGetValue("host.dir", out var hd) && hd is string hs && Directory.Exists(Path.Combine(hs, "skill")))
+        if (Entry.State != null && Entry.State.TryGetValue("host.dir", out var hd) && hd is string hs && Directory.Exists(Path.Combine(hs, "skill")))
             return Path.Combine(hs, "skill");
         return null;
     }

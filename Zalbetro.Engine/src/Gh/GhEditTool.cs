@@ -93,7 +93,7 @@ public static class GhEditTool
             // Groups and nodes the ops positioned explicitly are left where they are; tidy layout
             // replaces automatic placement altogether.
             if (layout != "none" && br.Created.Count > 0 && !layoutTidy)
-                Layout.Place(d, br.Created.Where(o => o is not Grasshopper.Kernel.Special.GH_Group && !br.Placed.Contains(o)).ToList());
+                Layout.Place(d, br.Created.Where(o => o is not GH_Group && !br.Placed.Contains(o)).ToList());
         }
         string? scriptNote = null; IGH_Component? scriptComp = null;
         if (hasScript)
@@ -107,7 +107,7 @@ public static class GhEditTool
             var scope = layout == "tidy" ? d.Objects.ToList() : GhQuery.Select(d, layout[5..], out _).ToList();
             if (a.Bool("relays"))
             {
-                int rl = Layout.AddRelays(d, scope.Where(o => o is not Grasshopper.Kernel.Special.GH_Group).ToList());
+                int rl = Layout.AddRelays(d, scope.Where(o => o is not GH_Group).ToList());
                 r.Line($"relays: {rl} boundary params added (<name>_In left / <name>_Out right of each group)");
                 // tidy the relays too: they must line up with what they connect
                 scope = layout == "tidy" ? d.Objects.ToList() : scope.Concat(d.Objects.Where(Layout.IsRelay)).Distinct().ToList();
@@ -124,7 +124,7 @@ public static class GhEditTool
         Instances.ActiveCanvas?.Refresh();
         if (br != null)
         {
-            var analytical = br.Created.Count(o => o is not Grasshopper.Kernel.Special.GH_Group);
+            var analytical = br.Created.Count(o => o is not GH_Group);
             var added = new List<string>();
             if (analytical > 0) added.Add($"+{analytical} nodes");
             if (br.Wires > 0) added.Add($"{br.Wires} wires");
@@ -240,7 +240,7 @@ public static class GhEditTool
     // Walking downstream until something has no downstream of its own gives the
     // things worth reading off after solving. Params count too: a param that nothing
     // is wired to still carries the values the reply should show.
-    private static bool IsDisplay(IGH_DocumentObject o) => o is GH_Panel or GH_Scribble or Grasshopper.Kernel.Special.GH_Group
+    private static bool IsDisplay(IGH_DocumentObject o) => o is GH_Panel or GH_Scribble or GH_Group
         || (o is IGH_Component comp && comp.Params.Output.Count == 0);
     /// <summary>
     /// Sliders, toggles, value lists, swatches and panels are value sources; they are never
@@ -364,7 +364,7 @@ public static class GhEditTool
         // presave is false: baking touches only the model, so the GH definition need not be
         // snapshotted.
         var cp = Checkpoints.Begin("bake " + string.Join(" ", a.List("bake")), presave: false);
-        using var tr = new Zalbetro.Engine.Rh.DeltaTracker(doc);
+        using var tr = new DeltaTracker(doc);
         foreach (var spec in a.List("bake"))
         {
             // A spec is "handle" or "handle.port"; a port that isn't bake-aware is skipped

@@ -76,8 +76,8 @@ public class Filter
             if (tok == "sel" || tok == "selected") f.Selected = true;
             else if (tok == "hidden") f.IncludeHidden = true;
             else if (tok == "all" || tok == "*") { /* everything */ }
-            else if (Zalbetro.Engine.Handles.TryRh(tok, out var g)) f.Ids.Add(g);
-            else if (Zalbetro.Engine.Handles.IsRhHandle(tok)) f.BadHandles.Add(tok);
+            else if (Handles.TryRh(tok, out var g)) f.Ids.Add(g);
+            else if (Handles.IsRhHandle(tok)) f.BadHandles.Add(tok);
             else if (c < 0 && f.Name == null) f.Name = tok;
             else throw new ToolError($"cannot parse filter token '{tok}'", null);
         }
@@ -98,7 +98,7 @@ public class Filter
     public static bool TypeMatches(GeometryBase g, string type)
     {
         if (type == null) return true;
-        string w = Zalbetro.Engine.Rh.Geo.TypeWord(g);
+        string w = Geo.TypeWord(g);
         switch (type)
         {
             case "curve": case "curves": return g is Curve;

@@ -689,7 +689,7 @@ public static class Builder
                 // — one string wires the whole set, no Grasshopper list plumbing in between.
                 if (IsGeoParam(p) && Regex.IsMatch(v.Str!, @"^(layer|type|name|sel|bbox|inside|cells):|^sel$"))
                 {
-                    var objs = Zalbetro.Engine.Rh.Filter.Parse(v.Str!).Apply(RhinoDoc.ActiveDoc);
+                    var objs = Rh.Filter.Parse(v.Str!).Apply(RhinoDoc.ActiveDoc);
                     if (objs.Count == 0) throw new ToolError($"Rhino filter '{v.Str}' matched nothing");
                     foreach (var o in objs) yield return Reference(p, o.Id, Handles.Rh(o.Id));
                 }

@@ -314,7 +314,7 @@ public static class Parser {
             var fm = Regex.Match(val, @"\^([a-z]+)\s*$");
             if (fm.Success) { p.Flags = fm.Groups[1].Value; val = val.Substring(0, fm.Index).Trim(); }
             // An empty value after '=' leaves Value null, which is different from "_" (Clear).
-            p.Value = val.Length == 0 ? null : Zalbetro.Engine.Gh.Shorthand.Parser.ParseValue(val);
+            p.Value = val.Length == 0 ? null : ParseValue(val);
             (mod ? n.OutputMods : n.Inputs).Add(p);
         }
     }
@@ -329,7 +329,7 @@ public static class Parser {
             var key = piece.Substring(0, eq).Trim();
             var vs  = piece.Substring(eq + 1).Trim();
             // {User=@someone} — whole value after @ is a name, don't parse as Ident
-            Val val = vs.StartsWith("@") && vs.Length > 1 ? new Val { Kind = ValKind.Str, Str = vs } : Zalbetro.Engine.Gh.Shorthand.Parser.ParseValue(vs, true);
+            Val val = vs.StartsWith("@") && vs.Length > 1 ? new Val { Kind = ValKind.Str, Str = vs } : ParseValue(vs, true);
             n.Config.Add(new KeyValuePair<string, Val>(key, val));
         }
     }
@@ -346,7 +346,7 @@ public static class Parser {
             // {1,2,0}, and extra ones are dropped. A bad number throws.
             return new Val { Kind = ValKind.Point, Xyz = p.Select(x => double.Parse(x.Trim(), C)).Concat(new double[3]).Take(3).ToArray() };
         }
-        if (s.StartsWith("[") && s.EndsWith("]")) return new Val { Kind = ValKind.List, Items = SplitTop(s.Substring(1, s.Length - 2), ',').Where(x => x.Trim().Length > 0).Select(x => Zalbetro.Engine.Gh.Shorthand.Parser.ParseValue(x, configMode)).ToList() };
+        if (s.StartsWith("[") && s.EndsWith("]")) return new Val { Kind = ValKind.List, Items = SplitTop(s.Substring(1, s.Length - 2), ',').Where(x => x.Trim().Length > 0).Select(x => ParseValue(x, configMode)).ToList() };
         if (s.Equals("true", System.StringComparison.OrdinalIgnoreCase) || s.Equals("false", System.StringComparison.OrdinalIgnoreCase)) return new Val { Kind = ValKind.Bool, Str = s.ToLowerInvariant() };
         if (Regex.IsMatch(s, @"^#[0-9A-Fa-f]{6}([0-9A-Fa-f]{2})?$")) return new Val { Kind = ValKind.Color, Str = s };
         // The interval test runs before the number test, so "0..1" is not taken for a malformed
