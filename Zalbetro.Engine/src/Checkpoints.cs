@@ -114,10 +114,10 @@ public static class Checkpoints
         }
         foreach (var kv in ghTarget)
             notes.Add(kv.Value.id + ": " + GhCore.Restore(kv.Value.a, kv.Key));
-        int removeFrom = list.Count - idx;
+        int count = list.Count - idx;
         // The reverted checkpoints are removed, including idx itself, so the same checkpoint
         // cannot be undone twice.
-        list.RemoveRange(idx, removeFrom);
+        list.RemoveRange(idx, count);
         if (notes.Count == 0) notes.Add("nothing changed in those checkpoints");
         return string.Join("\n", notes);
     }

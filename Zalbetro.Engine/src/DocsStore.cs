@@ -44,7 +44,7 @@ public static class DocsStore
         files.InsertRange(0, rel.Select(u => u.path));                          // yours are searched first
         // Bundled files are labelled by forward-slash relative path, for example
         // "gh/shorthand.md", so labels stay stable across platforms.
-        string qm(string f) => relOf.TryGetValue(f, out var l) ? l : Path.GetRelativePath(dir, f).Replace('\\', '/');
+        string LabelOf(string f) => relOf.TryGetValue(f, out var l) ? l : Path.GetRelativePath(dir, f).Replace('\\', '/');
         string topic = a.Str("filter", a.Str("topic", null));
         if (string.IsNullOrEmpty(topic))
         {
@@ -54,7 +54,7 @@ public static class DocsStore
                 string head = File.ReadAllText(f);
                 string d = UserDocs.Meta(head, "description") ?? UserDocs.Meta(head, "when")
                     ?? head.Split('\n').FirstOrDefault(l => l.StartsWith("# ")) ?? "";
-                r.Line($"- {qm(f)}{(relOf.ContainsKey(f) ? " (yours)" : "")}: {Fmt.Trunc(d.TrimStart('#', ' '), 100)}");
+                r.Line($"- {LabelOf(f)}{(relOf.ContainsKey(f) ? " (yours)" : "")}: {Fmt.Trunc(d.TrimStart('#', ' '), 100)}");
             }
             r.Line("read: query {scope:'docs', filter:'shorthand'} or 'shorthand#Slider' or a keyword · API reference: query {scope:'api'}");
             return;
@@ -65,7 +65,7 @@ public static class DocsStore
         if (topic.Contains('#')) { section = topic[(topic.IndexOf('#') + 1)..]; topic = topic[..topic.IndexOf('#')]; }
         string t2 = topic.EndsWith(".md") ? topic : topic + ".md";
         // exact topic name first, else first file containing it
-        string whole = files.FirstOrDefault(f => qm(f).Equals(t2, StringComparison.OrdinalIgnoreCase))
+        string whole = files.FirstOrDefault(f => LabelOf(f).Equals(t2, StringComparison.OrdinalIgnoreCase))
                     ?? files.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(topic, StringComparison.OrdinalIgnoreCase));
         // A whole-file read happens only without a section; with one, only that file is searched
         // for headers.

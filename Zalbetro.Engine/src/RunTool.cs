@@ -66,9 +66,9 @@ namespace Zalbetro.Engine
             var ok = Execute(code, lang, argsJson, label, r).ok;
             if (ok)
             {
-                var law = a.Str("save_as", null);
+                var saveAs = a.Str("save_as", null);
                 // The script is only saved to the library after a successful run.
-                if (!string.IsNullOrEmpty(law)) r.Line(Library.Save(law, code, lang, a.Str("doc", null)));
+                if (!string.IsNullOrEmpty(saveAs)) r.Line(Library.Save(saveAs, code, lang, a.Str("doc", null)));
             }
             if (origin != null) r.Note(origin);
         }
@@ -105,9 +105,9 @@ namespace Zalbetro.Engine
             }
             if (a.Has("lib"))
             {
-                string law;
-                var lf = Library.Find(a.Str("lib", null), out law);
-                if (!a.Has("lang")) lang = law;
+                string libLang;
+                var lf = Library.Find(a.Str("lib", null), out libLang);
+                if (!a.Has("lang")) lang = libLang;
                 origin = "library " + lf;
                 return System.IO.File.ReadAllText(lf).Replace("\r\n", "\n");
             }

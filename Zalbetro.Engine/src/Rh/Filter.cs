@@ -41,13 +41,13 @@ public class Filter
     public bool IsEmpty => Ids.Count == 0 && BadHandles.Count == 0 && Layer == null && Type == null
         && Name == null && Cells == null && Box == null && !Selected;
 
-    static readonly string[] KW = { "sel", "selected", "hidden", "all", "*" };
+    static readonly string[] Keywords = { "sel", "selected", "hidden", "all", "*" };
 
     public static Filter Parse(string s)
     {
         var f = new Filter();
         if (string.IsNullOrWhiteSpace(s)) return f;
-        foreach (var tok0 in Fmt.FilterTokens(s, KW))
+        foreach (var tok0 in Fmt.FilterTokens(s, Keywords))
         {
             var tok = tok0.Trim();
             int c = tok.IndexOf(':');
