@@ -124,9 +124,9 @@ public static class GhEditTool
         Instances.ActiveCanvas?.Refresh();
         if (br != null)
         {
-            var analytical = br.Created.Count(o => o is not GH_Group);
+            var nodes = br.Created.Count(o => o is not GH_Group);
             var added = new List<string>();
-            if (analytical > 0) added.Add($"+{analytical} nodes");
+            if (nodes > 0) added.Add($"+{nodes} nodes");
             if (br.Wires > 0) added.Add($"{br.Wires} wires");
             if (br.Values > 0) added.Add($"{br.Values} values");
             if (br.GroupsNew > 0) added.Add($"+{br.GroupsNew} groups");

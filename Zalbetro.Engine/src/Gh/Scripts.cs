@@ -7,7 +7,7 @@ using Zalbetro.Engine.Gh.Shorthand;
 namespace Zalbetro.Engine.Gh;
 
 public static class Scripts {
-  const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy;
+  const BindingFlags InstanceMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy;
 
   static readonly Dictionary<string, string> HintAlias = new(StringComparer.OrdinalIgnoreCase) {
     ["Int32"] = "int", ["Integer"] = "int", ["Double"] = "double", ["Number"] = "double", ["float"] = "double",
@@ -37,7 +37,7 @@ public static class Scripts {
 
   public static string GetCode(IGH_Component c) {
     // C#: TryGetSource(out string).
-    MethodInfo? m = c.GetType().GetMethod("TryGetSource", F);
+    MethodInfo? m = c.GetType().GetMethod("TryGetSource", InstanceMembers);
     if (m != null) {
       object?[] a = { null };
       // Slot a[0] receives the out string; a false result falls through to the property lookups
@@ -45,7 +45,7 @@ public static class Scripts {
       if ((bool)m.Invoke(c, a)!) return ((string?)a[0] ?? "").Replace("\r\n", "\n");
     }
     // fallback: Code or ScriptSource
-    PropertyInfo? prop = c.GetType().GetProperty("Code", F) ?? c.GetType().GetProperty("ScriptSource", F);
+    PropertyInfo? prop = c.GetType().GetProperty("Code", InstanceMembers) ?? c.GetType().GetProperty("ScriptSource", InstanceMembers);
     object? src = prop?.GetValue(c);
     if (src is string s) return s.Replace("\r\n", "\n");
     if (src != null) {
@@ -56,13 +56,13 @@ public static class Scripts {
   }
 
   public static void SetCode(IGH_Component c, string code) {
-    MethodInfo? m = c.GetType().GetMethod("SetSource", F, null, new[] { typeof(string) }, null);
+    MethodInfo? m = c.GetType().GetMethod("SetSource", InstanceMembers, null, new[] { typeof(string) }, null);
     if (m != null) { m.Invoke(c, new object[] { code }); }
     else {
-      var p = c.GetType().GetProperty("Code", F);
+      var p = c.GetType().GetProperty("Code", InstanceMembers);
       if (p != null && p.CanWrite) p.SetValue(c, code);
       else {
-        object? src = c.GetType().GetProperty("ScriptSource", F)?.GetValue(c);
+        object? src = c.GetType().GetProperty("ScriptSource", InstanceMembers)?.GetValue(c);
         var sp = src?.GetType().GetProperty("ScriptCode");
         if (sp == null) throw new ToolError($"cannot set code on {c.Name}");
         sp.SetValue(src, code);
@@ -73,7 +73,7 @@ public static class Scripts {
 
   // Python/IronPython components: rebuild parameters from the script so they exist before values are injected.
   public static bool ParamsFromScript(IGH_Component c) {
-    MethodInfo? m = c.GetType().GetMethod("SetParametersFromScript", F, null, Type.EmptyTypes, null);
+    MethodInfo? m = c.GetType().GetMethod("SetParametersFromScript", InstanceMembers, null, Type.EmptyTypes, null);
     if (m == null) return false;
     try {
       m.Invoke(c, null);
@@ -179,7 +179,7 @@ public static class Scripts {
 
   public static string? GetHint(IGH_Param p) {
     try {
-      var ths = p.GetType().GetProperty("TypeHints", F)?.GetValue(p);
+      var ths = p.GetType().GetProperty("TypeHints", InstanceMembers)?.GetValue(p);
       var cur = ths?.GetType().GetMethod("GetSelected", Type.EmptyTypes)?.Invoke(ths, null);
       if (cur == null) return null;
       // The synthetic "ghdoc Object" stub is not a real annotation.
@@ -190,7 +190,7 @@ public static class Scripts {
   }
 
   public static bool SetHint(IGH_Param p, string hint) {
-    var ths = p.GetType().GetProperty("TypeHints", F)?.GetValue(p);
+    var ths = p.GetType().GetProperty("TypeHints", InstanceMembers)?.GetValue(p);
     if (ths == null) return false;
     // Aliases map common spellings to the names the hint list accepts, case-insensitively; unknown
     // hints pass through unchanged.

@@ -96,10 +96,10 @@ public static class Builder
             // A new node's id that is a handle already on this canvas: say what it is.
             if (Handles.IsGhHandle(n.Id) && Handles.TryGh(d.DocumentID, n.Id, out var hg))
             {
-                var hex = d.FindObject(hg, true);
+                var existing = d.FindObject(hg, true);
                 // An object created earlier in this same apply doesn't count as a clash, so only
                 // objects that were already on the canvas block reuse of their handle.
-                if (hex != null && !res.Created.Contains(hex))
+                if (existing != null && !res.Created.Contains(existing))
                 { Fail(n, $"{n.Id} already exists on this canvas — change it with `{n.Id} (…) {{…}}`, or give a new node another id"); continue; }
             }
             try
