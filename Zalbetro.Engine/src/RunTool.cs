@@ -56,8 +56,7 @@ namespace Zalbetro.Engine
             if (lang == "c#" || lang == "csharp") lang = "cs";
             if (lang != "py" && lang != "cs")
                 throw new ToolError("lang '" + lang + "' unsupported", "lang: py | cs");
-            string code, origin;
-            code = Source(a, ref lang, out origin);
+            var code = Source(a, ref lang, out var origin);
             var label = a.Str("label", null) ?? FirstLine(code);
             var argsJson = a.Raw("args")?.ToJsonString() ?? "{}";
             // Stored before execution, so a later patch applies to this code even if this run
@@ -148,14 +147,14 @@ namespace Zalbetro.Engine
             try
             {
                 var spec = lang == "py" ? LanguageSpec.Python3 : LanguageSpec.CSharp;
-                var code2 = Language(spec).CreateCode(full);
+                var script = Language(spec).CreateCode(full);
                 var rc = new RunContext("zalbetro", false, false)
                 {
                     OutputStream = ms,
                     ErrorStream = err,
                     AutoApplyParams = true
                 };
-                code2.Run(rc);
+                script.Run(rc);
             }
             catch (Exception ex) { thrown = ex; }
             finally
@@ -368,10 +367,10 @@ namespace Zalbetro.Engine
             s = Regex.Replace(s, @"file:///\S*?:\[(\d+):(\d+)\]", m => "[line " + sub(m.Groups[1].Value) + ":" + m.Groups[2].Value + "]");
             s = Regex.Replace(s, @"File ""[^""]*(?:stage|<string>)[^""]*"", line (\d+)", m => "line " + sub(m.Groups[1].Value));
             s = Regex.Replace(s, @"\((\d+),(\d+)\)(?=:? ?(?:error|warning) CS)", m => "(line " + sub(m.Groups[1].Value) + "," + m.Groups[2].Value + ")");
-            var out2 = new List<string>();
+            var kept = new List<string>();
             foreach (var l in s.Split('\n').Select(x => x.TrimEnd(' ', '|')))
-                if (l.Trim().Length > 0 && !out2.Contains(l)) out2.Add(l);
-            return string.Join("\n", out2);
+                if (l.Trim().Length > 0 && !kept.Contains(l)) kept.Add(l);
+            return string.Join("\n", kept);
         }
         // Line numbers (user coordinates) from an error.
         static List<int> ErrorLines(string msg, Exception e, int prelude)
