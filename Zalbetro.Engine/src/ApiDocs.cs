@@ -510,7 +510,7 @@ public static class ApiDocs
                 // steps by 2 from index 1.
                 var secs = Regex.Split(Dedent(docstring), @"^(Parameters|Returns|Example|See Also):\s*$", RegexOptions.Multiline);
                 var summary = secs[0].Trim();
-                var parms = (string)null; var rets = (string)null; var ex = (string)null; var see = (string)null;
+                string parms = null, rets = null, ex = null, see = null;
                 for (var i = 1; i + 1 < secs.Length; i += 2)
                 {
                     var body = secs[i + 1].Trim('\n');

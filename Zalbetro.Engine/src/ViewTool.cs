@@ -162,7 +162,7 @@ public static class ViewTool
 		var saveDisplay = vp.DisplayMode;
 		var prev = Record;
 		var conduit = new CaptureConduit();
-		System.Drawing.RectangleF crop = new System.Drawing.RectangleF(0, 0, 1, 1);
+		RectangleF crop = new RectangleF(0, 0, 1, 1);
 		HashSet<Guid> focusIds = null;
 		int zoomFactor = 1;
 

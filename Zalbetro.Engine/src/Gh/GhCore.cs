@@ -27,9 +27,8 @@ public static class GhCore
 
     public static GH_RhinoScriptInterface Plugin()
     {
-        var gh = Rhino.RhinoApp.GetPlugInObject("Grasshopper") as GH_RhinoScriptInterface
+        return Rhino.RhinoApp.GetPlugInObject("Grasshopper") as GH_RhinoScriptInterface
                  ?? throw new ToolError("Grasshopper plug-in not available");
-        return gh;
     }
 
     public static void EnsureEditor()

@@ -143,7 +143,6 @@ public static class GhView
             g.SmoothingMode = SmoothingMode.AntiAlias;
             if (grid) GridOverlay.Draw(g, w, h);
             using (var f = new Font("Segoe UI", 8, FontStyle.Bold))
-            using (new Font("Segoe UI", 9.5f, FontStyle.Bold))
             {
                 // Object bodies are blocked first so that labels are placed around them rather than over them.
                 var placer = new LabelPlacer(g, new RectangleF(1, 1, w - 2, h - 2), f);

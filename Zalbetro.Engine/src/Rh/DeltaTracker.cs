@@ -1,6 +1,5 @@
 using System; using System.IO; using System.Linq; using System.Collections.Generic;
 using Rhino; using Rhino.Geometry; using Rhino.DocObjects;
-using RC = Rhino.Commands;
 
 namespace Zalbetro.Engine.Rh;
 
