@@ -150,7 +150,7 @@ public class EngineGhTests : IDisposable
 	[Fact]
 	public void Script_SetsCodeOfTheAddonsComponents_AndSaveKeepsIt()
 	{
-		_ = typeof(Zalbetro.code.CustomPythonComponent);   // the 005 add-on loaded, as the runner loads it
+		_ = typeof(Zalbetro.code.CustomPythonComponent);   // the Zalbetro add-on loaded, as the runner loads it
 		Assert.True(Ops("a = Number Slider {v=3, r=0..10}\nb = Number Slider {v=4, r=0..10}\ncs = .C# (x=a, y=b)\npy = .Python (x=a, y=b)").ok);
 		var py = Call("gh_edit", new JsonObject { ["script"] = new JsonObject { ["handle"] = "g4",
 			["code"] = "class MyComponent:\n    def RunScript(self, x, y, z):\n        a = x * y\n        b = x + y\n        return a, b\n" } });
