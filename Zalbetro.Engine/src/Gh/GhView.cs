@@ -266,7 +266,7 @@ public static class GhView
                         g.DrawBezier(pen, from, new PointF(from.X + dx, from.Y), new PointF(to.X - dx, to.Y), to);
                     }
             }
-        using var mono = new Font("Segoe UI", 8);
+        using var font = new Font("Segoe UI", 8);
         // Bodies are drawn after wires so they cover wire ends at the grips.
         foreach (var o in d.Objects.Where(o => o is not GH_Group && o.Attributes != null))
         {
@@ -276,12 +276,12 @@ public static class GhView
             using (var br = new SolidBrush(c)) g.FillRectangle(br, b);
             g.DrawRectangle(Pens.Black, b.X, b.Y, b.Width, b.Height);
             string text = o is GH_NumberSlider slider ? $"{o.NickName} = {slider.CurrentValue}" : o is GH_Panel panel ? Fmt.Trunc(panel.UserText, 40) : o.NickName;
-            g.DrawString(text, mono, Brushes.Black, b.X + 3, b.Y + 2);
+            g.DrawString(text, font, Brushes.Black, b.X + 3, b.Y + 2);
             if (o is not IGH_Component cm) continue;
             foreach (var prm in cm.Params.Input)
-                if (prm.Attributes != null) g.DrawString(prm.NickName, mono, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
+                if (prm.Attributes != null) g.DrawString(prm.NickName, font, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
             foreach (var prm in cm.Params.Output)
-                if (prm.Attributes != null) g.DrawString(prm.NickName, mono, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
+                if (prm.Attributes != null) g.DrawString(prm.NickName, font, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
         }
         return bmp;
     }
