@@ -7,7 +7,7 @@ using Zalbetro.Engine.Gh.Shorthand;
 namespace Zalbetro.Engine.Gh;
 
 public static class Scripts {
-  const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy;
+  const BindingFlags InstanceMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy;
 
   static readonly Dictionary<string, string> HintAlias = new(StringComparer.OrdinalIgnoreCase) {
     ["Int32"] = "int", ["Integer"] = "int", ["Double"] = "double", ["Number"] = "double", ["float"] = "double",
@@ -37,7 +37,7 @@ public static class Scripts {
 
   public static string GetCode(IGH_Component c) {
     // C#: TryGetSource(out string).
-    MethodInfo? m = c.GetType().GetMethod("TryGetSource", F);
+    MethodInfo? m = c.GetType().GetMethod("TryGetSource", InstanceMembers);
     if (m != null) {
       object?[] a = { null };
       // Slot a[0] receives the out string; a false result falls through to the property lookups
@@ -45,26 +45,26 @@ public static class Scripts {
       if ((bool)m.Invoke(c, a)!) return ((string?)a[0] ?? "").Replace("\r\n", "\n");
     }
     // fallback: Code or ScriptSource
-    PropertyInfo? prop = c.GetType().GetProperty("Code", F) ?? c.GetType().GetProperty("ScriptSource", F);
+    PropertyInfo? prop = c.GetType().GetProperty("Code", InstanceMembers) ?? c.GetType().GetProperty("ScriptSource", InstanceMembers);
     object? src = prop?.GetValue(c);
     if (src is string s) return s.Replace("\r\n", "\n");
     if (src != null) {
       var p = src.GetType().GetProperty("ScriptCode");
       if (p != null) return ((string?)p.GetValue(src) ?? "").Replace("\r\n", "\n");
     }
-    throw new NxError($"cannot read code of {c.Name}");
+    throw new ToolError($"cannot read code of {c.Name}");
   }
 
   public static void SetCode(IGH_Component c, string code) {
-    MethodInfo? m = c.GetType().GetMethod("SetSource", F, null, new[] { typeof(string) }, null);
+    MethodInfo? m = c.GetType().GetMethod("SetSource", InstanceMembers, null, new[] { typeof(string) }, null);
     if (m != null) { m.Invoke(c, new object[] { code }); }
     else {
-      var p = c.GetType().GetProperty("Code", F);
+      var p = c.GetType().GetProperty("Code", InstanceMembers);
       if (p != null && p.CanWrite) p.SetValue(c, code);
       else {
-        object? src = c.GetType().GetProperty("ScriptSource", F)?.GetValue(c);
+        object? src = c.GetType().GetProperty("ScriptSource", InstanceMembers)?.GetValue(c);
         var sp = src?.GetType().GetProperty("ScriptCode");
-        if (sp == null) throw new NxError($"cannot set code on {c.Name}");
+        if (sp == null) throw new ToolError($"cannot set code on {c.Name}");
         sp.SetValue(src, code);
       }
     }
@@ -73,7 +73,7 @@ public static class Scripts {
 
   // Python/IronPython components: rebuild parameters from the script so they exist before values are injected.
   public static bool ParamsFromScript(IGH_Component c) {
-    MethodInfo? m = c.GetType().GetMethod("SetParametersFromScript", F, null, Type.EmptyTypes, null);
+    MethodInfo? m = c.GetType().GetMethod("SetParametersFromScript", InstanceMembers, null, Type.EmptyTypes, null);
     if (m == null) return false;
     try {
       m.Invoke(c, null);
@@ -88,7 +88,7 @@ public static class Scripts {
   static bool IsStdOut(IGH_Param p) => p.Name == "out" || p.NickName == "out";
 
   public static void SetInputs(IGH_Component c, List<PortOp> decl) {
-    if (c is not IGH_VariableParameterComponent vp) throw new NxError($"{c.Name} inputs cannot be changed");
+    if (c is not IGH_VariableParameterComponent vp) throw new ToolError($"{c.Name} inputs cannot be changed");
     var keep = decl.Select(d => d.Port).ToList();
     // Iterates a copy because unregistering changes Params.Input during the loop.
     foreach (var p in c.Params.Input.ToList())
@@ -101,7 +101,7 @@ public static class Scripts {
         // exceed the current count; e.g. i=4 with 2 inputs inserts at 2.
         int at = Math.Min(i, c.Params.Input.Count);
         ex = vp.CreateParameter(GH_ParameterSide.Input, at)
-          ?? throw new NxError($"{c.Name} refused a new input '{name}'");
+          ?? throw new ToolError($"{c.Name} refused a new input '{name}'");
         ex.Name = ex.NickName = ex.Description = name;
         c.Params.RegisterInputParam(ex, at);
       }
@@ -112,10 +112,10 @@ public static class Scripts {
   }
 
   public static void AddInput(IGH_Component c, PortOp d) {
-    if (c is not IGH_VariableParameterComponent vp) throw new NxError($"{c.Name} inputs cannot be added");
+    if (c is not IGH_VariableParameterComponent vp) throw new ToolError($"{c.Name} inputs cannot be added");
     int at = c.Params.Input.Count;
     var p = vp.CreateParameter(GH_ParameterSide.Input, at)
-      ?? throw new NxError($"{c.Name} refused a new input '{d.Port}'");
+      ?? throw new ToolError($"{c.Name} refused a new input '{d.Port}'");
     p.Name = p.NickName = p.Description = d.Port;
     c.Params.RegisterInputParam(p, at);
     ApplyAccess(p, d.Access, d.TypeHint);
@@ -141,7 +141,7 @@ public static class Scripts {
 
   public static void RemoveInput(IGH_Component c, string name) {
     var p = c.Params.Input.FirstOrDefault(x => x.NickName == name || x.Name == name)
-      ?? throw new NxError($"no input '{name}' on {c.Name}");
+      ?? throw new ToolError($"no input '{name}' on {c.Name}");
     c.Params.UnregisterInputParameter(p, true);
     if (c is IGH_VariableParameterComponent vp) vp.VariableParameterMaintenance();
     c.Params.OnParametersChanged();
@@ -149,7 +149,7 @@ public static class Scripts {
 
   // The standard "out" output is kept untouched. Add/remove around it.
   public static void SetOutputs(IGH_Component c, List<OutDecl> decl) {
-    if (c is not IGH_VariableParameterComponent vp) throw new NxError($"{c.Name} outputs cannot be changed");
+    if (c is not IGH_VariableParameterComponent vp) throw new ToolError($"{c.Name} outputs cannot be changed");
     var keep = decl.Select(d => d.Name).ToList();
     foreach (var p in c.Params.Output.ToList())
       if (!IsStdOut(p) && !keep.Contains(p.NickName)) c.Params.UnregisterOutputParameter(p, true);
@@ -162,7 +162,7 @@ public static class Scripts {
       // with only 2 outputs gives 2.
       int at = Math.Min(i + std, c.Params.Output.Count);
       var p = vp.CreateParameter(GH_ParameterSide.Output, at)
-        ?? throw new NxError($"{c.Name} refused output '{name}'");
+        ?? throw new ToolError($"{c.Name} refused output '{name}'");
       p.Name = p.NickName = p.Description = name;
       c.Params.RegisterOutputParam(p, at);
     }
@@ -179,7 +179,7 @@ public static class Scripts {
 
   public static string? GetHint(IGH_Param p) {
     try {
-      var ths = p.GetType().GetProperty("TypeHints", F)?.GetValue(p);
+      var ths = p.GetType().GetProperty("TypeHints", InstanceMembers)?.GetValue(p);
       var cur = ths?.GetType().GetMethod("GetSelected", Type.EmptyTypes)?.Invoke(ths, null);
       if (cur == null) return null;
       // The synthetic "ghdoc Object" stub is not a real annotation.
@@ -190,7 +190,7 @@ public static class Scripts {
   }
 
   public static bool SetHint(IGH_Param p, string hint) {
-    var ths = p.GetType().GetProperty("TypeHints", F)?.GetValue(p);
+    var ths = p.GetType().GetProperty("TypeHints", InstanceMembers)?.GetValue(p);
     if (ths == null) return false;
     // Aliases map common spellings to the names the hint list accepts, case-insensitively; unknown
     // hints pass through unchanged.

@@ -41,13 +41,13 @@ public class Filter
     public bool IsEmpty => Ids.Count == 0 && BadHandles.Count == 0 && Layer == null && Type == null
         && Name == null && Cells == null && Box == null && !Selected;
 
-    static readonly string[] KW = { "sel", "selected", "hidden", "all", "*" };
+    static readonly string[] Keywords = { "sel", "selected", "hidden", "all", "*" };
 
     public static Filter Parse(string s)
     {
         var f = new Filter();
         if (string.IsNullOrWhiteSpace(s)) return f;
-        foreach (var tok0 in Fmt.FilterTokens(s, KW))
+        foreach (var tok0 in Fmt.FilterTokens(s, Keywords))
         {
             var tok = tok0.Trim();
             int c = tok.IndexOf(':');
@@ -68,7 +68,7 @@ public class Filter
                     // bbox and inside share Box; the later term wins, and Inside stays true once
                     // any inside term was seen.
                     case "inside": case "in": f.Box = ParseBox(val); f.Inside = true; break;
-                    default: throw new NxError($"unknown filter key '{key}'",
+                    default: throw new ToolError($"unknown filter key '{key}'",
                         "filter keys: layer: type: name: cells: bbox: inside: plus handles (r3), 'sel', 'hidden'");
                 }
                 continue;
@@ -76,10 +76,10 @@ public class Filter
             if (tok == "sel" || tok == "selected") f.Selected = true;
             else if (tok == "hidden") f.IncludeHidden = true;
             else if (tok == "all" || tok == "*") { /* everything */ }
-            else if (Zalbetro.Engine.Handles.TryRh(tok, out var g)) f.Ids.Add(g);
-            else if (Zalbetro.Engine.Handles.IsRhHandle(tok)) f.BadHandles.Add(tok);
+            else if (Handles.TryRh(tok, out var g)) f.Ids.Add(g);
+            else if (Handles.IsRhHandle(tok)) f.BadHandles.Add(tok);
             else if (c < 0 && f.Name == null) f.Name = tok;
-            else throw new NxError($"cannot parse filter token '{tok}'", null);
+            else throw new ToolError($"cannot parse filter token '{tok}'", null);
         }
         return f;
     }
@@ -90,7 +90,7 @@ public class Filter
                  .Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         // Exactly six numbers are required; double.Parse throws on a non-numeric part before this
         // check. Corners may be given in either order.
-        if (p.Length != 6) throw new NxError("bbox needs 6 numbers: x0,y0,z0,x1,y1,z1", null);
+        if (p.Length != 6) throw new ToolError("bbox needs 6 numbers: x0,y0,z0,x1,y1,z1", null);
         return new BoundingBox(new[] { new Point3d(p[0], p[1], p[2]), new Point3d(p[3], p[4], p[5]) });
     }
 
@@ -98,7 +98,7 @@ public class Filter
     public static bool TypeMatches(GeometryBase g, string type)
     {
         if (type == null) return true;
-        string w = Zalbetro.Engine.Rh.Geo.TypeWord(g);
+        string w = Geo.TypeWord(g);
         switch (type)
         {
             case "curve": case "curves": return g is Curve;

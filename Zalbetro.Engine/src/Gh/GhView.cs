@@ -23,7 +23,7 @@ public static class GhView
     // Canvas rect of cells in the last gh view, for "C3:E5"-style refs
     public static RectangleF CellRect(string cells)
     {
-        var rec = Record ?? throw new NxError("no previous gh view", "view {target:'gh'} first");
+        var rec = Record ?? throw new ToolError("no previous gh view", "view {target:'gh'} first");
         var r = (RectangleF)rec["region"];
         var g = GridOverlay.Parse(cells);
         // The grid is in unit fractions of the recorded region: with a region 800 wide at X=100, a
@@ -51,7 +51,7 @@ public static class GhView
         else if (!string.IsNullOrEmpty(focus) && focus != "all")
         {
             var objs = GhQuery.Select(doc, focus, out _);
-            if (objs.Count == 0) throw new NxError($"focus '{focus}' matched nothing on the canvas");
+            if (objs.Count == 0) throw new ToolError($"focus '{focus}' matched nothing on the canvas");
             focusObjs = objs;
             region = Layout.Bounds(objs);
             // A group only widens the region when every one of its members is in the focus set, so
@@ -143,7 +143,6 @@ public static class GhView
             g.SmoothingMode = SmoothingMode.AntiAlias;
             if (grid) GridOverlay.Draw(g, w, h);
             using (var f = new Font("Segoe UI", 8, FontStyle.Bold))
-            using (new Font("Segoe UI", 9.5f, FontStyle.Bold))
             {
                 // Object bodies are blocked first so that labels are placed around them rather than over them.
                 var placer = new LabelPlacer(g, new RectangleF(1, 1, w - 2, h - 2), f);
@@ -267,7 +266,7 @@ public static class GhView
                         g.DrawBezier(pen, from, new PointF(from.X + dx, from.Y), new PointF(to.X - dx, to.Y), to);
                     }
             }
-        using var mono = new Font("Segoe UI", 8);
+        using var font = new Font("Segoe UI", 8);
         // Bodies are drawn after wires so they cover wire ends at the grips.
         foreach (var o in d.Objects.Where(o => o is not GH_Group && o.Attributes != null))
         {
@@ -277,12 +276,12 @@ public static class GhView
             using (var br = new SolidBrush(c)) g.FillRectangle(br, b);
             g.DrawRectangle(Pens.Black, b.X, b.Y, b.Width, b.Height);
             string text = o is GH_NumberSlider slider ? $"{o.NickName} = {slider.CurrentValue}" : o is GH_Panel panel ? Fmt.Trunc(panel.UserText, 40) : o.NickName;
-            g.DrawString(text, mono, Brushes.Black, b.X + 3, b.Y + 2);
+            g.DrawString(text, font, Brushes.Black, b.X + 3, b.Y + 2);
             if (o is not IGH_Component cm) continue;
             foreach (var prm in cm.Params.Input)
-                if (prm.Attributes != null) g.DrawString(prm.NickName, mono, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
+                if (prm.Attributes != null) g.DrawString(prm.NickName, font, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
             foreach (var prm in cm.Params.Output)
-                if (prm.Attributes != null) g.DrawString(prm.NickName, mono, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
+                if (prm.Attributes != null) g.DrawString(prm.NickName, font, Brushes.DimGray, prm.Attributes.Bounds.X + 1, prm.Attributes.Bounds.Y);
         }
         return bmp;
     }

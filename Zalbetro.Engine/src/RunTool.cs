@@ -55,9 +55,8 @@ namespace Zalbetro.Engine
             if (lang == "python" || lang == "python3" || lang == "py3") lang = "py";
             if (lang == "c#" || lang == "csharp") lang = "cs";
             if (lang != "py" && lang != "cs")
-                throw new NxError("lang '" + lang + "' unsupported", "lang: py | cs");
-            string code, origin;
-            code = Source(a, ref lang, out origin);
+                throw new ToolError("lang '" + lang + "' unsupported", "lang: py | cs");
+            var code = Source(a, ref lang, out var origin);
             var label = a.Str("label", null) ?? FirstLine(code);
             var argsJson = a.Raw("args")?.ToJsonString() ?? "{}";
             // Stored before execution, so a later patch applies to this code even if this run
@@ -66,9 +65,9 @@ namespace Zalbetro.Engine
             var ok = Execute(code, lang, argsJson, label, r).ok;
             if (ok)
             {
-                var law = a.Str("save_as", null);
+                var saveAs = a.Str("save_as", null);
                 // The script is only saved to the library after a successful run.
-                if (!string.IsNullOrEmpty(law)) r.Line(Library.Save(law, code, lang, a.Str("doc", null)));
+                if (!string.IsNullOrEmpty(saveAs)) r.Line(Library.Save(saveAs, code, lang, a.Str("doc", null)));
             }
             if (origin != null) r.Note(origin);
         }
@@ -91,7 +90,7 @@ namespace Zalbetro.Engine
                 var last = Entry.State.TryGetValue("run.last." + lang, out prev) ? prev as string : null;
                 // Patches apply to the last code stored for this language, so a py patch never
                 // touches cs code.
-                if (last == null) throw new NxError("no previous code to patch for lang " + lang, "send full `code` first");
+                if (last == null) throw new ToolError("no previous code to patch for lang " + lang, "send full `code` first");
                 var patched = Patch.Apply(last, a.Arr("patch"));
                 origin = "patched previous code";
                 return patched;
@@ -99,24 +98,24 @@ namespace Zalbetro.Engine
             if (a.Has("file"))
             {
                 var f = a.Str("file", null);
-                if (!System.IO.File.Exists(f)) throw new NxError("file not found: " + f);
+                if (!System.IO.File.Exists(f)) throw new ToolError("file not found: " + f);
                 origin = "file " + f;
                 return System.IO.File.ReadAllText(f).Replace("\r\n", "\n");
             }
             if (a.Has("lib"))
             {
-                string law;
-                var lf = Library.Find(a.Str("lib", null), out law);
-                if (!a.Has("lang")) lang = law;
+                string libLang;
+                var lf = Library.Find(a.Str("lib", null), out libLang);
+                if (!a.Has("lang")) lang = libLang;
                 origin = "library " + lf;
                 return System.IO.File.ReadAllText(lf).Replace("\r\n", "\n");
             }
-            throw new NxError("nothing to run", "give one of: code, patch [{find,replace}], file, lib");
+            throw new ToolError("nothing to run", "give one of: code, patch [{find,replace}], file, lib");
         }
         public static Result Execute(string code, string lang, string argsJson, string label, Reply r)
         {
             var doc = RhinoDoc.ActiveDoc;
-            if (doc == null) throw new NxError("no active Rhino document");
+            if (doc == null) throw new ToolError("no active Rhino document");
             // Grasshopper is only snapshotted and checkpointed when the script text looks as if it
             // touches it: the word Grasshopper, a ghdoc( call or h(' with a g-handle.
             var ghRef = Regex.IsMatch(code, @"Grasshopper|ghdoc\(|h\(\s*['""]g\d", RegexOptions.IgnoreCase);
@@ -148,14 +147,14 @@ namespace Zalbetro.Engine
             try
             {
                 var spec = lang == "py" ? LanguageSpec.Python3 : LanguageSpec.CSharp;
-                var code2 = Language(spec).CreateCode(full);
+                var script = Language(spec).CreateCode(full);
                 var rc = new RunContext("zalbetro", false, false)
                 {
                     OutputStream = ms,
                     ErrorStream = err,
                     AutoApplyParams = true
                 };
-                code2.Run(rc);
+                script.Run(rc);
             }
             catch (Exception ex) { thrown = ex; }
             finally
@@ -217,7 +216,7 @@ namespace Zalbetro.Engine
             lang = RhinoCode.Languages.QueryLatest(spec);
             if (lang != null) return lang;
             var names = string.Join(", ", PlugIn.GetInstalledPlugIns().Values.Where(n => n.IndexOf("code", StringComparison.OrdinalIgnoreCase) >= 0));
-            throw new NxError("RhinoCode language " + spec + " not available (plug-ins: " + names + ")",
+            throw new ToolError("RhinoCode language " + spec + " not available (plug-ins: " + names + ")",
                 "run the ScriptEditor command once so Rhino initialises Python 3 / C#, then retry");
         }
         static void SetHelpers(string argsJson)
@@ -305,11 +304,11 @@ namespace Zalbetro.Engine
             if (e != null)
             {
                 bool own = false;
-                // Our own NxError anywhere in the inner chain wins: its message and hint are
+                // Our own ToolError anywhere in the inner chain wins: its message and hint are
                 // reported in place of the host's wrapper text.
                 for (var cur = e; cur != null; cur = cur.InnerException)
                 {
-                    var ne = cur as NxError;
+                    var ne = cur as ToolError;
                     if (ne != null)
                     {
                         sb.Append(ne.Message);
@@ -368,10 +367,10 @@ namespace Zalbetro.Engine
             s = Regex.Replace(s, @"file:///\S*?:\[(\d+):(\d+)\]", m => "[line " + sub(m.Groups[1].Value) + ":" + m.Groups[2].Value + "]");
             s = Regex.Replace(s, @"File ""[^""]*(?:stage|<string>)[^""]*"", line (\d+)", m => "line " + sub(m.Groups[1].Value));
             s = Regex.Replace(s, @"\((\d+),(\d+)\)(?=:? ?(?:error|warning) CS)", m => "(line " + sub(m.Groups[1].Value) + "," + m.Groups[2].Value + ")");
-            var out2 = new List<string>();
+            var kept = new List<string>();
             foreach (var l in s.Split('\n').Select(x => x.TrimEnd(' ', '|')))
-                if (l.Trim().Length > 0 && !out2.Contains(l)) out2.Add(l);
-            return string.Join("\n", out2);
+                if (l.Trim().Length > 0 && !kept.Contains(l)) kept.Add(l);
+            return string.Join("\n", kept);
         }
         // Line numbers (user coordinates) from an error.
         static List<int> ErrorLines(string msg, Exception e, int prelude)
@@ -417,14 +416,14 @@ namespace Zalbetro.Engine
     {
         public static string Apply(string src, JsonArray patches)
         {
-            if (patches == null || patches.Count == 0) throw new NxError("patch must be a list of {find, replace}");
+            if (patches == null || patches.Count == 0) throw new ToolError("patch must be a list of {find, replace}");
             int n = 0;
             foreach (var pn in patches)
             {
                 n++;
                 var find = (string)pn?["find"];
                 var rep = (string)(pn?["replace"]) ?? "";
-                if (string.IsNullOrEmpty(find)) throw new NxError("patch #" + n + ": empty find");
+                if (string.IsNullOrEmpty(find)) throw new ToolError("patch #" + n + ": empty find");
                 find = find.Replace("\r\n", "\n");
                 rep = rep.Replace("\r\n", "\n");
                 int at = src.IndexOf(find, StringComparison.Ordinal);
@@ -442,10 +441,10 @@ namespace Zalbetro.Engine
                         src = src.Substring(0, m[0].Index) + rep + src.Substring(m[0].Index + m[0].Length);
                         continue;
                     }
-                    throw new NxError("patch #" + n + ": find text not found", "closest line: " + Closest(src, find) + " — copy the exact text, or send full code");
+                    throw new ToolError("patch #" + n + ": find text not found", "closest line: " + Closest(src, find) + " — copy the exact text, or send full code");
                 }
                 if (src.IndexOf(find, at + find.Length, StringComparison.Ordinal) >= 0)
-                    throw new NxError("patch #" + n + ": find text occurs more than once", "include more surrounding text to make it unique");
+                    throw new ToolError("patch #" + n + ": find text occurs more than once", "include more surrounding text to make it unique");
                 src = src.Substring(0, at) + rep + src.Substring(at + find.Length);
             }
             return src;
