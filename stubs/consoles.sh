@@ -1,5 +1,5 @@
 #!/bin/sh
-# Start command of the two 005 console programs, against the stand-in assemblies. The programs load the host's
+# Start command of the two Zalbetro console programs, against the stand-in assemblies. The programs load the host's
 # assemblies from fixed Windows paths; Mono on Linux reads such a path as one file name in the working folder, so the
 # stand-ins are copied under those names into a scratch folder and the program runs there.
 # Usage: sh stubs/consoles.sh program|inspector [build folder, default build/]

@@ -1,5 +1,5 @@
 // Stand-in for Rhino.Runtime.Code (the host's script runner): the language registry, code objects, run contexts,
-// diagnostics and execution errors as the engine (run.cs) and the 005 script components call them. C# is compiled
+// diagnostics and execution errors as the engine (RunTool.cs) and the Zalbetro script components call them. C# is compiled
 // by Roslyn, Python 3 is run by IronPython (CSharpLanguage.cs, PythonLanguage.cs).
 using Rhino.Runtime.Code.Diagnostics;
 using Rhino.Runtime.Code.Execution;

@@ -7,7 +7,7 @@ using Zalbetro.code.Migration;
 
 namespace Zalbetro.Tests;
 
-/// <summary>The 005 add-on as the host joins it: its components added to a document, wired from sliders and
+/// <summary>The Zalbetro add-on as the host joins it: its components added to a document, wired from sliders and
 /// solved; the Migrate component's run; the two console programs started as stubs/consoles.sh starts them.</summary>
 [Collection("Engine")]
 public class CodeTests
